@@ -1,0 +1,26 @@
+using System.Collections;
+using System.Threading.Tasks;
+
+namespace NorvoRo
+{
+    /// <summary>
+    /// Bluetooth GPS receiver that can also forward NTRIP correction data to the device.
+    /// </summary>
+    public interface BtGpsDevice
+    {
+        bool IsStopping();
+        Task<ArrayList> GetPairedDevices();
+        Task<bool> Start(string deviceName, GpsController state);
+
+        void Stop();
+        bool IsRunning();
+        string GetLastError();
+        string GetNtripStatus(out bool isRunning);
+        /// <summary>
+        /// sendGga is passed as an int, not a bool.
+        /// </summary>
+        void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGga);
+        void StopNtrip();
+        Task<bool> SendCorrectionData(byte[] data);
+    }
+}
