@@ -3,7 +3,6 @@ using SkiaSharp;
 using System.Collections;
 using System.Diagnostics;
 using System.Text;
-using Microsoft.Maui.Graphics.Skia;
 using Microsoft.Maui.Platform;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics.Text;

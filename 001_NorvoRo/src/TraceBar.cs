@@ -539,7 +539,7 @@ namespace NorvoRo
                 if (rdData != null)
                 {
                     if (rdData.useLocatorLatLon == true)
-                        m_mainPage.m_gps.setPosition(rdData.lat, rdData.lon);
+                        m_mainPage.m_gps.setPosition(rdData.lat, rdData.lon, m_mainPage.m_gps.qualityOfFix == "RTK");
                 }
 
                 // build the feature
