@@ -352,10 +352,10 @@ namespace NorvoRo
             // Zoom 17 and above uses the hybrid style as JPEG. Lower zooms use basic-v2 as PNG.
             if (zoom >= 17)
             {
-                return "https://api.maptiler.com/maps/hybrid/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".jpg?key=" + mtKey;
+                return MainPage.Current.m_deviceSettings.tileServer + "/maps/hybrid/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".jpg?key=" + mtKey;
             }
             else { 
-                return "https://api.maptiler.com/maps/basic-v2/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".png?key=" + mtKey;
+                return MainPage.Current.m_deviceSettings.tileServer + "/maps/basic-v2/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".png?key=" + mtKey;
             }
         }
 

@@ -12,7 +12,7 @@ namespace NorvoRo
         Task<ArrayList> GetPairedDevices();
         Task<bool> Start(string deviceName, GpsController state);
 
-        void Stop();
+        void Stop(bool wait = true);
         bool IsRunning();
         string GetLastError();
         string GetNtripStatus(out bool isRunning);

@@ -28,6 +28,8 @@ namespace NorvoRo
         public string pwd; // Password
         [JsonProperty]
         public string domain; // DOP server instance to connect to.
+        [JsonProperty]
+        public string tileServer; // base address of the background tile server
 
         [JsonProperty]
         public int did; // device id, and int to identify the locator.  Only serial number is used to identify the devices on the servers.
@@ -56,6 +58,7 @@ namespace NorvoRo
         public DeviceSettings()
         {
             domain = dmApi.m_defaultDomain;
+            tileServer = "https://api.maptiler.com";
             ntripServers = new List<NtripServerSettings>();
             radioDetectionSource = ""; // v1.7 gps radio detection options moved to gps view.  This persists the setting via device save
         }

@@ -30,7 +30,7 @@ namespace NorvoRo
         /// </summary>
         private System.Collections.ArrayList m_pts;
         private PolyEnt m_marker;
-        private RadioDetectionListener m_rd;
+        private iLocator m_rd;
         private Label m_rdStatusLabel;
         private Label m_distLabel;
         private bool m_stopTimer;
@@ -739,24 +739,24 @@ namespace NorvoRo
         {
             string newDev = m_mainPage.m_deviceSettings.radioDetectionSource;
             if (m_rd == null)
-                m_rd = DependencyService.Get<RadioDetectionListener>();
-            MessagingCenter.Unsubscribe<RadioDetectionListener, RadioDectionMessage>(this, "RdMes");
-            MessagingCenter.Subscribe<RadioDetectionListener, RadioDectionMessage>(this, "RdMes", (sender, mes) =>
+                m_rd = DependencyService.Get<iLocator>();
+            MessagingCenter.Unsubscribe<iLocator, RadioDectionMessage>(this, "RdMes");
+            MessagingCenter.Subscribe<iLocator, RadioDectionMessage>(this, "RdMes", (sender, mes) =>
            {
                if (m_thisInstanceNumber != m_latestInstanceNumber)
                {
-                   MessagingCenter.Unsubscribe<RadioDetectionListener, RadioDectionMessage>(this, "RdMes");
+                   MessagingCenter.Unsubscribe<iLocator, RadioDectionMessage>(this, "RdMes");
                    return;
                }
                m_newRdMesQue = mes;
            }
             );
-            await m_rd.Start(newDev);
+            await m_rd.StartLocator(newDev);
         }
 
         private void stopRdListener()
         {
-            MessagingCenter.Unsubscribe<RadioDetectionListener, RadioDectionMessage>(this, "RdMes");
+            MessagingCenter.Unsubscribe<iLocator, RadioDectionMessage>(this, "RdMes");
         }
 
         public async Task<bool> DoSetupForm()
@@ -912,7 +912,7 @@ namespace NorvoRo
             try
             {
                 if (m_rd == null)
-                    m_rd = DependencyService.Get<RadioDetectionListener>();
+                    m_rd = DependencyService.Get<iLocator>();
                 btDevices = await m_rd.GetPairedDevices();
             }
             catch (Exception exp)

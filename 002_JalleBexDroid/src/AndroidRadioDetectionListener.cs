@@ -97,8 +97,8 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
     {
         m_lastError = message;
         MainPage.Current.m_locController.m_locatorState = state;
-        LocatorMessage locMessage = new LocatorMessage(message, state);
-        MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", locMessage);
+        RadioDectionMessage locMessage = new RadioDectionMessage(message, state);
+        MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", locMessage);
     }
     /// <summary>
     /// The outer loop accepts one connection at a time. The inner loop reads until the link drops,
@@ -254,9 +254,9 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
                         }
                         step = 73;
                         // The '\n' is removed but any '\r' before it is kept.
-                        LocatorMessage lm = new LocatorMessage(byteArrayToString(buf, 0, len));
+                        RadioDectionMessage lm = new RadioDectionMessage(byteArrayToString(buf, 0, len));
                         step = 74;
-                        MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", lm);
+                        MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", lm);
                         step = 75;
                         len++;
                         for (int i = len; i < n; i++)

@@ -36,8 +36,8 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
         m_lastError = message;
         m_statusState = state;
         MainPage.Current.m_locController.m_locatorState = state;
-        LocatorMessage locMessage = new LocatorMessage(message, state);
-        MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", locMessage);
+        RadioDectionMessage locMessage = new RadioDectionMessage(message, state);
+        MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", locMessage);
     }
     /// <summary>
     /// Returns null when there is no adapter or it is off. Devices without a name are left out.
@@ -622,8 +622,8 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
     }
     public void processLocatorPoint(string packet)
     {
-        LocatorMessage message = new LocatorMessage(packet);
-        MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", message);
+        RadioDectionMessage message = new RadioDectionMessage(packet);
+        MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", message);
     }
     private BluetoothDevice? getDeviceByName(String name)
     {

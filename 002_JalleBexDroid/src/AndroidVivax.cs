@@ -39,8 +39,8 @@ public class AndroidVivax : iVivax, iLocator
 	{
 		m_lastError = message;
 		MainPage.Current.m_locController.m_locatorState = state;
-		LocatorMessage lm = new LocatorMessage(message, state);
-		MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", lm);
+		RadioDectionMessage lm = new RadioDectionMessage(message, state);
+		MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", lm);
 	}
 	public async Task<System.Collections.ArrayList?> GetPairedDevices()
 	{
@@ -384,8 +384,8 @@ public class AndroidVivax : iVivax, iLocator
 	{
 		if (packet.StartsWith("LOG,"))
 		{
-			LocatorMessage lm = new LocatorMessage(packet);
-			MessagingCenter.Send<iLocator, LocatorMessage>(this, "RdMes", lm);
+			RadioDectionMessage lm = new RadioDectionMessage(packet);
+			MessagingCenter.Send<iLocator, RadioDectionMessage>(this, "RdMes", lm);
 		}
 	}
 	private int scanFor(byte[] buf, char c, int len)

@@ -427,7 +427,7 @@ namespace JalleBex.Droid
         GpsController m_state;
         volatile bool m_stopping = false;
         volatile bool m_running = false;
-        public override string GetLastError()
+        public string GetLastError()
         {
             return m_lastError;
         }
@@ -441,7 +441,7 @@ namespace JalleBex.Droid
         /// The NTRIP client is created on first use, so status can be asked for before any
         /// connection.
         /// </summary>
-        public override string GetNtripStatus(out bool ntripRunning) {
+        public string GetNtripStatus(out bool ntripRunning) {
             if (m_ntrip == null) {
                 m_ntrip = new NtripClient(this);
             }
@@ -451,14 +451,14 @@ namespace JalleBex.Droid
             return m_ntrip.Status + " (" + kb.ToString("0.0") + "kb)";
         }
 
-        public override void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGgaInterval) {
+        public void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGgaInterval) {
             MainPage.Current.ShowNtripLabel(true);
             if (m_ntrip == null) {
                 m_ntrip = new NtripClient(this);
             }
             m_ntrip.Start(address, port, user, pwd, mountPoint, description, sendGgaInterval);
         }
-        public override void StopNtrip() {
+        public void StopNtrip() {
             if (m_ntrip == null) {
                 m_ntrip = new NtripClient(this);
             }
@@ -466,7 +466,7 @@ namespace JalleBex.Droid
         }
 
         internal BluetoothSocket socket;
-        public override async Task<bool> SendCorrectionData(byte[] data) {
+        public async Task<bool> SendCorrectionData(byte[] data) {
             if (socket != null) {
                 // Correction bytes go out raw on the same RFCOMM socket the NMEA stream is read
                 // from. The method returns true even when no socket is open.
@@ -475,7 +475,7 @@ namespace JalleBex.Droid
             return true;
         }
 
-        public override async Task<ArrayList> GetPairedDevices()
+        public async Task<ArrayList> GetPairedDevices()
         {
             if ((int)Build.VERSION.SdkInt >= 31) {
                 var p = await Microsoft.Maui.ApplicationModel.Permissions.CheckStatusAsync<BTScanPermission>();
@@ -509,7 +509,7 @@ namespace JalleBex.Droid
             return a;
         }
 
-        public override async Task<ArrayList> GetMFiPairedDevices()
+        public async Task<ArrayList> GetMFiPairedDevices()
         {
             ArrayList a = new ArrayList();
             return a;
@@ -523,7 +523,7 @@ namespace JalleBex.Droid
             return m_stopping;
         }
 
-        public override async Task<bool> Start(string deviceName, GpsController state)
+        public async Task<bool> Start(string deviceName, GpsController state)
         {
             if (m_ntrip == null) {
                 m_ntrip = new NtripClient(this);
@@ -748,7 +748,7 @@ namespace JalleBex.Droid
             return null;
         }
 
-        public override void Stop(bool wait)
+        public void Stop(bool wait)
         {
             m_stopping = true;
             if (wait)

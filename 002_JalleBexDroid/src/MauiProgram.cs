@@ -13,7 +13,7 @@ public static class MauiProgram
 {
 	public static MauiApp CreateMauiApp()
 	{
-		var builder = MauiApp.CreateBuilder(useDefaultConfiguration: true);
+		var builder = MauiApp.CreateBuilder(useDefaults: true);
 		builder
 			.UseSharedMauiApp().UseSkiaSharp()
 			.ConfigureLifecycleEvents(lifecycle =>

@@ -73,6 +73,28 @@ namespace PlatformStandIn
             }
         }
 
+        /// <summary>
+        /// Android's named font sizes, which MAUI's Android layer registers for Device.GetNamedSize.
+        /// </summary>
+        class FontNamedSizeService : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+        {
+            public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
+            {
+                switch (size)
+                {
+                    case NamedSize.Micro: return 10;
+                    case NamedSize.Small: return 14;
+                    case NamedSize.Medium: return 17;
+                    case NamedSize.Large: return 22;
+                    case NamedSize.Body: return 16;
+                    case NamedSize.Title: return 24;
+                    case NamedSize.Subtitle: return 16;
+                    case NamedSize.Caption: return 12;
+                    default: return 14;
+                }
+            }
+        }
+
         static Screen s_screen;
 
         /// <summary>
@@ -81,6 +103,7 @@ namespace PlatformStandIn
         /// </summary>
         public static Window CreateWindow(Application app, IServiceProvider services)
         {
+            DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, FontNamedSizeService>();
             var context = new MauiContext(new Dialogs.WindowServices(services));
             var window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
             var windowHandler = new WindowHandler();
