@@ -193,13 +193,12 @@ namespace NorvoRo
             layout.Children.Add(view);
         }
 
-        private Button addButton(Layout parent, string text, Action action)
+        private void addButton(Layout parent, string text, Action action)
         {
             Button btn = new Button();
             btn.Text = text;
             btn.Clicked += (object? s, EventArgs e) => action();
             parent.Children.Add(btn);
-            return btn;
         }
 
         /// <summary>

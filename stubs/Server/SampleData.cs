@@ -75,14 +75,14 @@ namespace ServerStandIn
             // 0.3-degree street tile.
             WriteOvt(Path.Combine(dataDir, "osm", OsmTileName(3, 39, -108)), -108, 39, 1000, w =>
             {
-                OvtRule(w, 'P', 'w', 0, "Creek", -108, 39, 1000, -108, 40.1, -105.5, 40.02, -105, 39.9);
+                OvtRule(w, 'P', 'w', 0, "Creek", -108, 39, 1000, Line(-108, 40.1, -105, 39.98));
                 OvtRule(w, 'T', 's', 10, "Sample Town", -108, 39, 1000, Lon, Lat);
             });
             WriteOvt(Path.Combine(dataDir, "osm", OsmTileName(0.3, 39.9, -105.3)), -105.3, 39.9, 100, w =>
             {
-                OvtRule(w, 'P', 'h', 150, "US 36", -105.3, 39.9, 100, -105.3, 40.05, -105.22, 39.95);
-                OvtRule(w, 'P', 'h', 100, "1st St", -105.3, 39.9, 100, -105.29, 40.014, -105.25, 40.014);
-                OvtRule(w, 'P', 'h', 100, "Elm Ave", -105.3, 39.9, 100, -105.268, 40.0, -105.268, 40.03);
+                OvtRule(w, 'P', 'h', 150, "US 36", -105.3, 39.9, 100, Line(-105.3, 40.05, -105.22, 39.95));
+                OvtRule(w, 'P', 'h', 100, "1st St", -105.3, 39.9, 100, Line(-105.29, 40.014, -105.25, 40.014));
+                OvtRule(w, 'P', 'h', 100, "Elm Ave", -105.3, 39.9, 100, Line(-105.268, 40.0, -105.268, 40.03));
             });
 
             // Corrections for the caster: RTCM 3 frames (0xD3, 10-bit length, message, CRC-24Q).
@@ -223,6 +223,21 @@ namespace ServerStandIn
                 w.Write((ushort)((Tools.d2i(lonLat[i]) - Tools.d2i(lon0)) / scale));
                 w.Write((ushort)((Tools.d2i(lonLat[i + 1]) - Tools.d2i(lat0)) / scale));
             }
+        }
+
+        /// <summary>
+        /// lon, lat pairs of a straight line in 100 steps (the app draws a road only from its
+        /// vertices near the screen).
+        /// </summary>
+        static double[] Line(double lon1, double lat1, double lon2, double lat2)
+        {
+            double[] p = new double[202];
+            for (int i = 0; i <= 100; i++)
+            {
+                p[i * 2] = lon1 + (lon2 - lon1) * i / 100;
+                p[i * 2 + 1] = lat1 + (lat2 - lat1) * i / 100;
+            }
+            return p;
         }
 
         static int Crc24q(byte[] b, int len)

@@ -49,7 +49,7 @@ namespace ServerStandIn
             h.m_app.MapPost("/vtlayer.ashx", (Func<HttpContext, Task<IResult>>)h.VtLayer);
             h.m_app.MapGet("/zips/{name}", (string name) => h.SendFile("zips", name));
             h.m_app.MapGet("/files/{name}", (string name) => h.SendFile("files", name));
-            h.m_app.MapGet("/maps/{style}/256/{z:int}/{x:int}/{file}", (string style, int z, int x, string file) => Tile(style, z, x, file));
+            h.m_app.MapGet("/maps/{style}/256/{z:int}/{x:int}/{file}", (string file) => Tile(file));
             h.m_app.StartAsync().GetAwaiter().GetResult();
             h.Port = new Uri(h.m_app.Urls.First()).Port;
             h.m_caster = new NtripCaster(ntripPort, h.DataDir);
@@ -58,9 +58,12 @@ namespace ServerStandIn
 
         public void Dispose()
         {
-            m_caster?.Dispose();
+            if (m_app == null)
+                return;
+            m_caster.Dispose();
             m_app.StopAsync().GetAwaiter().GetResult();
             m_app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            m_app = null;
         }
 
         /// <summary>
@@ -206,7 +209,7 @@ namespace ServerStandIn
         /// <summary>
         /// A plain background tile: a shaded fill (PNG; JPEG for the hybrid style) with grid lines.
         /// </summary>
-        static IResult Tile(string style, int z, int x, string file)
+        static IResult Tile(string file)
         {
             bool jpeg = file.EndsWith(".jpg");
             using SKBitmap bmp = new SKBitmap(256, 256);

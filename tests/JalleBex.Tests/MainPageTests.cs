@@ -32,7 +32,7 @@ namespace JalleBex.Tests
         [Fact]
         public void Start_OpensLastMapAndDrawsIt()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
 
             Assert.Equal(SampleData.MapId, page.m_map.map.mid);
             Assert.Equal("http://127.0.0.1:9", page.m_deviceSettings.domain);
@@ -44,7 +44,7 @@ namespace JalleBex.Tests
         [Fact]
         public void OpenMap_FromMenuOpensDrawsAndRemembersIt()
         {
-            MainPage page = StartWithMap(false);
+            MainPage page = StartWithMap(0);
             Assert.Null(page.m_map);
 
             Press(page, "Menu");
@@ -62,7 +62,7 @@ namespace JalleBex.Tests
         [Fact]
         public void DragPansAndButtonsZoom()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             double lon0, lat0, lon1, lat1;
             page.m_view.getLatLonAtPixel(400, 600, out lon0, out lat0);
@@ -88,7 +88,7 @@ namespace JalleBex.Tests
         [Fact]
         public void TapOnFeature_ShowsItsFormWithValues()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
 
             TapAt(page, V1Lat, V1Lon);
@@ -101,7 +101,7 @@ namespace JalleBex.Tests
         [Fact]
         public void EditApply_JournalsFormChange_AndReEditShowsIt()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             TapAt(page, V1Lat, V1Lon);
 
@@ -116,7 +116,7 @@ namespace JalleBex.Tests
         [Fact]
         public void DrawBar_AddsPointByTapAndAtGpsFix()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             Press(page, "Menu");
             Press(page, "Draw");
@@ -142,7 +142,7 @@ namespace JalleBex.Tests
         [Fact]
         public void TraceBar_JoinsMarkedGpsPointsIntoALine()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             Press(page, "Menu");
             Press(page, "Draw");
@@ -170,7 +170,7 @@ namespace JalleBex.Tests
         [Fact]
         public void AttachFile_QueuesPicForUpload()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             string photo = Path.Combine(TestApp.DataDir, "valve.jpg");
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
@@ -188,7 +188,7 @@ namespace JalleBex.Tests
         [Fact]
         public void LogNoteAndLogSheetEntry_AreJournaled()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             PaintMap(page);
             // the sample layer has no log sheet; give it one
             TestApp.Run(() =>
@@ -219,7 +219,7 @@ namespace JalleBex.Tests
         [Fact]
         public void GpsSetup_SourcePickerSavesTheChoice()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             Press(page, "Menu");
             Press(page, "GPS Setup");
             Assert.True(page.m_menuFormIsVisible);
@@ -236,7 +236,7 @@ namespace JalleBex.Tests
         [Fact]
         public void SignInSettings_SurviveARestart()
         {
-            MainPage page = StartWithMap(true);
+            MainPage page = StartWithMap(SampleData.MapId);
             Press(page, "Menu");
             Press(page, "Sign In");
             TestApp.Run(() =>
@@ -255,15 +255,51 @@ namespace JalleBex.Tests
             Assert.Equal(SampleData.MapId, page.m_map.map.mid);
         }
 
+        [Fact]
+        public void Start_WithLastMapGone_StartsWithoutMapAndIgnoresTouches()
+        {
+            MainPage page = StartWithMap(999);
+
+            Assert.Null(page.m_map);
+            Assert.Contains("Map Failed to open", File.ReadAllText(Path.Combine(TestApp.DataDir, "log.txt")));
+            Touch(page, SKTouchAction.Pressed, 200, 200);
+            Touch(page, SKTouchAction.Released, 200, 200);
+            Assert.Null(page.m_ftrForm);
+        }
+
+        [Fact]
+        public void DownloadMap_WithEditsPending_WarnsAndCancelKeepsTheMap()
+        {
+            using (ServerHost server = ServerHost.Start(0, Path.Combine(TestApp.NewDataDir(), "server")))
+            {
+                MainPage page = StartWithMap(SampleData.MapId, server.Url);
+                TestApp.Run(() => page.m_map.GetLayerById(SampleData.PointLid).ApplyFormEdit(1, new List<FormEdit> { new FormEdit("Name", "X") }));
+                string mapFile = Path.Combine(TestApp.DataDir, SampleData.MapId + ".map");
+                DateTime written = File.GetLastWriteTimeUtc(mapFile);
+
+                Press(page, "Menu");
+                Press(page, "Download Map");
+                WaitFor(() => TestApp.Run(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town")));
+                Press(page, "Sample Town");
+                WaitFor(() => Dialogs.IsWaiting);
+                Dialogs.Answer("Cancel");
+                TestApp.Idle();
+
+                Assert.False(page.m_menuFormIsVisible);
+                Assert.Single(Journal(SampleData.PointLid));
+                Assert.Equal(written, File.GetLastWriteTimeUtc(mapFile));
+            }
+        }
+
         //
         // helpers
         //
 
         /// <summary>
         /// Starts the app over a data folder holding the sample map as a download leaves it
-        /// (<mid>.map and L<lid>/), signed in as the sample user, the last map set or not.
+        /// (<mid>.map and L<lid>/), signed in as the sample user, with this last map (0: none).
         /// </summary>
-        static MainPage StartWithMap(bool lastMap)
+        static MainPage StartWithMap(int lastMap, string domain = "http://127.0.0.1:9")
         {
             string dir = TestApp.NewDataDir();
             File.Copy(Path.Combine(s_sample.Value, "maps", SampleData.MapId + ".map"), Path.Combine(dir, SampleData.MapId + ".map"));
@@ -274,9 +310,10 @@ namespace JalleBex.Tests
                     File.Copy(f, Path.Combine(dir, "L" + lid, Path.GetFileName(f)));
             }
             DeviceSettings ds = new DeviceSettings();
-            ds.mid = lastMap ? SampleData.MapId : 0;
+            ds.mid = lastMap;
             ds.user = SampleData.User;
-            ds.domain = "http://127.0.0.1:9";
+            ds.pwd = SampleData.Password;
+            ds.domain = domain;
             ds.SaveToFile();
             return TestApp.Start(keepData: true);
         }
@@ -377,6 +414,13 @@ namespace JalleBex.Tests
         {
             int d = (int)deg;
             return d.ToString(degFormat) + ((deg - d) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
+        }
+
+        static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+                Thread.Sleep(100);
+            Assert.True(done());
         }
 
         static List<string> Journal(int lid)

@@ -295,6 +295,7 @@ namespace JalleBex
                                 if (!System.IO.File.Exists(fileName))
                                 {
                                     // only open the client if we need to download a tile
+                                    imageryLayer.openClient();
                                     string fileUrl = imageryLayer.getTileUrl(imageryLayer.cfg.baseurl, imageryLayer.cfg.filename, zoom2, x2, y);
                                     // URLs that failed once are skipped and are not counted as
                                     // completed, so the final total can stay below totalTiles.
@@ -348,6 +349,7 @@ namespace JalleBex
                                 if (!System.IO.File.Exists(fileName))
                                 {
                                     string fileUrl = m_mainPage.m_mtc.getTileUrl(zoom2, x2, y);
+                                    m_mainPage.m_mtc.openClient();
                                     if (!m_mainPage.m_mtc.m_badUrls.Contains(fileUrl))
                                     {
                                         try

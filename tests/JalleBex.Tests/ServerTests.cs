@@ -1,0 +1,392 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Networking;
+using NorvoRo;
+using Map = NorvoRo.Map;
+using PlatformStandIn;
+using ServerStandIn;
+using SkiaSharp;
+using SkiaSharp.Views.Maui;
+using SkiaSharp.Views.Maui.Controls;
+using Xunit;
+
+namespace JalleBex.Tests
+{
+    /// <summary>
+    /// The jobs that go through the map server, the tile server and the NTRIP caster (the server
+    /// stand-in, run here on a free local port): sign in, download, upload, caching, OSM tiles,
+    /// the datum file, NTRIP, ping.
+    /// </summary>
+    public class ServerTests
+    {
+        // a spot of the sample map with no feature or road near
+        const double EmptyLat = 40.0165, EmptyLon = -105.2760;
+
+        [Fact]
+        public void SignIn_WrongPasswordRefused_ThenListsServerMaps()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, false);
+            Press(page, "Menu");
+            Press(page, "Sign In");
+            TestApp.Run(() =>
+            {
+                EntryAfter(page, "User").Text = SampleData.User;
+                EntryAfter(page, "Password").Text = "wrong";
+                EntryAfter(page, "Server").Text = server.Url;
+            });
+
+            Press(page, "Sign In");
+            Until(() => HasLabel(page, "Invalid user name or password"));
+            TestApp.Run(() => EntryAfter(page, "Password").Text = SampleData.Password);
+            Press(page, "Sign In");
+            Until(() => HasLabel(page, "Logged in"));
+            Assert.Equal(SampleData.User, DeviceSettings.LoadFromFile().user);
+
+            Press(page, "Close");
+            Press(page, "Menu");
+            Press(page, "Download Map");
+            Until(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town"));
+        }
+
+        [Fact]
+        public void DownloadMap_OpensItsLayers_AndDrawsTheMissingOsmTiles()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, false);
+
+            Press(page, "Menu");
+            Press(page, "Download Map");
+            Until(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town"));
+            Press(page, "Sample Town");
+            Until(() => page.m_map != null);
+
+            Assert.Equal(SampleData.MapId, page.m_map.map.mid);
+            Assert.Equal(new[] { 2, 2, 3 }, page.m_map.layers.Select(l => l.m_ftrIndex.Count));
+            Assert.True(page.m_map.layers.All(l => l.m_ready && !l.m_readOnly));
+            foreach (string tile in Directory.GetFiles(Path.Combine(server.DataDir, "osm")))
+                Assert.Equal(File.ReadAllBytes(tile), File.ReadAllBytes(Path.Combine(TestApp.DataDir, "OSM", Path.GetFileName(tile))));
+            SKBitmap bmp = PaintMap(page);
+            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page, 40.0120, -105.2740));   // valve V-1 (Open)
+            Assert.Equal(SKColor.Parse("b0a090"), PixelAt(bmp, page, EmptyLat, EmptyLon));           // street tile ground
+            Assert.Equal(SKColor.Parse("f0f0f0"), PixelAt(bmp, page, 40.0140, -105.2760));           // 1st St
+        }
+
+        [Fact]
+        public void DownloadMap_WithEditsPending_AsksFirst_AndKeepsTheEdits()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, true);
+            Map before = page.m_map;
+            Layer layer = before.GetLayerById(SampleData.PointLid);
+            TestApp.Run(() => layer.ApplyFormEdit(1, new List<FormEdit> { new FormEdit("Name", "V-1 North") }));
+            string zip = Path.Combine(TestApp.DataDir, "L" + SampleData.PointLid, "download.zip");
+
+            foreach (string answer in new[] { "Cancel", "Download" })
+            {
+                Press(page, "Menu");
+                Press(page, "Download Map");
+                Until(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town"));
+                Press(page, "Sample Town");
+                Answer(answer);
+                if (answer == "Cancel")
+                {
+                    Until(() => !page.m_menuFormIsVisible);
+                    Assert.False(File.Exists(zip));
+                }
+            }
+            Until(() => page.m_map != before);
+
+            Assert.True(File.Exists(zip));
+            Assert.True(File.Exists(layer.EditFilePath));
+            Assert.True(page.m_map.areMapEditsPending());
+        }
+
+        [Fact]
+        public void UploadEdits_ServerKeepsJournalAndAttachment_LocalQueueCleared()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, true);
+            Layer layer = page.m_map.GetLayerById(SampleData.PointLid);
+            string photo = Path.Combine(TestApp.DataDir, "valve.jpg");
+            byte[] bytes = new byte[40000];
+            new Random(5).NextBytes(bytes);
+            File.WriteAllBytes(photo, bytes);
+            TestApp.Run(() =>
+            {
+                layer.ApplyFormEdit(1, new List<FormEdit> { new FormEdit("Name", "V-1 North"), new FormEdit("Photos", "{+}" + photo) });
+                layer.queNewPic(photo);
+                layer.queNewPic(Path.Combine(TestApp.DataDir, "gone.jpg"));   // no longer on the device
+            });
+            byte[] journal = File.ReadAllBytes(layer.EditFilePath);
+            ConnectionProfile[] wired = { ConnectionProfile.WiFi, ConnectionProfile.Ethernet };
+            bool warns = !Connectivity.ConnectionProfiles.Any(wired.Contains);
+
+            Press(page, "Menu");
+            Press(page, "Upload Edits");
+            if (warns)
+                Answer("Continue");
+            Until(() => HasLabel(page, "1 of 1 layers updated"));
+
+            Assert.False(File.Exists(layer.EditFilePath));
+            Assert.False(File.Exists(photo));
+            Assert.Equal("", File.ReadAllText(Path.Combine(TestApp.DataDir, "L" + SampleData.PointLid, "picQue.txt")));
+            string uploads = Path.Combine(server.DataDir, "uploads", "L" + SampleData.PointLid);
+            Assert.Equal(journal, File.ReadAllBytes(Assert.Single(Directory.GetFiles(uploads, "edits_*.txt"))));
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(uploads, "valve.jpg")));
+            Assert.Equal(2, Directory.GetFiles(uploads).Length);
+        }
+
+        [Fact]
+        public void CacheViewAndArea_DrawFromCacheWithServerGone_ThenClearCaches()
+        {
+            ServerHost server = StartServer();
+            MainPage page = StartApp(server, true);
+            string cache = Path.Combine(TestApp.DataDir, "OSM");
+
+            Press(page, "Menu");
+            Press(page, "Cache This View");
+            Until(() => HasLabel(page, "Base maps for this view are cached"));
+            foreach (string z in new[] { "Ba_16_", "Hy_17_", "Hy_18_" })
+                Assert.NotEmpty(Directory.GetFiles(cache, z + "*"));
+            Press(page, "Close");
+
+            for (int i = 0; i < 4; i++)
+                Press(page, "+");
+            Press(page, "Menu");
+            Press(page, "Cache Imagery");
+            TapImage(page, "btnDone.png");
+            Answer("Yes");
+            Answer("OK");   // the tiles-downloaded summary
+            Assert.NotEmpty(Directory.GetFiles(cache, "Hy_20_*"));
+
+            server.Dispose();
+            // inside the cached frame, no feature near; a grid line may cross one of the pixels
+            SKBitmap bmp = PaintMap(page);
+            Assert.Contains(new[] { bmp.GetPixel(600, 900), bmp.GetPixel(607, 907) }, c => Math.Abs(c.Green - 0x7d) < 16 && Math.Abs(c.Blue - 0x4a) < 16);
+
+            Press(page, "Menu");
+            Press(page, "Clear Cache");
+            Answer("Delete");
+            Until(() => !page.m_menuFormIsVisible);
+            Assert.Empty(Directory.GetFiles(cache));
+            Assert.Equal(SKColors.White, PaintMap(page).GetPixel(600, 900));
+        }
+
+        [Fact]
+        public void DatumNad83_FetchesTheShiftFileThroughFilecheck_AndShiftsFixes()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, false);
+            Press(page, "Menu");
+            Press(page, "GPS Setup");
+
+            TestApp.Run(() => Find<Picker>(page, p => p.Items.Contains("NAD83")).SelectedIndex = 1);
+            Until(() => page.m_deviceSettings.gpsDatum == "NAD83");
+
+            string file = Path.Combine(TestApp.DataDir, "nad83shift.dat");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(server.DataDir, "files", "nad83shift.dat")), File.ReadAllBytes(file));
+            Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(server.DataDir, "files", "nad83shift.dat")).ToString("yyyyMMddHHmmss"), File.ReadAllText(Path.ChangeExtension(file, "meta")));
+            Assert.Equal("NAD83", DeviceSettings.LoadFromFile().gpsDatum);
+            // a fix on a grid point takes that point's NAD83 position
+            Fix(page, 40.0, -105.25);
+            Assert.Equal(40.0 + SampleData.ShiftLat, page.m_gps.lat, 9);
+            Assert.Equal(-105.25 + SampleData.ShiftLon, page.m_gps.lon, 9);
+        }
+
+        [Fact]
+        public void Ntrip_CasterCorrectionsStreamToTheBluetoothReceiver()
+        {
+            using ServerHost server = StartServer();
+            MainPage page = StartApp(server, false);
+            TcpListener receiver = new TcpListener(IPAddress.Loopback, 0);
+            receiver.Start();
+            File.WriteAllText(Path.Combine(TestApp.DataDir, "bluetooth.txt"), "Receiver=" + ((IPEndPoint)receiver.LocalEndpoint).Port + "\n");
+            try
+            {
+                // the Bluetooth source, as the source picker leaves it (its scan needs MAUI Permissions)
+                page.m_gps.m_isBle = true;
+                page.m_deviceSettings.gpsSource = "Receiver";
+                Assert.True(TestApp.Ui.RunAsync(() => page.m_gps.Connect()));
+                using TcpClient device = receiver.AcceptTcpClient();
+
+                Press(page, "Menu");
+                Press(page, "GPS Setup");
+                Press(page, "Setup");
+                TestApp.Run(() =>
+                {
+                    EntryAfter(page, "Address").Text = "127.0.0.1";
+                    EntryAfter(page, "Port").Text = server.NtripPort.ToString();
+                    EntryAfter(page, "User Name").Text = SampleData.User;
+                    EntryAfter(page, "Password").Text = SampleData.Password;
+                });
+                Press(page, "Select");
+                TestApp.Run(() => Find<MR.Gestures.Label>(page, l => l.Text == SampleData.MountPoint).RaiseTapped());
+                Press(page, "Start");
+
+                byte[] expected = File.ReadAllBytes(Path.Combine(server.DataDir, "ntrip", SampleData.MountPoint + ".rtcm"));
+                byte[] got = new byte[expected.Length];
+                device.ReceiveTimeout = 20000;
+                for (int n = 0, r = 1; n < got.Length && r > 0; n += r)
+                    r = device.GetStream().Read(got, n, got.Length - n);
+                Assert.Equal(expected, got);
+                bool running;
+                Assert.StartsWith("Connected", page.m_gps.m_btDevice.GetNtripStatus(out running));
+                Assert.True(running);
+                Assert.Equal(SampleData.MountPoint, page.m_deviceSettings.ntripServers[0].mountPoint);
+            }
+            finally
+            {
+                TestApp.Run(() => page.m_gps.Disconnect());
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void Start_PingsTheServer()
+        {
+            using ServerHost server = StartServer();
+            StartApp(server, false);
+            Until(() => dmApi.pingResponse == "OK");
+            Assert.Equal("OK", dmApi.pingResponse);
+        }
+
+        //
+        // helpers
+        //
+
+        static ServerHost StartServer()
+        {
+            return ServerHost.Start(0, Path.Combine(Path.GetTempPath(), "jbserver_" + Guid.NewGuid().ToString("N").Substring(0, 10)));
+        }
+
+        /// <summary>
+        /// Starts the app signed in to the server (map server and tile server), over a new data
+        /// folder that holds the sample map as a download leaves it when withMap.
+        /// </summary>
+        static MainPage StartApp(ServerHost server, bool withMap)
+        {
+            string dir = TestApp.NewDataDir();
+            if (withMap)
+            {
+                File.Copy(Path.Combine(server.DataDir, "maps", SampleData.MapId + ".map"), Path.Combine(dir, SampleData.MapId + ".map"));
+                foreach (int lid in new[] { SampleData.AreaLid, SampleData.LineLid, SampleData.PointLid })
+                {
+                    Directory.CreateDirectory(Path.Combine(dir, "L" + lid));
+                    foreach (string f in Directory.GetFiles(Path.Combine(server.DataDir, "L" + lid)))
+                        File.Copy(f, Path.Combine(dir, "L" + lid, Path.GetFileName(f)));
+                }
+            }
+            DeviceSettings ds = new DeviceSettings();
+            ds.mid = withMap ? SampleData.MapId : 0;
+            ds.user = SampleData.User;
+            ds.pwd = SampleData.Password;
+            ds.domain = server.Url;
+            ds.tileServer = server.Url;
+            ds.SaveToFile();
+            return TestApp.Start(keepData: true);
+        }
+
+        static void Until(Func<bool> done, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!TestApp.Run(done) && DateTime.Now < end)
+                Thread.Sleep(50);
+            Assert.True(TestApp.Run(done), "timed out");
+        }
+
+        /// <summary>
+        /// Answers the dialog once it is shown.
+        /// </summary>
+        static void Answer(string text)
+        {
+            Until(() => Dialogs.IsWaiting);
+            Dialogs.Answer(text);
+            TestApp.Idle();
+        }
+
+        static IEnumerable<Element> Visible(Element e)
+        {
+            if (e is VisualElement v && !v.IsVisible)
+                yield break;
+            yield return e;
+            foreach (var child in ((IVisualTreeElement)e).GetVisualChildren())
+                if (child is Element ce)
+                    foreach (Element d in Visible(ce))
+                        yield return d;
+        }
+
+        static T Find<T>(MainPage page, Func<T, bool> match) where T : Element
+        {
+            return Visible(page).OfType<T>().Last(match);
+        }
+
+        static bool HasLabel(MainPage page, string text)
+        {
+            return Visible(page).OfType<Label>().Any(l => l.Text != null && l.Text.StartsWith(text));
+        }
+
+        static Entry EntryAfter(MainPage page, string label)
+        {
+            return TestApp.Run(() =>
+            {
+                List<Element> all = Visible(page).ToList();
+                int i = all.FindLastIndex(e => e is Label l && l.Text == label);
+                return all.Skip(i).OfType<Entry>().First();
+            });
+        }
+
+        static void Press(MainPage page, string text)
+        {
+            TestApp.Run(() => Find<Button>(page, b => b.Text == text).SendClicked());
+            TestApp.Idle();
+        }
+
+        static void TapImage(MainPage page, string file)
+        {
+            TestApp.Run(() => Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == file).RaiseTapped());
+            TestApp.Idle();
+        }
+
+        /// <summary>
+        /// Paints the map canvas as the platform does, on a surface of its size.
+        /// </summary>
+        static SKBitmap PaintMap(MainPage page)
+        {
+            return TestApp.Run(() =>
+            {
+                SKCanvasView map = Find<SKCanvasView>(page, c => !c.EnableTouchEvents);
+                SKImageInfo info = new SKImageInfo((int)map.Width, (int)map.Height);
+                using (SKSurface surface = SKSurface.Create(info))
+                {
+                    ((ISKCanvasViewController)map).OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
+                    return SKBitmap.FromImage(surface.Snapshot());
+                }
+            });
+        }
+
+        static SKColor PixelAt(SKBitmap bmp, MainPage page, double lat, double lon)
+        {
+            int x, y;
+            page.m_view.scale(lon, lat, out x, out y);
+            return bmp.GetPixel(x, y);
+        }
+
+        /// <summary>
+        /// A GPS fix as a receiver hands it in (GGA).
+        /// </summary>
+        static void Fix(MainPage page, double lat, double lon)
+        {
+            string gga = "$GPGGA,120000.00," + Nmea(lat, "00") + ",N," + Nmea(-lon, "000") + ",W,1,12,0.8,1600.0,M,-20.0,M,,*00";
+            TestApp.Run(() => page.m_gps.processPacket(gga, new nmeaState()));
+        }
+
+        static string Nmea(double deg, string degFormat)
+        {
+            int d = (int)deg;
+            return d.ToString(degFormat) + ((deg - d) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
+        }
+    }
+}
