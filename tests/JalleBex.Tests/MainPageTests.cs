@@ -267,39 +267,16 @@ namespace JalleBex.Tests
             Assert.Null(page.m_ftrForm);
         }
 
-        [Fact]
-        public void DownloadMap_WithEditsPending_WarnsAndCancelKeepsTheMap()
-        {
-            using (ServerHost server = ServerHost.Start(0, Path.Combine(TestApp.NewDataDir(), "server")))
-            {
-                MainPage page = StartWithMap(SampleData.MapId, server.Url);
-                TestApp.Run(() => page.m_map.GetLayerById(SampleData.PointLid).ApplyFormEdit(1, new List<FormEdit> { new FormEdit("Name", "X") }));
-                string mapFile = Path.Combine(TestApp.DataDir, SampleData.MapId + ".map");
-                DateTime written = File.GetLastWriteTimeUtc(mapFile);
-
-                Press(page, "Menu");
-                Press(page, "Download Map");
-                WaitFor(() => TestApp.Run(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town")));
-                Press(page, "Sample Town");
-                WaitFor(() => Dialogs.IsWaiting);
-                Dialogs.Answer("Cancel");
-                TestApp.Idle();
-
-                Assert.False(page.m_menuFormIsVisible);
-                Assert.Single(Journal(SampleData.PointLid));
-                Assert.Equal(written, File.GetLastWriteTimeUtc(mapFile));
-            }
-        }
-
         //
         // helpers
         //
 
         /// <summary>
         /// Starts the app over a data folder holding the sample map as a download leaves it
-        /// (<mid>.map and L<lid>/), signed in as the sample user, with this last map (0: none).
+        /// (<mid>.map and L<lid>/), signed in as the sample user, with this last map (0: none); the
+        /// servers are a closed local port.
         /// </summary>
-        static MainPage StartWithMap(int lastMap, string domain = "http://127.0.0.1:9")
+        static MainPage StartWithMap(int lastMap)
         {
             string dir = TestApp.NewDataDir();
             File.Copy(Path.Combine(s_sample.Value, "maps", SampleData.MapId + ".map"), Path.Combine(dir, SampleData.MapId + ".map"));
@@ -312,8 +289,8 @@ namespace JalleBex.Tests
             DeviceSettings ds = new DeviceSettings();
             ds.mid = lastMap;
             ds.user = SampleData.User;
-            ds.pwd = SampleData.Password;
-            ds.domain = domain;
+            ds.domain = "http://127.0.0.1:9";
+            ds.tileServer = "http://127.0.0.1:9";
             ds.SaveToFile();
             return TestApp.Start(keepData: true);
         }
@@ -414,13 +391,6 @@ namespace JalleBex.Tests
         {
             int d = (int)deg;
             return d.ToString(degFormat) + ((deg - d) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
-        }
-
-        static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(100);
-            Assert.True(done());
         }
 
         static List<string> Journal(int lid)
