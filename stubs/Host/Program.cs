@@ -3,6 +3,7 @@
 // lines on standard input; the screen is shown as text and as PNG files.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Android.Runtime;
@@ -22,6 +23,7 @@ namespace JalleBex.Host
         const string Usage = "commands: tap X Y | drag X1 Y1 X2 Y2 | press TEXT | entry N TEXT | screen | png FILE | quit";
 
         static UiDispatcher s_ui;
+        static int s_requests;
         static double s_width = 800, s_height = 1200;
 
         public static int Main(string[] args)
@@ -31,6 +33,7 @@ namespace JalleBex.Host
                 s_width = double.Parse(args[0]);
                 s_height = double.Parse(args[1]);
             }
+            DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(CountRequests));
             s_ui = UiDispatcher.Start();
             Dialogs.HostAnswers = true;
             s_ui.Run(() =>
@@ -71,15 +74,43 @@ namespace JalleBex.Host
         }
 
         /// <summary>
-        /// Waits until a dialog waits for its answer or the app has been quiet for a while.
+        /// Waits until a dialog waits for its answer, or the UI thread is idle with no web request
+        /// out for a moment.
         /// </summary>
         static void Settle()
         {
-            for (int quiet = 0; quiet < 1500 && !Dialogs.IsWaiting; quiet += 100)
+            for (int quiet = 0; quiet < 300 && !Dialogs.IsWaiting; quiet = s_requests > 0 ? 0 : quiet + 50)
             {
                 s_ui.WaitIdle();
-                System.Threading.Thread.Sleep(100);
+                System.Threading.Thread.Sleep(50);
             }
+        }
+
+        static void CountRequests(DiagnosticListener listener)
+        {
+            if (listener.Name != "HttpHandlerDiagnosticListener")
+                return;
+            listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
+            {
+                if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+                    System.Threading.Interlocked.Increment(ref s_requests);
+                else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+                    System.Threading.Interlocked.Decrement(ref s_requests);
+            }));
+        }
+
+        class Observer<T> : IObserver<T>
+        {
+            readonly Action<T> m_next;
+
+            public Observer(Action<T> next)
+            {
+                m_next = next;
+            }
+
+            public void OnNext(T value) => m_next(value);
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
         }
 
         static void Command(string[] w, string line)
