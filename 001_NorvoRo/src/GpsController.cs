@@ -149,8 +149,8 @@ namespace NorvoRo
 						double dist = Math.Sqrt(Math.Pow(Lat - wgs84lat, 2.0) + Math.Pow(Lon - wgs84lon, 2.0));
 						if (dist < minDist)
 						{
-							ans.lat = nad83lat;
-							ans.lon = nad83lon;
+							ans.lat = Lat + nad83lat - wgs84lat;
+							ans.lon = Lon + nad83lon - wgs84lon;
 							minDist = dist;
 						}
 					}

@@ -18,29 +18,14 @@ namespace Microsoft.Maui.Controls
             Deliver(message, typeof(TSender), typeof(TArgs), sender, args);
         }
 
-        public static void Send<TSender>(TSender sender, string message) where TSender : class
-        {
-            Deliver(message, typeof(TSender), null, sender, null);
-        }
-
         public static void Subscribe<TSender, TArgs>(object subscriber, string message, Action<TSender, TArgs> callback, TSender source = null) where TSender : class
         {
             Add(message, typeof(TSender), typeof(TArgs), subscriber, source, (s, a) => callback((TSender)s, (TArgs)a));
         }
 
-        public static void Subscribe<TSender>(object subscriber, string message, Action<TSender> callback, TSender source = null) where TSender : class
-        {
-            Add(message, typeof(TSender), null, subscriber, source, (s, a) => callback((TSender)s));
-        }
-
         public static void Unsubscribe<TSender, TArgs>(object subscriber, string message) where TSender : class
         {
             Remove(message, typeof(TSender), typeof(TArgs), subscriber);
-        }
-
-        public static void Unsubscribe<TSender>(object subscriber, string message) where TSender : class
-        {
-            Remove(message, typeof(TSender), null, subscriber);
         }
 
         static void Add(string message, Type sender, Type args, object subscriber, object source, Action<object, object> callback)

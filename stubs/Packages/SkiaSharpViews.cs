@@ -19,23 +19,19 @@ namespace SkiaSharp.Views.Maui
 
     public enum SKTouchAction
     {
-        Entered, Pressed, Moved, Released, Cancelled, Exited, WheelChanged
+        Pressed, Moved, Released
     }
 
     public class SKTouchEventArgs : EventArgs
     {
         public SKTouchEventArgs(long id, SKTouchAction type, SKPoint location, bool inContact)
         {
-            Id = id;
             ActionType = type;
             Location = location;
-            InContact = inContact;
         }
 
-        public long Id { get; }
         public SKTouchAction ActionType { get; }
         public SKPoint Location { get; }
-        public bool InContact { get; }
         public bool Handled { get; set; }
     }
 }

@@ -4,6 +4,7 @@ using NorvoRo;
 using Map = NorvoRo.Map;
 using SkiaSharp;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
@@ -76,12 +77,6 @@ namespace JalleBex.Tests
             return SKBitmap.FromImage(img);
         }
 
-        public static SKColor PixelAt(SKBitmap bmp, MapView view, double lat, double lon)
-        {
-            view.scale(new LatLon(lat, lon), out int x, out int y);
-            return bmp.GetPixel(x, y);
-        }
-
         /// <summary>
         /// The fid of the best hit of a tap at the point, as the main page identifies features.
         /// </summary>
@@ -108,10 +103,10 @@ namespace JalleBex.Tests
             MapView view = TestLayer.View();
 
             SKBitmap plain = TestLayer.Render(map, view);
-            Assert.Equal(SKColors.Lime, TestLayer.PixelAt(plain, view, 45.0004, -72.9996));
-            Assert.Equal(SKColors.Red, TestLayer.PixelAt(plain, view, 44.9996, -73.0));
-            Assert.Equal(SKColors.Lime, TestLayer.PixelAt(plain, view, 45.0002, -73.0006));
-            Assert.Equal(SKColors.White, TestLayer.PixelAt(plain, view, 45.00035, -73.00045));   // hole
+            Assert.Equal(SKColors.Lime, PixelAt(plain, view, 45.0004, -72.9996));
+            Assert.Equal(SKColors.Red, PixelAt(plain, view, 44.9996, -73.0));
+            Assert.Equal(SKColors.Lime, PixelAt(plain, view, 45.0002, -73.0006));
+            Assert.Equal(SKColors.White, PixelAt(plain, view, 45.00035, -73.00045));   // hole
 
             var cases = new (Ent ent, double lat, double lon, string name)[] {
                 (point, 45.0004, -72.9996, "Hydrant"), (line, 44.9996, -73.0, "Main"), (area, 45.0002, -73.0006, "Lot") };

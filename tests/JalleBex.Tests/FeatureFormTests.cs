@@ -2,6 +2,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using NorvoRo;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
@@ -11,8 +12,6 @@ namespace JalleBex.Tests
     /// </summary>
     public class FeatureFormTests
     {
-        const string US = "\u001f";
-
         // A field as the layer's fieldDefs.dat carries it: name, type, len, dec, extra, order, required, help, default.
         static FieldDef Fld(int i, string name, string type, string extra = "", string dflt = "")
         {
@@ -51,7 +50,7 @@ namespace JalleBex.Tests
         static MR.Gestures.Image Img(IVisualTreeElement root, string file) =>
             All(root).OfType<MR.Gestures.Image>().LastOrDefault(i => (i.Source as FileImageSource)?.File == file);
 
-        static string[] Journal(Layer layer, int fid) => layer.GetFormEdits(fid).Select(e => e.fieldName + ":" + e.value).ToArray();
+        static string[] Edits(Layer layer, int fid) => layer.GetFormEdits(fid).Select(e => e.fieldName + ":" + e.value).ToArray();
 
         [Fact]
         public void FormShowsEachFieldTypeAndJournalsOnlyChangedFields()
@@ -88,7 +87,7 @@ namespace JalleBex.Tests
                 Img(MainPage.Current, "btnApply.png").RaiseTapped();
             });
 
-            string[] j = Journal(layer, 12);
+            string[] j = Edits(layer, 12);
             Assert.Equal(6, j.Length);
             Assert.Equal(new[] { "Name:Pole 8", "Inspected:2024-03-05 14:30" }, j.Take(2));
             Assert.StartsWith("Installed:" + DateTime.Now.ToString("yyyy-MM-dd "), j[2]);
@@ -129,7 +128,7 @@ namespace JalleBex.Tests
                 Val<Entry>("Name").Text = "New 2";
                 Img(MainPage.Current, "btnApply.png").RaiseTapped();
             });
-            Assert.Equal(new[] { "Name:New 2", "Ok:1", "Kind:a", "Tags:blue", "Len:" + Geom.getLength(E, "m"), "Created:amy" }, Journal(layer, -1));
+            Assert.Equal(new[] { "Name:New 2", "Ok:1", "Kind:a", "Tags:blue", "Len:" + Geom.getLength(E, "m"), "Created:amy" }, Edits(layer, -1));
         }
 
         [Fact]
@@ -160,7 +159,7 @@ namespace JalleBex.Tests
                 Img(MainPage.Current, "btnAdd.png").RaiseTapped();
             });
 
-            Assert.Equal(new[] { "Name:dflt", "Kind:b", "Tags:red,blue", "Created:tester" }, Journal(layer, -1));
+            Assert.Equal(new[] { "Name:dflt", "Kind:b", "Tags:red,blue", "Created:tester" }, Edits(layer, -1));
             string v;
             Assert.True(layer.getPreviousValue("Name", out v) && v == "dflt");
             Assert.True(layer.getPreviousValue("Tags", out v) && v == "red,blue");

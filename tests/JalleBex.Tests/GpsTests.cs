@@ -3,36 +3,32 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using NorvoRo;
-using PlatformStandIn;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
     public class GpsTests
     {
-        // 4530.00000 N = 45.5, 12245.00000 W = -122.75
-        static string Gga(string talker, string lat, string lon, int quality, string hdop = "0.8") =>
-            "$" + talker + "GGA,123519.00," + lat + ",N," + lon + ",W," + quality + ",12," + hdop + ",100.0,M,-20.0,M,1.0,0001*47";
-
-        static GpsController StartGps()
+        /// <summary>
+        /// Runs the client's steps, as the receiver's read loop does, until done.
+        /// </summary>
+        static async Task TickUntil(NtripClient ntrip, Func<bool> done)
         {
-            TestApp.Start();
-            return MainPage.Current.m_gps;
-        }
-
-        static async Task Until(Func<Task<bool>> done)
-        {
-            for (int i = 0; i < 500 && !await done(); i++)
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                await ntrip.Tick();
                 await Task.Delay(10);
+            }
         }
 
         [Fact]
         public void Nmea_SentencesSetPositionQualityHdopAndAccuracy()
         {
-            GpsController gps = StartGps();
+            GpsController gps = TestApp.Start().m_gps;
             nmeaState st = new nmeaState();
 
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 4), st);
+            gps.processPacket(Gga(), st);
             Assert.Equal(45.5, gps.lat, 7);
             Assert.Equal(-122.75, gps.lon, 7);
             Assert.Equal("RTK", gps.qualityOfFix);
@@ -43,7 +39,7 @@ namespace JalleBex.Tests
             // GST's measured error replaces the estimate, and a fresh GST outranks the next GGA's
             gps.processPacket("$GNGST,123519.00,1.0,3.0,4.0,30.0,3.0,4.0,5.0*4A", st);
             Assert.Equal(Math.Sqrt(12.5), gps.uncertainty, 6);
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 4), st);
+            gps.processPacket(Gga(), st);
             Assert.Equal(Math.Sqrt(12.5), gps.uncertainty, 6);
             Assert.Contains("Vertical Accuracy: 5m", gps.metadata);
 
@@ -65,19 +61,19 @@ namespace JalleBex.Tests
         [Fact]
         public void Nmea_LowerRankedStaleOrInvalidSentencesDoNotOverride()
         {
-            GpsController gps = StartGps();
+            GpsController gps = TestApp.Start().m_gps;
             nmeaState st = new nmeaState();
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 4), st);
+            gps.processPacket(Gga(), st);
 
             // GP and foreign talkers rank below a fresh GN fix, for position and hdop
-            gps.processPacket(Gga("GP", "4600.00000", "12300.00000", 1, "2.5"), st);
-            gps.processPacket(Gga("GB", "4600.00000", "12300.00000", 1, "2.5"), st);
+            gps.processPacket(Gga(46, -123, 1, "GP", "2.5"), st);
+            gps.processPacket(Gga(46, -123, 1, "GB", "2.5"), st);
             Assert.Equal(45.5, gps.lat, 7);
             Assert.Equal("0.8", gps.hdop);
             Assert.Equal("RTK", gps.qualityOfFix);
 
             // an invalid GGA and a void RMC change the quality only
-            gps.processPacket(Gga("GN", "4600.00000", "12300.00000", 0), st);
+            gps.processPacket(Gga(46, -123, 0), st);
             Assert.Equal("Fix not valid", gps.qualityOfFix);
             st.m_positionUpdate = DateTime.Now.AddSeconds(-6);
             gps.processPacket("$GNRMC,123520.00,V,4600.00000,N,12300.00000,W,0.0,0.0,010124*6A", st);
@@ -85,7 +81,7 @@ namespace JalleBex.Tests
             Assert.Equal(45.5, gps.lat, 7);
 
             // once the GN fix is stale, a lower talker takes over
-            gps.processPacket(Gga("GP", "4600.00000", "12300.00000", 1, "2.5"), st);
+            gps.processPacket(Gga(46, -123, 1, "GP", "2.5"), st);
             Assert.Equal(46.0, gps.lat, 7);
             Assert.Equal("GPS fix", gps.qualityOfFix);
         }
@@ -93,7 +89,7 @@ namespace JalleBex.Tests
         [Fact]
         public void DatumShift_GridFileMovesFix_Nad83AlwaysPerRtkOnlyWhenRtk()
         {
-            GpsController gps = StartGps();
+            GpsController gps = TestApp.Start().m_gps;
             DeviceSettings ds = MainPage.Current.m_deviceSettings;
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "nad83shift.dat");
             using (BinaryWriter w = new BinaryWriter(File.Create(file)))
@@ -106,37 +102,38 @@ namespace JalleBex.Tests
             nmeaState st = new nmeaState();
 
             ds.gpsDatum = "NAD83";
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 1), st);
-            Assert.Equal(45.50001, gps.lat, 9);
-            Assert.Equal(-122.75002, gps.lon, 9);
-            Assert.Equal(45.5, gps.rawLat, 9);
+            // the fix takes the shift of the nearest grid point
+            gps.processPacket(Gga(45.51, -122.76, 1), st);
+            Assert.Equal(45.51001, gps.lat, 9);
+            Assert.Equal(-122.76002, gps.lon, 9);
+            Assert.Equal(45.51, gps.rawLat, 9);
             Assert.Contains("Datum shift applied", gps.metadata);
             // a fix near the last one keeps its offset
-            gps.processPacket(Gga("GN", "4530.03000", "12245.00000", 1), st);
-            Assert.Equal(45.5005 + 0.00001, gps.lat, 9);
+            gps.processPacket(Gga(45.5105, -122.76, 1), st);
+            Assert.Equal(45.5105 + 0.00001, gps.lat, 9);
             // no grid point within 10 degrees: unshifted
-            gps.processPacket(Gga("GN", "1000.00000", "01000.00000", 1), st);
+            gps.processPacket(Gga(10, -10, 1), st);
             Assert.Equal(10.0, gps.lat, 9);
 
             ds.gpsDatum = "PERRTK";
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 1), st);
+            gps.processPacket(Gga(quality: 1), st);
             Assert.Equal(45.5, gps.lat, 9);
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 4), st);
+            gps.processPacket(Gga(), st);
             Assert.Equal(45.50001, gps.lat, 9);
         }
 
         [Fact]
         public async Task Ntrip_CorrectionsReachReceiverAndGgaGoesToCaster()
         {
-            GpsController gps = StartGps();
-            gps.processPacket(Gga("GN", "4530.00000", "12245.00000", 4), new nmeaState());
+            GpsController gps = TestApp.Start().m_gps;
+            gps.processPacket(Gga(), new nmeaState());
             byte[] rtcm = { 0xD3, 0x00, 0x02, 0x44, 0x55, 0x01, 0x02, 0x03 };
             using Caster caster = new Caster(rtcm);
             Receiver rx = new Receiver();
             NtripClient ntrip = new NtripClient(rx);
 
             ntrip.Start("127.0.0.1", caster.Port, "user", "pwd", "MP1", "Test caster", 10);
-            await Until(async () => { await ntrip.Tick(); return rx.Received.Count == rtcm.Length && caster.Ggas.Count > 0; });
+            await TickUntil(ntrip, () => rx.Received.Count == rtcm.Length && caster.Ggas.Count > 0);
 
             Assert.Equal(rtcm, rx.Received.ToArray());
             Assert.Equal(rtcm.Length, ntrip.m_bytesSent);
@@ -159,7 +156,7 @@ namespace JalleBex.Tests
         [Fact]
         public async Task Ntrip_MountPointsAndRefusals()
         {
-            StartGps();
+            TestApp.Start();
             string reason;
             Caster caster = new Caster(new byte[0]);
 
@@ -170,7 +167,7 @@ namespace JalleBex.Tests
 
             NtripClient ntrip = new NtripClient(new Receiver());
             ntrip.Start("127.0.0.1", caster.Port, "user", "bad", "MP1", "", 10);
-            await Until(async () => { await ntrip.Tick(); return !ntrip.IsRunning(); });
+            await TickUntil(ntrip, () => !ntrip.IsRunning());
             Assert.False(ntrip.IsRunning());
             Assert.StartsWith("Refused: HTTP/1.0 401", ntrip.Status);
 
@@ -179,22 +176,21 @@ namespace JalleBex.Tests
             Assert.Null(NtripClient.GetMountPoints("127.0.0.1", caster.Port, "user", "pwd", out reason));
             Assert.NotEqual("", reason);
             ntrip.Start("127.0.0.1", caster.Port, "user", "pwd", "MP1", "", 10);
-            await Until(async () => { await ntrip.Tick(); return !ntrip.IsRunning(); });
+            await TickUntil(ntrip, () => !ntrip.IsRunning());
             Assert.StartsWith("Error: ", ntrip.Status);
         }
 
         [Fact]
-        public async Task Tmm_NmeaFromLocalPortBecomesPosition()
+        public void Tmm_NmeaFromLocalPortBecomesPosition()
         {
-            GpsController gps = StartGps();
+            GpsController gps = TestApp.Start().m_gps;
             MainPage.Current.m_deviceSettings.gpsSource = GpsController.TMM;
 
             // Trimble Mobile Manager not serving: the error is shown
             TestApp.Ui.RunAsync(() => gps.Connect());
             TestApp.Idle();
             Assert.StartsWith("Unable to connect to Trimble Mobile Manager", gps.lastError);
-            Assert.True(Dialogs.IsWaiting);
-            Dialogs.Answer("OK");
+            Answer("OK");
 
             TcpListener tmm = new TcpListener(IPAddress.Loopback, TmmListener.PORT);
             tmm.Start();
@@ -202,9 +198,9 @@ namespace JalleBex.Tests
             {
                 Assert.True(TestApp.Ui.RunAsync(() => gps.Connect()));
                 using TcpClient c = tmm.AcceptTcpClient();
-                byte[] nmea = Encoding.ASCII.GetBytes(Gga("GN", "4530.00000", "12245.00000", 4) + "\r\n");
+                byte[] nmea = Encoding.ASCII.GetBytes(Gga() + "\r\n");
                 c.GetStream().Write(nmea, 0, nmea.Length);
-                await Until(() => Task.FromResult(gps.lat != 0));
+                Until(() => gps.lat != 0);
                 Assert.Equal(45.5, gps.lat, 7);
                 Assert.Equal(-122.75, gps.lon, 7);
                 Assert.True(gps.ZoomTo());   // the listener counts as a running source

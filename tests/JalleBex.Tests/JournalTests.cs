@@ -3,40 +3,12 @@ using NorvoRo;
 using Map = NorvoRo.Map;
 using SkiaSharp;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
     public class JournalTests
     {
-        static List<string> JournalLines(Layer layer)
-        {
-            var lines = new List<string>();
-            using BinaryReader r = new BinaryReader(File.OpenRead(layer.EditFilePath), System.Text.Encoding.ASCII);
-            while (r.BaseStream.Position < r.BaseStream.Length)
-                lines.Add(r.ReadString());
-            return lines;
-        }
-
-        [Fact]
-        public void NewFeatureComesBackFromTheJournalWithItsValues()
-        {
-            Map map = TestTileLayerWithNothing();
-            map.layers[0].ApplyNewFtrEdit(new List<FormEdit> { new FormEdit("Name", "Valve 7"), new FormEdit("Kinds", "Gas,Water") },
-                new PointEnt(45.0004, -72.9996));
-
-            map = Map.loadFromFile(1, "tester");
-            Layer layer = map.layers[0];
-            Assert.True(layer.getNewFeature(-1, out FeatureRec F, out Ent E, true));
-            Assert.Equal(-1, F.getFid());
-            Assert.Equal("Valve 7", F.getFieldText(1));
-            Assert.Equal("Gas,Water", F.getFieldText(2));
-            Assert.Equal(new PointEnt(45.0004, -72.9996) { ftrId = -1 }.getBinaryForm(), E.getBinaryForm());
-
-            MapView view = TestLayer.View();
-            Assert.Equal(SKColors.Lime, TestLayer.PixelAt(TestLayer.Render(map, view), view, 45.0004, -72.9996));
-            Assert.Equal(-1, TestLayer.HitAt(map, view, 45.0004, -72.9996));
-        }
-
         [Fact]
         public void ReEditAndGeometryChangeReplaceTheirEarlierEntries()
         {
@@ -47,23 +19,27 @@ namespace JalleBex.Tests
             Map map = TestLayer.Build((new PointEnt(A[0], A[1]) { ftrId = 1 }, "Hydrant\u001f"));
             Layer layer = map.layers[0];
             layer.ApplyNewFtrEdit(new List<FormEdit> { new FormEdit("Name", "first") }, new PointEnt(B[0], B[1]));
-            layer.ApplyNewFtrReEdit(-1, new List<FormEdit> { new FormEdit("Name", "second") }, new PointEnt(C[0], C[1]));
+            layer.ApplyNewFtrReEdit(-1, new List<FormEdit> { new FormEdit("Name", "second"), new FormEdit("Kinds", "Gas,Water") }, new PointEnt(C[0], C[1]));
             layer.ApplyGeomChangeToExistingFeature(1, new PointEnt(D[0], D[1]));
             layer.ApplyGeomChangeToExistingFeature(1, new PointEnt(E[0], E[1]));
 
             MapView view = TestLayer.View();
             for (int pass = 0; pass < 2; pass++)
             {
-                Assert.Single(JournalLines(layer), l => l.StartsWith("NEW_FTR=-1,"));
-                Assert.Single(JournalLines(layer), l => l.StartsWith("GEOMCHG=1,"));
+                Assert.Single(Journal(TestLayer.Lid), l => l.StartsWith("NEW_FTR=-1,"));
+                Assert.Single(Journal(TestLayer.Lid), l => l.StartsWith("GEOMCHG=1,"));
+                // the new feature comes back with its values (a pick list value with its comma)
                 Assert.True(layer.getNewFeature(-1, out FeatureRec F, out Ent ent, true));
+                Assert.Equal(-1, F.getFid());
                 Assert.Equal("second", F.getFieldText(1));
+                Assert.Equal("Gas,Water", F.getFieldText(2));
+                Assert.Equal(new PointEnt(C[0], C[1]) { ftrId = -1 }.getBinaryForm(), ent.getBinaryForm());
 
                 SKBitmap bmp = TestLayer.Render(map, view);
                 foreach (double[] gone in new[] { A, B, D })
-                    Assert.Equal(SKColors.White, TestLayer.PixelAt(bmp, view, gone[0], gone[1]));
-                Assert.Equal(SKColors.Lime, TestLayer.PixelAt(bmp, view, C[0], C[1]));
-                Assert.Equal(SKColors.Lime, TestLayer.PixelAt(bmp, view, E[0], E[1]));
+                    Assert.Equal(SKColors.White, PixelAt(bmp, view, gone[0], gone[1]));
+                Assert.Equal(SKColors.Lime, PixelAt(bmp, view, C[0], C[1]));
+                Assert.Equal(SKColors.Lime, PixelAt(bmp, view, E[0], E[1]));
                 Assert.Equal(-1, TestLayer.HitAt(map, view, C[0], C[1]));
                 Assert.Equal(1, TestLayer.HitAt(map, view, E[0], E[1]));
 
@@ -76,12 +52,10 @@ namespace JalleBex.Tests
         [Fact]
         public void MultiPickListSurvivesFieldDefsAndJson()
         {
-            FieldDef kinds = (FieldDef)TestTileLayerWithNothing().layers[0].m_fieldLayout[2];
+            FieldDef kinds = (FieldDef)TestLayer.Build().layers[0].m_fieldLayout[2];
             Assert.Equal("MULTIPICK", kinds.type);
             Assert.Equal(new[] { "Gas", "Water", "Power" }, kinds.pickList);
             Assert.Equal(new[] { "Gas", "Water", "Power" }, JObject.Parse(kinds.getJson())["pick"].ToObject<string[]>());
         }
-
-        static Map TestTileLayerWithNothing() => TestLayer.Build();
     }
 }

@@ -1,13 +1,11 @@
-using System.Globalization;
-using System.Text;
 using Microsoft.Maui.Controls;
 using NorvoRo;
 using PlatformStandIn;
 using ServerStandIn;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
-using SkiaSharp.Views.Maui.Controls;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
@@ -17,34 +15,22 @@ namespace JalleBex.Tests
     /// </summary>
     public class MainPageTests
     {
-        const char US = (char)0x1f;
-        static readonly Lazy<string> s_sample = new Lazy<string>(() =>
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "jbsample_" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            SampleData.Write(dir);
-            return dir;
-        });
-
-        // sample features
-        const double V1Lat = 40.0120, V1Lon = -105.2740;      // valve V-1 (Open: green)
-        const double EmptyLat = 40.0165, EmptyLon = -105.2760; // no feature near
-
         [Fact]
         public void Start_OpensLastMapAndDrawsIt()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
 
             Assert.Equal(SampleData.MapId, page.m_map.map.mid);
-            Assert.Equal("http://127.0.0.1:9", page.m_deviceSettings.domain);
+            Assert.Equal(NoServer, page.m_deviceSettings.domain);
             SKBitmap bmp = PaintMap(page);
-            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page, V1Lat, V1Lon));
-            Assert.Equal(SKColors.White, PixelAt(bmp, page, EmptyLat, EmptyLon));
+            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page.m_view, V1Lat, V1Lon));
+            Assert.Equal(SKColors.White, PixelAt(bmp, page.m_view, EmptyLat, EmptyLon));
         }
 
         [Fact]
         public void OpenMap_FromMenuOpensDrawsAndRemembersIt()
         {
-            MainPage page = StartWithMap(0);
+            MainPage page = StartSignedIn(0);
             Assert.Null(page.m_map);
 
             Press(page, "Menu");
@@ -56,13 +42,13 @@ namespace JalleBex.Tests
             Assert.Equal(SampleData.MapId, DeviceSettings.LoadFromFile().mid);
             Assert.True(NorvoRo.Map.loadFromFile(SampleData.MapId, true, null).mapConfig.lastUsed > DateTime.Now.AddMinutes(-1));
             // the Main St line (blue)
-            Assert.Equal(new SKColor(0, 0, 0xff), PixelAt(PaintMap(page), page, 40.0120, -105.2720));
+            Assert.Equal(new SKColor(0, 0, 0xff), PixelAt(PaintMap(page), page.m_view, 40.0120, -105.2720));
         }
 
         [Fact]
         public void DragPansAndButtonsZoom()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             double lon0, lat0, lon1, lat1;
             page.m_view.getLatLonAtPixel(400, 600, out lon0, out lat0);
@@ -88,7 +74,7 @@ namespace JalleBex.Tests
         [Fact]
         public void TapOnFeature_ShowsItsFormWithValues()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
 
             TapAt(page, V1Lat, V1Lon);
@@ -101,7 +87,7 @@ namespace JalleBex.Tests
         [Fact]
         public void EditApply_JournalsFormChange_AndReEditShowsIt()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             TapAt(page, V1Lat, V1Lon);
 
@@ -116,7 +102,7 @@ namespace JalleBex.Tests
         [Fact]
         public void DrawBar_AddsPointByTapAndAtGpsFix()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             Press(page, "Menu");
             Press(page, "Draw");
@@ -142,7 +128,7 @@ namespace JalleBex.Tests
         [Fact]
         public void TraceBar_JoinsMarkedGpsPointsIntoALine()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             Press(page, "Menu");
             Press(page, "Draw");
@@ -170,7 +156,7 @@ namespace JalleBex.Tests
         [Fact]
         public void AttachFile_QueuesPicForUpload()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             string photo = Path.Combine(TestApp.DataDir, "valve.jpg");
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
@@ -188,7 +174,7 @@ namespace JalleBex.Tests
         [Fact]
         public void LogNoteAndLogSheetEntry_AreJournaled()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
             // the sample layer has no log sheet; give it one
             TestApp.Run(() =>
@@ -219,7 +205,7 @@ namespace JalleBex.Tests
         [Fact]
         public void GpsSetup_SourcePickerSavesTheChoice()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             Press(page, "Menu");
             Press(page, "GPS Setup");
             Assert.True(page.m_menuFormIsVisible);
@@ -236,7 +222,7 @@ namespace JalleBex.Tests
         [Fact]
         public void SignInSettings_SurviveARestart()
         {
-            MainPage page = StartWithMap(SampleData.MapId);
+            MainPage page = StartSignedIn(SampleData.MapId);
             Press(page, "Menu");
             Press(page, "Sign In");
             TestApp.Run(() =>
@@ -258,151 +244,13 @@ namespace JalleBex.Tests
         [Fact]
         public void Start_WithLastMapGone_StartsWithoutMapAndIgnoresTouches()
         {
-            MainPage page = StartWithMap(999);
+            MainPage page = StartSignedIn(999);
 
             Assert.Null(page.m_map);
             Assert.Contains("Map Failed to open", File.ReadAllText(Path.Combine(TestApp.DataDir, "log.txt")));
             Touch(page, SKTouchAction.Pressed, 200, 200);
             Touch(page, SKTouchAction.Released, 200, 200);
             Assert.Null(page.m_ftrForm);
-        }
-
-        //
-        // helpers
-        //
-
-        /// <summary>
-        /// Starts the app over a data folder holding the sample map as a download leaves it
-        /// (<mid>.map and L<lid>/), signed in as the sample user, with this last map (0: none); the
-        /// servers are a closed local port.
-        /// </summary>
-        static MainPage StartWithMap(int lastMap)
-        {
-            string dir = TestApp.NewDataDir();
-            File.Copy(Path.Combine(s_sample.Value, "maps", SampleData.MapId + ".map"), Path.Combine(dir, SampleData.MapId + ".map"));
-            foreach (int lid in new[] { SampleData.AreaLid, SampleData.LineLid, SampleData.PointLid })
-            {
-                Directory.CreateDirectory(Path.Combine(dir, "L" + lid));
-                foreach (string f in Directory.GetFiles(Path.Combine(s_sample.Value, "L" + lid)))
-                    File.Copy(f, Path.Combine(dir, "L" + lid, Path.GetFileName(f)));
-            }
-            DeviceSettings ds = new DeviceSettings();
-            ds.mid = lastMap;
-            ds.user = SampleData.User;
-            ds.domain = "http://127.0.0.1:9";
-            ds.tileServer = "http://127.0.0.1:9";
-            ds.SaveToFile();
-            return TestApp.Start(keepData: true);
-        }
-
-        static IEnumerable<Element> Visible(Element e)
-        {
-            if (e is VisualElement v && !v.IsVisible)
-                yield break;
-            yield return e;
-            foreach (var child in ((IVisualTreeElement)e).GetVisualChildren())
-                if (child is Element ce)
-                    foreach (Element d in Visible(ce))
-                        yield return d;
-        }
-
-        static T Find<T>(MainPage page, Func<T, bool> match) where T : Element
-        {
-            return Visible(page).OfType<T>().Last(match);
-        }
-
-        /// <summary>
-        /// The entry next to (or below) the label with this text.
-        /// </summary>
-        static Entry EntryAfter(MainPage page, string label)
-        {
-            return TestApp.Run(() =>
-            {
-                List<Element> all = Visible(page).ToList();
-                int i = all.FindLastIndex(e => e is Label l && l.Text == label);
-                return all.Skip(i).OfType<Entry>().First();
-            });
-        }
-
-        static void Press(MainPage page, string text)
-        {
-            TestApp.Run(() => Find<Button>(page, b => b.Text == text).SendClicked());
-            TestApp.Idle();
-        }
-
-        static void TapImage(MainPage page, string file)
-        {
-            TestApp.Run(() => Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == file).RaiseTapped());
-            TestApp.Idle();
-        }
-
-        static void Touch(MainPage page, SKTouchAction action, float x, float y)
-        {
-            TestApp.Run(() =>
-            {
-                SKCanvasView overlay = Find<SKCanvasView>(page, c => c.EnableTouchEvents);
-                ((ISKCanvasViewController)overlay).OnTouch(new SKTouchEventArgs(1, action, new SKPoint(x, y), action != SKTouchAction.Released));
-            });
-            TestApp.Idle();
-        }
-
-        static void TapAt(MainPage page, double lat, double lon)
-        {
-            int x, y;
-            page.m_view.scale(lon, lat, out x, out y);
-            Touch(page, SKTouchAction.Pressed, x, y);
-            Touch(page, SKTouchAction.Released, x, y);
-        }
-
-        /// <summary>
-        /// Paints the map canvas as the platform does, on a surface of its size.
-        /// </summary>
-        static SKBitmap PaintMap(MainPage page)
-        {
-            return TestApp.Run(() =>
-            {
-                SKCanvasView map = Find<SKCanvasView>(page, c => !c.EnableTouchEvents);
-                SKImageInfo info = new SKImageInfo((int)map.Width, (int)map.Height);
-                using (SKSurface surface = SKSurface.Create(info))
-                {
-                    ((ISKCanvasViewController)map).OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
-                    return SKBitmap.FromImage(surface.Snapshot());
-                }
-            });
-        }
-
-        static SKColor PixelAt(SKBitmap bmp, MainPage page, double lat, double lon)
-        {
-            int x, y;
-            page.m_view.scale(lon, lat, out x, out y);
-            return bmp.GetPixel(x, y);
-        }
-
-        /// <summary>
-        /// A GPS fix as a receiver hands it in: an RTK GGA sentence, hdop 0.8.
-        /// </summary>
-        static void Fix(MainPage page, double lat, double lon)
-        {
-            string gga = "$GPGGA,120000.00," + Nmea(lat, "00") + ",N," + Nmea(-lon, "000") + ",W,4,12,0.8,1600.0,M,-20.0,M,1.0,0000*00";
-            TestApp.Run(() => page.m_gps.processPacket(gga, new nmeaState()));
-        }
-
-        static string Nmea(double deg, string degFormat)
-        {
-            int d = (int)deg;
-            return d.ToString(degFormat) + ((deg - d) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
-        }
-
-        static List<string> Journal(int lid)
-        {
-            List<string> lines = new List<string>();
-            string path = Path.Combine(TestApp.DataDir, "L" + lid, "edits.txt");
-            if (!File.Exists(path))
-                return lines;
-            using (BinaryReader r = new BinaryReader(File.OpenRead(path), Encoding.ASCII))
-                while (r.BaseStream.Position < r.BaseStream.Length)
-                    lines.Add(r.ReadString());
-            return lines;
         }
     }
 }

@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
 using NorvoRo;
@@ -8,9 +5,8 @@ using Map = NorvoRo.Map;
 using PlatformStandIn;
 using ServerStandIn;
 using SkiaSharp;
-using SkiaSharp.Views.Maui;
-using SkiaSharp.Views.Maui.Controls;
 using Xunit;
+using static JalleBex.Tests.TestApp;
 
 namespace JalleBex.Tests
 {
@@ -21,14 +17,11 @@ namespace JalleBex.Tests
     /// </summary>
     public class ServerTests
     {
-        // a spot of the sample map with no feature or road near
-        const double EmptyLat = 40.0165, EmptyLon = -105.2760;
-
         [Fact]
         public void SignIn_WrongPasswordRefused_ThenListsServerMaps()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, false);
+            MainPage page = StartSignedIn(0, server.Url, false);
             Press(page, "Menu");
             Press(page, "Sign In");
             TestApp.Run(() =>
@@ -55,7 +48,7 @@ namespace JalleBex.Tests
         public void DownloadMap_OpensItsLayers_AndDrawsTheMissingOsmTiles()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, false);
+            MainPage page = StartSignedIn(0, server.Url, false);
 
             Press(page, "Menu");
             Press(page, "Download Map");
@@ -69,16 +62,16 @@ namespace JalleBex.Tests
             foreach (string tile in Directory.GetFiles(Path.Combine(server.DataDir, "osm")))
                 Assert.Equal(File.ReadAllBytes(tile), File.ReadAllBytes(Path.Combine(TestApp.DataDir, "OSM", Path.GetFileName(tile))));
             SKBitmap bmp = PaintMap(page);
-            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page, 40.0120, -105.2740));   // valve V-1 (Open)
-            Assert.Equal(SKColor.Parse("b0a090"), PixelAt(bmp, page, EmptyLat, EmptyLon));           // street tile ground
-            Assert.Equal(SKColor.Parse("f0f0f0"), PixelAt(bmp, page, 40.0140, -105.2760));           // 1st St
+            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page.m_view, V1Lat, V1Lon));           // valve V-1 (Open)
+            Assert.Equal(SKColor.Parse("b0a090"), PixelAt(bmp, page.m_view, EmptyLat, EmptyLon));           // street tile ground
+            Assert.Equal(SKColor.Parse("f0f0f0"), PixelAt(bmp, page.m_view, 40.0140, -105.2760));           // 1st St
         }
 
         [Fact]
         public void DownloadMap_WithEditsPending_AsksFirst_AndKeepsTheEdits()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, true);
+            MainPage page = StartSignedIn(SampleData.MapId, server.Url);
             Map before = page.m_map;
             Layer layer = before.GetLayerById(SampleData.PointLid);
             TestApp.Run(() => layer.ApplyFormEdit(1, new List<FormEdit> { new FormEdit("Name", "V-1 North") }));
@@ -108,7 +101,7 @@ namespace JalleBex.Tests
         public void UploadEdits_ServerKeepsJournalAndAttachment_LocalQueueCleared()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, true);
+            MainPage page = StartSignedIn(SampleData.MapId, server.Url);
             Layer layer = page.m_map.GetLayerById(SampleData.PointLid);
             string photo = Path.Combine(TestApp.DataDir, "valve.jpg");
             byte[] bytes = new byte[40000];
@@ -143,7 +136,7 @@ namespace JalleBex.Tests
         public void CacheViewAndArea_DrawFromCacheWithServerGone_ThenClearCaches()
         {
             ServerHost server = StartServer();
-            MainPage page = StartApp(server, true);
+            MainPage page = StartSignedIn(SampleData.MapId, server.Url);
             string cache = Path.Combine(TestApp.DataDir, "OSM");
 
             Press(page, "Menu");
@@ -179,7 +172,7 @@ namespace JalleBex.Tests
         public void DatumNad83_FetchesTheShiftFileThroughFilecheck_AndShiftsFixes()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, false);
+            MainPage page = StartSignedIn(0, server.Url, false);
             Press(page, "Menu");
             Press(page, "GPS Setup");
 
@@ -200,17 +193,15 @@ namespace JalleBex.Tests
         public void Ntrip_CasterCorrectionsStreamToTheBluetoothReceiver()
         {
             using ServerHost server = StartServer();
-            MainPage page = StartApp(server, false);
-            TcpListener receiver = new TcpListener(IPAddress.Loopback, 0);
-            receiver.Start();
-            File.WriteAllText(Path.Combine(TestApp.DataDir, "bluetooth.txt"), "Receiver=" + ((IPEndPoint)receiver.LocalEndpoint).Port + "\n");
+            MainPage page = StartSignedIn(0, server.Url, false);
+            using BtDevice receiver = new BtDevice("Receiver");
             try
             {
                 // the Bluetooth source, as the source picker leaves it (its scan needs MAUI Permissions)
                 page.m_gps.m_isBle = true;
                 page.m_deviceSettings.gpsSource = "Receiver";
                 Assert.True(TestApp.Ui.RunAsync(() => page.m_gps.Connect()));
-                using TcpClient device = receiver.AcceptTcpClient();
+                receiver.Accept();
 
                 Press(page, "Menu");
                 Press(page, "GPS Setup");
@@ -227,20 +218,15 @@ namespace JalleBex.Tests
                 Press(page, "Start");
 
                 byte[] expected = File.ReadAllBytes(Path.Combine(server.DataDir, "ntrip", SampleData.MountPoint + ".rtcm"));
-                byte[] got = new byte[expected.Length];
-                device.ReceiveTimeout = 20000;
-                for (int n = 0, r = 1; n < got.Length && r > 0; n += r)
-                    r = device.GetStream().Read(got, n, got.Length - n);
-                Assert.Equal(expected, got);
+                Assert.Equal(expected, receiver.Read(expected.Length));
                 bool running;
-                Assert.StartsWith("Connected", page.m_gps.m_btDevice.GetNtripStatus(out running));
+                Assert.Matches(@"^Connected \(\d+\.\dkb\)$", page.m_gps.m_btDevice.GetNtripStatus(out running));
                 Assert.True(running);
                 Assert.Equal(SampleData.MountPoint, page.m_deviceSettings.ntripServers[0].mountPoint);
             }
             finally
             {
                 TestApp.Run(() => page.m_gps.Disconnect());
-                receiver.Stop();
             }
         }
 
@@ -248,7 +234,7 @@ namespace JalleBex.Tests
         public void Start_PingsTheServer()
         {
             using ServerHost server = StartServer();
-            StartApp(server, false);
+            StartSignedIn(0, server.Url, false);
             Until(() => dmApi.pingResponse == "OK");
             Assert.Equal("OK", dmApi.pingResponse);
         }
@@ -260,133 +246,6 @@ namespace JalleBex.Tests
         static ServerHost StartServer()
         {
             return ServerHost.Start(0, Path.Combine(Path.GetTempPath(), "jbserver_" + Guid.NewGuid().ToString("N").Substring(0, 10)));
-        }
-
-        /// <summary>
-        /// Starts the app signed in to the server (map server and tile server), over a new data
-        /// folder that holds the sample map as a download leaves it when withMap.
-        /// </summary>
-        static MainPage StartApp(ServerHost server, bool withMap)
-        {
-            string dir = TestApp.NewDataDir();
-            if (withMap)
-            {
-                File.Copy(Path.Combine(server.DataDir, "maps", SampleData.MapId + ".map"), Path.Combine(dir, SampleData.MapId + ".map"));
-                foreach (int lid in new[] { SampleData.AreaLid, SampleData.LineLid, SampleData.PointLid })
-                {
-                    Directory.CreateDirectory(Path.Combine(dir, "L" + lid));
-                    foreach (string f in Directory.GetFiles(Path.Combine(server.DataDir, "L" + lid)))
-                        File.Copy(f, Path.Combine(dir, "L" + lid, Path.GetFileName(f)));
-                }
-            }
-            DeviceSettings ds = new DeviceSettings();
-            ds.mid = withMap ? SampleData.MapId : 0;
-            ds.user = SampleData.User;
-            ds.pwd = SampleData.Password;
-            ds.domain = server.Url;
-            ds.tileServer = server.Url;
-            ds.SaveToFile();
-            return TestApp.Start(keepData: true);
-        }
-
-        static void Until(Func<bool> done, int seconds = 30)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!TestApp.Run(done) && DateTime.Now < end)
-                Thread.Sleep(50);
-            Assert.True(TestApp.Run(done), "timed out");
-        }
-
-        /// <summary>
-        /// Answers the dialog once it is shown.
-        /// </summary>
-        static void Answer(string text)
-        {
-            Until(() => Dialogs.IsWaiting);
-            Dialogs.Answer(text);
-            TestApp.Idle();
-        }
-
-        static IEnumerable<Element> Visible(Element e)
-        {
-            if (e is VisualElement v && !v.IsVisible)
-                yield break;
-            yield return e;
-            foreach (var child in ((IVisualTreeElement)e).GetVisualChildren())
-                if (child is Element ce)
-                    foreach (Element d in Visible(ce))
-                        yield return d;
-        }
-
-        static T Find<T>(MainPage page, Func<T, bool> match) where T : Element
-        {
-            return Visible(page).OfType<T>().Last(match);
-        }
-
-        static bool HasLabel(MainPage page, string text)
-        {
-            return Visible(page).OfType<Label>().Any(l => l.Text != null && l.Text.StartsWith(text));
-        }
-
-        static Entry EntryAfter(MainPage page, string label)
-        {
-            return TestApp.Run(() =>
-            {
-                List<Element> all = Visible(page).ToList();
-                int i = all.FindLastIndex(e => e is Label l && l.Text == label);
-                return all.Skip(i).OfType<Entry>().First();
-            });
-        }
-
-        static void Press(MainPage page, string text)
-        {
-            TestApp.Run(() => Find<Button>(page, b => b.Text == text).SendClicked());
-            TestApp.Idle();
-        }
-
-        static void TapImage(MainPage page, string file)
-        {
-            TestApp.Run(() => Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == file).RaiseTapped());
-            TestApp.Idle();
-        }
-
-        /// <summary>
-        /// Paints the map canvas as the platform does, on a surface of its size.
-        /// </summary>
-        static SKBitmap PaintMap(MainPage page)
-        {
-            return TestApp.Run(() =>
-            {
-                SKCanvasView map = Find<SKCanvasView>(page, c => !c.EnableTouchEvents);
-                SKImageInfo info = new SKImageInfo((int)map.Width, (int)map.Height);
-                using (SKSurface surface = SKSurface.Create(info))
-                {
-                    ((ISKCanvasViewController)map).OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
-                    return SKBitmap.FromImage(surface.Snapshot());
-                }
-            });
-        }
-
-        static SKColor PixelAt(SKBitmap bmp, MainPage page, double lat, double lon)
-        {
-            int x, y;
-            page.m_view.scale(lon, lat, out x, out y);
-            return bmp.GetPixel(x, y);
-        }
-
-        /// <summary>
-        /// A GPS fix as a receiver hands it in (GGA).
-        /// </summary>
-        static void Fix(MainPage page, double lat, double lon)
-        {
-            string gga = "$GPGGA,120000.00," + Nmea(lat, "00") + ",N," + Nmea(-lon, "000") + ",W,1,12,0.8,1600.0,M,-20.0,M,,*00";
-            TestApp.Run(() => page.m_gps.processPacket(gga, new nmeaState()));
-        }
-
-        static string Nmea(double deg, string degFormat)
-        {
-            int d = (int)deg;
-            return d.ToString(degFormat) + ((deg - d) * 60).ToString("00.0000000", CultureInfo.InvariantCulture);
         }
     }
 }
