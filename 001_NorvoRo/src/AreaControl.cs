@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 
 namespace NorvoRo
 {
@@ -9,83 +6,11 @@ namespace NorvoRo
     /// Read-only form control for an AREA field: the entity's area in the field's units, as
     /// Geom.getArea gives it; written on a new or re-edited feature, whose record is rewritten.
     /// </summary>
-    public class AreaControl : iFormControl
+    public class AreaControl : LengthControl
     {
-        private FieldDef m_fld;
-        private StackLayout m_row;
-        private string m_val;
-
         public AreaControl(FeatureForm form, StackLayout parent, FieldDef fld, Ent E)
+            : base(parent, fld, Geom.getArea(E, fld.units))
         {
-            m_fld = fld;
-            m_val = Geom.getArea(E, fld.units);
-
-            m_row = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                Spacing = FeatureForm.cellSpacing
-            };
-
-            Label lbl = new Label
-            {
-                WidthRequest = 125,
-                Text = fld.name,
-                HorizontalTextAlignment = TextAlignment.Center,
-                TextColor = Colors.Black,
-                FontAttributes = FontAttributes.Bold,
-                BackgroundColor = Colors.LightGray
-            };
-            m_row.Children.Add(lbl);
-
-            Label val = new Label
-            {
-                WidthRequest = FeatureForm.valColWidth,
-                Text = m_val,
-                TextColor = Colors.Black,
-                BackgroundColor = FeatureForm.roColor
-            };
-            m_row.Children.Add(val);
-            parent.Children.Add(m_row);
-        }
-
-        public bool GetEdits(List<FormEdit> edits, bool isReEdit, bool isNewFtr, out string lockedValue)
-        {
-            lockedValue = null;
-            if (isNewFtr || isReEdit)
-            {
-                edits.Add(new FormEdit(m_fld.name, m_val));
-                return true;
-            }
-            return false;
-        }
-
-        public void PresetValue(string val)
-        {
-        }
-
-        public void SetLockable(string val, bool initiallyLocked)
-        {
-        }
-
-        public void Cancel()
-        {
-        }
-
-        public void Close()
-        {
-            m_fld = null;
-            m_row = null;
-        }
-
-        public string GetName()
-        {
-            return m_fld.name;
-        }
-
-        public FieldDef GetFieldDef()
-        {
-            return m_fld;
         }
     }
 }

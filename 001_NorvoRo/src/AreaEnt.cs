@@ -1,6 +1,5 @@
 using SkiaSharp;
 using System.Collections;
-using System.Globalization;
 
 namespace NorvoRo
 {
@@ -21,16 +20,9 @@ namespace NorvoRo
             char type;
             do
             {
-                type = (char)r.ReadByte();
-                int k = (r.ReadInt32() - 9) / 8;
-                ftrId = r.ReadInt32();
-                LatLon[] ring = new LatLon[k];
-                for (int i = 0; i < k; ++i)
-                {
-                    int x = r.ReadInt32();
-                    ring[i] = new LatLon(r.ReadInt32() / 1e7, x / 1e7);
-                }
-                m_rings.Add(ring);
+                int fid;
+                m_rings.Add(PolyEnt.readRecord(r, out type, out fid));
+                ftrId = fid;
             } while (type != 'G');
         }
 
@@ -39,16 +31,7 @@ namespace NorvoRo
             int i = stringForm.IndexOf(':');
             ftrId = Tools.atoi(stringForm.Substring(1, i - 1));
             foreach (string r in stringForm.Substring(i + 1).Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] pts = r.Split(',');
-                LatLon[] ring = new LatLon[pts.Length];
-                for (int j = 0; j < pts.Length; ++j)
-                {
-                    string[] ll = pts[j].Split(' ');
-                    ring[j] = new LatLon(Tools.atof(ll[0]), Tools.atof(ll[1]));
-                }
-                m_rings.Add(ring);
-            }
+                m_rings.Add(PolyEnt.parsePoints(r));
         }
 
         /// <summary>
@@ -87,13 +70,7 @@ namespace NorvoRo
         {
             string json = "[";
             for (int i = 0; i < m_rings.Count; ++i)
-            {
-                LatLon[] ring = (LatLon[])m_rings[i];
-                json += (i > 0 ? ",[" : "[");
-                for (int j = 0; j < ring.Length; ++j)
-                    json += (j > 0 ? "," : "") + ring[j].getJson();
-                json += "]";
-            }
+                json += (i > 0 ? "," : "") + PolyEnt.pointsJson((LatLon[])m_rings[i]);
             return json + "]";
         }
 
@@ -101,18 +78,7 @@ namespace NorvoRo
         {
             string s = "G" + ftrId.ToString() + ":";
             for (int i = 0; i < m_rings.Count; ++i)
-            {
-                LatLon[] ring = (LatLon[])m_rings[i];
-                if (i > 0)
-                    s += ";";
-                for (int j = 0; j < ring.Length; ++j)
-                {
-                    if (j > 0)
-                        s += ",";
-                    s += (Tools.d2i(ring[j].lat) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture)
-                        + " " + (Tools.d2i(ring[j].lon) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture);
-                }
-            }
+                s += (i > 0 ? ";" : "") + PolyEnt.formatPoints((LatLon[])m_rings[i]);
             return s;
         }
 
@@ -121,17 +87,7 @@ namespace NorvoRo
             MemoryStream m = new MemoryStream();
             BinaryWriter w = new BinaryWriter(m);
             for (int i = 0; i < m_rings.Count; ++i)
-            {
-                LatLon[] ring = (LatLon[])m_rings[i];
-                w.Write((byte)(i < m_rings.Count - 1 ? 'g' : 'G'));
-                w.Write(9 + 8 * ring.Length);
-                w.Write(ftrId);
-                foreach (LatLon pt in ring)
-                {
-                    w.Write(Tools.d2i(pt.lon));
-                    w.Write(Tools.d2i(pt.lat));
-                }
-            }
+                PolyEnt.writeRecord(w, i < m_rings.Count - 1 ? 'g' : 'G', ftrId, (LatLon[])m_rings[i]);
             w.Close();
             return m.ToArray();
         }
@@ -143,8 +99,7 @@ namespace NorvoRo
 
         public bool overlaps(LatLonBox rect)
         {
-            LatLonBox box = getExtents();
-            return box.max.lat >= rect.min.lat && box.min.lat <= rect.max.lat && box.max.lon >= rect.min.lon && box.min.lon <= rect.max.lon;
+            return PolyEnt.extentsOverlap(getExtents(), rect);
         }
 
         public void highlight(MapView? view, SKCanvas? canvas)
@@ -153,18 +108,8 @@ namespace NorvoRo
                 return;
             SKPath path = new SKPath();
             path.FillType = SKPathFillType.EvenOdd;
-            SKPoint p = new SKPoint();
             foreach (LatLon[] ring in m_rings)
-            {
-                for (int i = 0; i < ring.Length; ++i)
-                {
-                    view.scale(Tools.d2i(ring[i].lon), Tools.d2i(ring[i].lat), ref p);
-                    if (i == 0)
-                        path.MoveTo(p);
-                    else
-                        path.LineTo(p);
-                }
-            }
+                PolyEnt.addToPath(path, view, ring);
             canvas.DrawPath(path, view.getPathHightlighter());
         }
     }

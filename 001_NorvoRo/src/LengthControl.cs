@@ -16,9 +16,18 @@ namespace NorvoRo
         private string m_val;
 
         public LengthControl(FeatureForm form, StackLayout parent, FieldDef fld, Ent E)
+            : this(parent, fld, Geom.getLength(E, fld.units))
+        {
+        }
+
+        /// <summary>
+        /// A read-only row showing the measure val, which apply writes on a new or re-edited
+        /// feature.
+        /// </summary>
+        protected LengthControl(StackLayout parent, FieldDef fld, string val)
         {
             m_fld = fld;
-            m_val = Geom.getLength(E, fld.units);
+            m_val = val;
 
             m_row = new StackLayout
             {
@@ -38,14 +47,14 @@ namespace NorvoRo
             };
             m_row.Children.Add(lbl);
 
-            Label val = new Label
+            Label valLbl = new Label
             {
                 WidthRequest = FeatureForm.valColWidth,
                 Text = m_val,
                 TextColor = Colors.Black,
                 BackgroundColor = FeatureForm.roColor
             };
-            m_row.Children.Add(val);
+            m_row.Children.Add(valLbl);
             parent.Children.Add(m_row);
         }
 

@@ -10,60 +10,15 @@ namespace NorvoRo
     /// the checked items joined with commas in list order (pick items never contain commas); a
     /// stored item that is not in the list gets its own checkbox so it is kept.
     /// </summary>
-    public class MultiPickControl : iFormControl
+    public class MultiPickControl : ValueControl
     {
-        private FieldDef m_fld;
-        private FeatureForm m_form;
-        private StackLayout m_row;
-        private StackLayout m_cells;
         private StackLayout m_list;
         private List<string> m_items;
         private List<CheckBox> m_boxes;
-        private string m_initialVal;
-        private bool m_locked;
-        private MR.Gestures.Image m_lockImg;
 
         public MultiPickControl(FeatureForm form, StackLayout parent, FieldDef fld, string val, List<FormEdit> edits)
+            : base(form, parent, fld, val, edits)
         {
-            m_fld = fld;
-            m_form = form;
-
-            if (edits != null)
-            {
-                foreach (FormEdit edit in edits)
-                {
-                    if (String.Compare(fld.name, edit.fieldName, true) == 0)
-                    {
-                        val = edit.value;
-                    }
-                }
-            }
-
-            m_row = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                Spacing = FeatureForm.cellSpacing
-            };
-
-            Label lbl = new Label
-            {
-                WidthRequest = 125,
-                Text = fld.name,
-                HorizontalTextAlignment = TextAlignment.Center,
-                TextColor = Colors.Black,
-                FontAttributes = FontAttributes.Bold,
-                BackgroundColor = Colors.LightGray
-            };
-            m_row.Children.Add(lbl);
-
-            m_cells = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                WidthRequest = FeatureForm.valColWidth,
-                Spacing = FeatureForm.cellSpacing
-            };
-
             m_list = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
@@ -73,7 +28,7 @@ namespace NorvoRo
             };
             m_items = new List<string>();
             m_boxes = new List<CheckBox>();
-            string[] vals = val.Split(',');
+            string[] vals = m_initialVal.Split(',');
             foreach (string item in fld.pickList)
             {
                 addItem(item, Array.IndexOf(vals, item) >= 0);
@@ -87,9 +42,6 @@ namespace NorvoRo
             }
             m_initialVal = getValue();
             m_cells.Children.Add(m_list);
-
-            m_row.Children.Add(m_cells);
-            parent.Children.Add(m_row);
         }
 
         private void addItem(string item, bool isChecked)
@@ -104,7 +56,7 @@ namespace NorvoRo
             m_boxes.Add(box);
         }
 
-        private string getValue()
+        protected override string getValue()
         {
             string v = "";
             for (int i = 0; i < m_items.Count; i++)
@@ -126,72 +78,22 @@ namespace NorvoRo
             m_form.showApply();
         }
 
-        public void PresetValue(string val)
-        {
-        }
-
-        /// <summary>
-        /// Shows val and a lock; while locked, apply remembers the value for the next new feature.
-        /// </summary>
-        public void SetLockable(string val, bool initiallyLocked)
+        protected override void showValue(string val)
         {
             string[] vals = val.Split(',');
             for (int i = 0; i < m_items.Count; i++)
             {
                 m_boxes[i].IsChecked = Array.IndexOf(vals, m_items[i]) >= 0;
             }
-            m_locked = initiallyLocked;
-            m_lockImg = new MR.Gestures.Image();
-            m_lockImg.Source = m_locked ? "btnLocked.png" : "btnUnlocked.png";
-            m_lockImg.Tapped += LockTapped;
-            m_cells.Children.Add(m_lockImg);
         }
 
-        private void LockTapped(object sender, MR.Gestures.TapEventArgs e)
-        {
-            m_locked = !m_locked;
-            m_lockImg.Source = m_locked ? "btnLocked.png" : "btnUnlocked.png";
-        }
-
-        public bool GetEdits(List<FormEdit> edits, bool isReEdit, bool isNewFtr, out string lockedValue)
-        {
-            string v = getValue();
-            lockedValue = m_locked ? v : null;
-            if (v != m_initialVal || ((isNewFtr || isReEdit) && v.Length > 0))
-            {
-                edits.Add(new FormEdit(m_fld.name, v));
-                return true;
-            }
-            return false;
-        }
-
-        public void Cancel()
-        {
-        }
-
-        public void Close()
+        public override void Close()
         {
             foreach (CheckBox box in m_boxes)
             {
                 box.CheckedChanged -= BoxCheckedChanged;
             }
-            if (m_lockImg != null)
-            {
-                m_lockImg.Tapped -= LockTapped;
-            }
-            m_fld = null;
-            m_form = null;
-            m_row = null;
-        }
-
-        public string GetName()
-        {
-            return m_fld.name;
-        }
-
-        public FieldDef GetFieldDef()
-        {
-            return m_fld;
+            base.Close();
         }
     }
 }

@@ -9,60 +9,14 @@ namespace NorvoRo
     /// Form control for a pick-list field on an editable layer: a picker over FieldDef.pickList.
     /// A value that is not in the list is added to the picker so it still shows.
     /// </summary>
-    public class PickControl : iFormControl
+    public class PickControl : ValueControl
     {
-        private FieldDef m_fld;
-        private FeatureForm m_form;
-        private StackLayout m_row;
-        private StackLayout m_cells;
         private Picker m_picker;
         private string m_val;
-        private string m_initialVal;
-        private bool m_locked;
-        private MR.Gestures.Image m_lockImg;
 
         public PickControl(FeatureForm form, StackLayout parent, FieldDef fld, string val, List<FormEdit> edits)
+            : base(form, parent, fld, val, edits)
         {
-            m_fld = fld;
-            m_form = form;
-
-            if (edits != null)
-            {
-                foreach (FormEdit edit in edits)
-                {
-                    if (String.Compare(fld.name, edit.fieldName, true) == 0)
-                    {
-                        val = edit.value;
-                    }
-                }
-            }
-            m_initialVal = val;
-
-            m_row = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                Spacing = FeatureForm.cellSpacing
-            };
-
-            Label lbl = new Label
-            {
-                WidthRequest = 125,
-                Text = fld.name,
-                HorizontalTextAlignment = TextAlignment.Center,
-                TextColor = Colors.Black,
-                FontAttributes = FontAttributes.Bold,
-                BackgroundColor = Colors.LightGray
-            };
-            m_row.Children.Add(lbl);
-
-            m_cells = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                WidthRequest = FeatureForm.valColWidth,
-                Spacing = FeatureForm.cellSpacing
-            };
-
             m_picker = new Picker
             {
                 BackgroundColor = Colors.White,
@@ -73,15 +27,12 @@ namespace NorvoRo
             {
                 m_picker.Items.Add(item);
             }
-            select(val);
+            showValue(m_initialVal);
             m_picker.SelectedIndexChanged += PickerSelectedIndexChanged;
             m_cells.Children.Add(m_picker);
-
-            m_row.Children.Add(m_cells);
-            parent.Children.Add(m_row);
         }
 
-        private void select(string val)
+        protected override void showValue(string val)
         {
             int i = m_picker.Items.IndexOf(val);
             if (i < 0 && !string.IsNullOrEmpty(val))
@@ -99,64 +50,15 @@ namespace NorvoRo
             m_form.showApply();
         }
 
-        public void PresetValue(string val)
+        protected override string getValue()
         {
+            return m_val;
         }
 
-        /// <summary>
-        /// Shows val and a lock; while locked, apply remembers the value for the next new feature.
-        /// </summary>
-        public void SetLockable(string val, bool initiallyLocked)
-        {
-            select(val);
-            m_locked = initiallyLocked;
-            m_lockImg = new MR.Gestures.Image();
-            m_lockImg.Source = m_locked ? "btnLocked.png" : "btnUnlocked.png";
-            m_lockImg.Tapped += LockTapped;
-            m_cells.Children.Add(m_lockImg);
-        }
-
-        private void LockTapped(object sender, MR.Gestures.TapEventArgs e)
-        {
-            m_locked = !m_locked;
-            m_lockImg.Source = m_locked ? "btnLocked.png" : "btnUnlocked.png";
-        }
-
-        public bool GetEdits(List<FormEdit> edits, bool isReEdit, bool isNewFtr, out string lockedValue)
-        {
-            lockedValue = m_locked ? m_val : null;
-            if (m_val != m_initialVal || ((isNewFtr || isReEdit) && !string.IsNullOrEmpty(m_val)))
-            {
-                edits.Add(new FormEdit(m_fld.name, m_val));
-                return true;
-            }
-            return false;
-        }
-
-        public void Cancel()
-        {
-        }
-
-        public void Close()
+        public override void Close()
         {
             m_picker.SelectedIndexChanged -= PickerSelectedIndexChanged;
-            if (m_lockImg != null)
-            {
-                m_lockImg.Tapped -= LockTapped;
-            }
-            m_fld = null;
-            m_form = null;
-            m_row = null;
-        }
-
-        public string GetName()
-        {
-            return m_fld.name;
-        }
-
-        public FieldDef GetFieldDef()
-        {
-            return m_fld;
+            base.Close();
         }
     }
 }

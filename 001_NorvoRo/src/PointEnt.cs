@@ -1,5 +1,4 @@
 using SkiaSharp;
-using System.Globalization;
 
 namespace NorvoRo
 {
@@ -33,8 +32,7 @@ namespace NorvoRo
         {
             int i = stringForm.IndexOf(':');
             ftrId = Tools.atoi(stringForm.Substring(1, i - 1));
-            string[] ll = stringForm.Substring(i + 1).Split(' ');
-            m_pt = new LatLon(Tools.atof(ll[0]), Tools.atof(ll[1]));
+            m_pt = PolyEnt.parsePoints(stringForm.Substring(i + 1))[0];
         }
 
         public char entType { get { return 'S'; } }
@@ -55,19 +53,14 @@ namespace NorvoRo
 
         public string getStringForm()
         {
-            return "S" + ftrId.ToString() + ":" + (Tools.d2i(m_pt.lat) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture)
-                + " " + (Tools.d2i(m_pt.lon) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture);
+            return "S" + ftrId.ToString() + ":" + PolyEnt.formatPoints(new LatLon[] { m_pt });
         }
 
         public byte[] getBinaryForm()
         {
             MemoryStream m = new MemoryStream();
             BinaryWriter w = new BinaryWriter(m);
-            w.Write((byte)'S');
-            w.Write(17);
-            w.Write(ftrId);
-            w.Write(Tools.d2i(m_pt.lon));
-            w.Write(Tools.d2i(m_pt.lat));
+            PolyEnt.writeRecord(w, 'S', ftrId, new LatLon[] { m_pt });
             w.Close();
             return m.ToArray();
         }

@@ -26,28 +26,17 @@ namespace NorvoRo
 
         public PolyEnt(BinaryReader r)
         {
-            r.ReadByte();
-            int k = (r.ReadInt32() - 9) / 8;
-            ftrId = r.ReadInt32();
-            m_pts = new LatLon[k];
-            for (int i = 0; i < k; ++i)
-            {
-                int x = r.ReadInt32();
-                m_pts[i] = new LatLon(r.ReadInt32() / 1e7, x / 1e7);
-            }
+            char type;
+            int fid;
+            m_pts = readRecord(r, out type, out fid);
+            ftrId = fid;
         }
 
         public PolyEnt(string stringForm)
         {
             int i = stringForm.IndexOf(':');
             ftrId = Tools.atoi(stringForm.Substring(1, i - 1));
-            string[] pts = stringForm.Substring(i + 1).Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            m_pts = new LatLon[pts.Length];
-            for (int j = 0; j < pts.Length; ++j)
-            {
-                string[] ll = pts[j].Split(' ');
-                m_pts[j] = new LatLon(Tools.atof(ll[0]), Tools.atof(ll[1]));
-            }
+            m_pts = parsePoints(stringForm.Substring(i + 1));
         }
 
         /// <summary>
@@ -80,41 +69,19 @@ namespace NorvoRo
 
         public string getJson()
         {
-            string json = "[";
-            for (int i = 0; i < m_pts.Length; ++i)
-            {
-                if (i > 0)
-                    json += ",";
-                json += m_pts[i].getJson();
-            }
-            return json + "]";
+            return pointsJson(m_pts);
         }
 
         public string getStringForm()
         {
-            string s = "P" + ftrId.ToString() + ":";
-            for (int i = 0; i < m_pts.Length; ++i)
-            {
-                if (i > 0)
-                    s += ",";
-                s += (Tools.d2i(m_pts[i].lat) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture)
-                    + " " + (Tools.d2i(m_pts[i].lon) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture);
-            }
-            return s;
+            return "P" + ftrId.ToString() + ":" + formatPoints(m_pts);
         }
 
         public byte[] getBinaryForm()
         {
             MemoryStream m = new MemoryStream();
             BinaryWriter w = new BinaryWriter(m);
-            w.Write((byte)'P');
-            w.Write(9 + 8 * m_pts.Length);
-            w.Write(ftrId);
-            foreach (LatLon pt in m_pts)
-            {
-                w.Write(Tools.d2i(pt.lon));
-                w.Write(Tools.d2i(pt.lat));
-            }
+            writeRecord(w, 'P', ftrId, m_pts);
             w.Close();
             return m.ToArray();
         }
@@ -126,8 +93,7 @@ namespace NorvoRo
 
         public bool overlaps(LatLonBox rect)
         {
-            LatLonBox box = getExtents();
-            return box.max.lat >= rect.min.lat && box.min.lat <= rect.max.lat && box.max.lon >= rect.min.lon && box.min.lon <= rect.max.lon;
+            return extentsOverlap(getExtents(), rect);
         }
 
         public void highlight(MapView? view, SKCanvas? canvas)
@@ -135,16 +101,104 @@ namespace NorvoRo
             if (view == null || canvas == null)
                 return;
             SKPath path = new SKPath();
-            SKPoint p = new SKPoint();
-            for (int i = 0; i < m_pts.Length; ++i)
+            addToPath(path, view, m_pts);
+            canvas.DrawPath(path, view.getPathHightlighter());
+        }
+
+        //
+        // The vertex lists lines and area rings share
+        //
+
+        /// <summary>
+        /// Reads the vertices of the record at the reader's position, with its type and fid.
+        /// </summary>
+        internal static LatLon[] readRecord(BinaryReader r, out char type, out int fid)
+        {
+            type = (char)r.ReadByte();
+            int k = (r.ReadInt32() - 9) / 8;
+            fid = r.ReadInt32();
+            LatLon[] pts = new LatLon[k];
+            for (int i = 0; i < k; ++i)
             {
-                view.scale(Tools.d2i(m_pts[i].lon), Tools.d2i(m_pts[i].lat), ref p);
+                int x = r.ReadInt32();
+                pts[i] = new LatLon(r.ReadInt32() / 1e7, x / 1e7);
+            }
+            return pts;
+        }
+
+        internal static void writeRecord(BinaryWriter w, char type, int fid, LatLon[] pts)
+        {
+            w.Write((byte)type);
+            w.Write(9 + 8 * pts.Length);
+            w.Write(fid);
+            foreach (LatLon pt in pts)
+            {
+                w.Write(Tools.d2i(pt.lon));
+                w.Write(Tools.d2i(pt.lat));
+            }
+        }
+
+        /// <summary>
+        /// "lat lon,lat lon,..." on the 1e-7 degree grid of the binary form, so that parsing it
+        /// back gives the same record.
+        /// </summary>
+        internal static string formatPoints(LatLon[] pts)
+        {
+            string s = "";
+            for (int i = 0; i < pts.Length; ++i)
+            {
+                if (i > 0)
+                    s += ",";
+                s += (Tools.d2i(pts[i].lat) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture)
+                    + " " + (Tools.d2i(pts[i].lon) / 1e7).ToString("0.0000000", CultureInfo.InvariantCulture);
+            }
+            return s;
+        }
+
+        internal static LatLon[] parsePoints(string s)
+        {
+            string[] pts = s.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            LatLon[] result = new LatLon[pts.Length];
+            for (int j = 0; j < pts.Length; ++j)
+            {
+                string[] ll = pts[j].Split(' ');
+                result[j] = new LatLon(Tools.atof(ll[0]), Tools.atof(ll[1]));
+            }
+            return result;
+        }
+
+        internal static string pointsJson(LatLon[] pts)
+        {
+            string json = "[";
+            for (int i = 0; i < pts.Length; ++i)
+            {
+                if (i > 0)
+                    json += ",";
+                json += pts[i].getJson();
+            }
+            return json + "]";
+        }
+
+        /// <summary>
+        /// True when the boxes share any point; unlike LatLonBox.Overlaps, a box of no width (a
+        /// north-south line) can overlap.
+        /// </summary>
+        internal static bool extentsOverlap(LatLonBox box, LatLonBox rect)
+        {
+            return box.max.lat >= rect.min.lat && box.min.lat <= rect.max.lat && box.max.lon >= rect.min.lon && box.min.lon <= rect.max.lon;
+        }
+
+        internal static void addToPath(SKPath path, MapView view, LatLon[] pts)
+        {
+            SKPoint p = new SKPoint();
+            for (int i = 0; i < pts.Length; ++i)
+            {
+                view.scale(Tools.d2i(pts[i].lon), Tools.d2i(pts[i].lat), ref p);
                 if (i == 0)
                     path.MoveTo(p);
                 else
                     path.LineTo(p);
             }
-            canvas.DrawPath(path, view.getPathHightlighter());
         }
     }
 }
