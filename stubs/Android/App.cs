@@ -1,6 +1,7 @@
 // Stand-in for Android.App, Android.Content (with .PM and .Res) and AndroidX.Core's compat calls:
 // the application and activity objects, the context the head asks for its package, assets and
-// services, and intents. Every permission counts as granted.
+// services, and intents (a view intent prints what it opens, standing in for the viewer app).
+// Every permission counts as granted.
 using Android.Content;
 using Android.Content.PM;
 using Android.Content.Res;
@@ -39,6 +40,7 @@ namespace Android.Content
 
         public virtual void StartActivity(Intent intent)
         {
+            Console.WriteLine("open " + intent.Data + " as " + intent.Type);
         }
     }
 
@@ -50,7 +52,16 @@ namespace Android.Content
         {
         }
 
-        public Intent SetDataAndType(Android.Net.Uri data, string type) => this;
+        public Android.Net.Uri Data { get; private set; }
+
+        public string Type { get; private set; }
+
+        public Intent SetDataAndType(Android.Net.Uri data, string type)
+        {
+            Data = data;
+            Type = type;
+            return this;
+        }
 
         public Intent SetFlags(ActivityFlags flags) => this;
     }

@@ -20,7 +20,7 @@ namespace JalleBex.Host
 {
     public static class Program
     {
-        const string Usage = "commands: tap X Y | drag X1 Y1 X2 Y2 | press TEXT | entry N TEXT | screen | png FILE | quit";
+        const string Usage = "commands: tap X Y | drag X1 Y1 X2 Y2 | press TEXT | entry N TEXT | pick N ITEM | screen | png FILE | quit";
 
         static UiDispatcher s_ui;
         static int s_requests;
@@ -127,12 +127,22 @@ namespace JalleBex.Host
                     Press(line.Substring(line.IndexOf(' ') + 1).Trim());
                     break;
                 case "entry":
-                    var entries = Visible().OfType<Entry>().ToList();
-                    int n = int.Parse(w[1]);
-                    if (n < 1 || n > entries.Count)
-                        throw new ArgumentException("no entry " + n + " on the screen");
-                    string rest = line.Substring(line.IndexOf(' ') + 1).Trim();
-                    entries[n - 1].Text = rest.IndexOf(' ') < 0 ? "" : rest.Substring(rest.IndexOf(' ') + 1);
+                    // typed, then the keyboard's Done key
+                    var input = (InputView)Nth(Visible().Where(v => v is Entry || v is Editor), w, "entry");
+                    input.Text = Rest(line);
+                    if (input is Entry entry)
+                        entry.SendCompleted();
+                    else
+                        ((Editor)input).SendCompleted();
+                    break;
+                case "pick":
+                    // the picker tapped, then the item in its list
+                    var picker = (Picker)Nth(Visible().OfType<Picker>(), w, "picker");
+                    string item = Rest(line);
+                    int index = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => string.Equals(i, item, StringComparison.OrdinalIgnoreCase)));
+                    if (index < 0)
+                        throw new ArgumentException("no item " + item + " in picker " + w[1] + ": " + string.Join(" | ", picker.Items));
+                    picker.SelectedIndex = index;
                     break;
                 case "screen":
                     Screen();
@@ -144,6 +154,27 @@ namespace JalleBex.Host
                     Console.WriteLine(Usage);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The Nth (from 1) of these views, as the command names it.
+        /// </summary>
+        static VisualElement Nth(IEnumerable<VisualElement> views, string[] w, string kind)
+        {
+            var list = views.ToList();
+            int n = int.Parse(w[1]);
+            if (n < 1 || n > list.Count)
+                throw new ArgumentException("no " + kind + " " + n + " on the screen");
+            return list[n - 1];
+        }
+
+        /// <summary>
+        /// The command's text after its number.
+        /// </summary>
+        static string Rest(string line)
+        {
+            string rest = line.Substring(line.IndexOf(' ') + 1).Trim();
+            return rest.IndexOf(' ') < 0 ? "" : rest.Substring(rest.IndexOf(' ') + 1);
         }
 
         static Page Root => Application.Current.Windows[0].Page;
@@ -189,7 +220,7 @@ namespace JalleBex.Host
             {
                 case Button b: return b.Text;
                 case Label l: return l.Text;
-                case Entry en: return en.Text;
+                case InputView input: return input.Text;
                 case Image i: return ImageName(i);
                 case Picker p: return p.SelectedItem?.ToString();
                 case CheckBox c: return c.IsChecked ? "[x]" : "[ ]";
@@ -246,12 +277,14 @@ namespace JalleBex.Host
 
         static void Screen()
         {
-            int entry = 0;
+            int entry = 0, picker = 0;
             foreach (var v in Visible())
             {
                 string text = Text(v);
-                if (v is Entry)
-                    Console.WriteLine("[entry " + (++entry) + "] " + (((Entry)v).IsPassword ? new string('*', (text ?? "").Length) : text));
+                if (v is Entry || v is Editor)
+                    Console.WriteLine("[entry " + (++entry) + "] " + ((v as Entry)?.IsPassword == true ? new string('*', (text ?? "").Length) : text));
+                else if (v is Picker p)
+                    Console.WriteLine("[picker " + (++picker) + "] " + text + " {" + string.Join(" | ", p.Items) + "}");
                 else if (!string.IsNullOrEmpty(text))
                     Console.WriteLine("[" + v.GetType().Name.ToLowerInvariant() + "] " + text);
             }

@@ -1,5 +1,5 @@
-// Stand-in for the NuGet package Xam.Plugin.Media (not served here): no camera; a photo pick
-// asks for a file path on standard input and hands back a copy of that file.
+// Stand-in for the NuGet package Xam.Plugin.Media (not served here): the camera and the photo
+// pick ask for a file path on standard input and hand back a copy of that file.
 using PlatformStandIn;
 
 namespace Plugin.Media.Abstractions
@@ -52,23 +52,29 @@ namespace Plugin.Media
     class MediaImplementation : IMedia
     {
         public Task<bool> Initialize() => Task.FromResult(true);
-        public bool IsCameraAvailable => false;
-        public bool IsTakePhotoSupported => false;
+        public bool IsCameraAvailable => true;
+        public bool IsTakePhotoSupported => true;
         public bool IsPickPhotoSupported => true;
 
         public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options, CancellationToken token = default)
         {
-            return Task.FromResult<MediaFile>(null);
+            // the camera stores the photo under the name the app gives
+            return Copy("TAKE PHOTO", options.Name);
         }
 
-        public async Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null, CancellationToken token = default)
+        public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null, CancellationToken token = default)
         {
-            string path = (await Dialogs.Ask("PICK PHOTO: path of the photo file")).Trim();
+            // a picker hands the app its own copy, which the app may move
+            return Copy("PICK PHOTO", null);
+        }
+
+        static async Task<MediaFile> Copy(string dialog, string name)
+        {
+            string path = (await Dialogs.Ask(dialog + ": path of the photo file")).Trim();
             if (path.Length == 0)
                 return null;
-            // a picker hands the app its own copy, which the app may move
-            string copy = Path.Combine(Path.GetTempPath(), "pick_" + Guid.NewGuid().ToString("N").Substring(0, 8) + "_" + Path.GetFileName(path));
-            File.Copy(path, copy);
+            string copy = Path.Combine(Path.GetTempPath(), name ?? "pick_" + Guid.NewGuid().ToString("N").Substring(0, 8) + "_" + Path.GetFileName(path));
+            File.Copy(path, copy, true);
             return new MediaFile(copy);
         }
     }

@@ -154,7 +154,7 @@ namespace JalleBex.Tests
         }
 
         [Fact]
-        public void AttachFile_QueuesPicForUpload()
+        public void AttachFileAndPhoto_QueuesPicsForUpload_AndOpensTheLocalFile()
         {
             MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
@@ -164,11 +164,32 @@ namespace JalleBex.Tests
 
             Dialogs.Answer(photo);
             Press(page, "Add File");
+            Dialogs.Answer(photo);
+            Press(page, "Take Pic");
             TapImage(page, "btnApply.png");
 
-            string queued = File.ReadAllText(Path.Combine(TestApp.DataDir, "L" + SampleData.PointLid, "picQue.txt")).Trim();
-            Assert.True(File.Exists(queued));
-            Assert.Contains(Journal(SampleData.PointLid), l => l.StartsWith("FORMCHG=1,") && l.Contains(US + "Photos:{+}" + queued));
+            string[] queued = File.ReadAllLines(Path.Combine(TestApp.DataDir, "L" + SampleData.PointLid, "picQue.txt"));
+            Assert.Equal(2, queued.Length);
+            Assert.All(queued, q => Assert.True(File.Exists(q)));
+            string line = Journal(SampleData.PointLid).Find(l => l.StartsWith("FORMCHG=1,"));
+            Assert.Contains(US + "Photos:{+}" + queued[0], line);
+            Assert.Contains(US + "Photos:{+}" + queued[1], line);
+
+            // the attachment opens in the viewer app
+            TapAt(page, V1Lat, V1Lon);
+            Press(page, "2 Attachments");
+            StringWriter opened = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(opened);
+            try
+            {
+                TapImage(page, queued[1]);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Equal("open file://" + queued[1] + " as image/jpeg", opened.ToString().Trim());
         }
 
         [Fact]

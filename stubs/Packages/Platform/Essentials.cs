@@ -1,7 +1,9 @@
 // Stand-in for the Essentials implementations Android would provide: network connectivity from
-// this machine's interfaces, and a display of density 1.
+// this machine's interfaces, a display of density 1, and a launcher that prints what it opens,
+// standing in for the browser.
 using System.Net.NetworkInformation;
 using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Networking;
 
@@ -13,11 +15,12 @@ namespace PlatformStandIn
         {
             Set(typeof(Connectivity), new ConnectivityImplementation());
             Set(typeof(DeviceDisplay), new DisplayImplementation());
+            Set(typeof(Launcher), new LauncherImplementation(), "SetDefault");
         }
 
-        static void Set(Type api, object implementation)
+        static void Set(Type api, object implementation, string setter = "SetCurrent")
         {
-            api.GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { implementation });
+            api.GetMethod(setter, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { implementation });
         }
 
         class ConnectivityImplementation : IConnectivity
@@ -40,6 +43,21 @@ namespace PlatformStandIn
             public DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 1920, 1, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
 
             public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged;
+        }
+
+        class LauncherImplementation : ILauncher
+        {
+            public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+
+            public Task<bool> OpenAsync(Uri uri)
+            {
+                Console.WriteLine("open " + uri);
+                return Task.FromResult(true);
+            }
+
+            public Task<bool> OpenAsync(OpenFileRequest request) => OpenAsync(new Uri(request.File.FullPath));
+
+            public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
         }
     }
 }
