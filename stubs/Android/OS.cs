@@ -1,6 +1,7 @@
 // Stand-in for Android.OS, Android.Locations and Android.Media as the head calls them: bundles,
 // the SDK level, StrictMode, the storage sizes (those of the drive that holds the app data
-// folder), a location manager without providers, and a media player that plays nothing.
+// folder), a location manager with one "gps" provider whose fixes are set from outside (the
+// host's geo command, as the emulator's console sets them), and a media player that plays nothing.
 namespace Android.OS
 {
     public sealed class Bundle : Java.Lang.Object
@@ -94,29 +95,49 @@ namespace Android.Locations
     }
 
     /// <summary>
-    /// A device without location providers.
+    /// The device's location service: one enabled "gps" provider; its listeners get the
+    /// locations set through SetTestProviderLocation.
     /// </summary>
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
 
-        public IList<string> AllProviders => new List<string>();
+        static readonly List<ILocationListener> s_listeners = new List<ILocationListener>();
 
-        public string GetBestProvider(Criteria criteria, bool enabledOnly) => null;
+        public IList<string> AllProviders => new List<string> { GpsProvider };
+
+        public string GetBestProvider(Criteria criteria, bool enabledOnly) => GpsProvider;
 
         public bool IsProviderEnabled(string provider)
         {
             if (provider == null)
                 throw new ArgumentException("invalid provider: null");
-            return false;
+            return provider == GpsProvider;
         }
 
         public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener)
         {
+            lock (s_listeners)
+                if (!s_listeners.Contains(listener))
+                    s_listeners.Add(listener);
         }
 
         public void RemoveUpdates(ILocationListener listener)
         {
+            lock (s_listeners)
+                s_listeners.Remove(listener);
+        }
+
+        /// <summary>
+        /// Hands the location to the provider's listeners, on the caller's thread.
+        /// </summary>
+        public void SetTestProviderLocation(string provider, Location location)
+        {
+            List<ILocationListener> listeners;
+            lock (s_listeners)
+                listeners = new List<ILocationListener>(s_listeners);
+            foreach (ILocationListener listener in listeners)
+                listener.OnLocationChanged(location);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Android.Locations;
 using Android.Runtime;
 using JalleBex.Droid;
 using Microsoft.Maui;
@@ -20,7 +21,7 @@ namespace JalleBex.Host
 {
     public static class Program
     {
-        const string Usage = "commands: tap X Y | drag X1 Y1 X2 Y2 | press TEXT | entry N TEXT | pick N ITEM | screen | png FILE | quit";
+        const string Usage = "commands: tap X Y | drag X1 Y1 X2 Y2 | press TEXT | entry N TEXT | pick N ITEM | geo LAT LON [ACCURACY] | screen | png FILE | quit";
 
         static UiDispatcher s_ui;
         static int s_requests;
@@ -143,6 +144,13 @@ namespace JalleBex.Host
                     if (index < 0)
                         throw new ArgumentException("no item " + item + " in picker " + w[1] + ": " + string.Join(" | ", picker.Items));
                     picker.SelectedIndex = index;
+                    break;
+                case "geo":
+                    // the device's position, as the emulator's console sets it
+                    var location = new Location { Provider = LocationManager.GpsProvider, Latitude = double.Parse(w[1]), Longitude = double.Parse(w[2]), HasAccuracy = w.Length > 3 };
+                    if (location.HasAccuracy)
+                        location.Accuracy = float.Parse(w[3]);
+                    ((LocationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.LocationService)).SetTestProviderLocation(LocationManager.GpsProvider, location);
                     break;
                 case "screen":
                     Screen();

@@ -197,14 +197,9 @@ namespace JalleBex.Tests
             using BtDevice receiver = new BtDevice("Receiver");
             try
             {
-                // the Bluetooth source, as the source picker leaves it (its scan needs MAUI Permissions)
-                page.m_gps.m_isBle = true;
-                page.m_deviceSettings.gpsSource = "Receiver";
-                Assert.True(TestApp.Ui.RunAsync(() => page.m_gps.Connect()));
+                ChooseGpsSource(page, GpsController.BTD, "Receiver");
                 receiver.Accept();
 
-                Press(page, "Menu");
-                Press(page, "GPS Setup");
                 Press(page, "Setup");
                 TestApp.Run(() =>
                 {

@@ -175,6 +175,22 @@ namespace JalleBex.Tests
             Idle();
         }
 
+        /// <summary>
+        /// Chooses the GPS source in GPS setup as the user does: Select, then each choice in turn
+        /// as its list shows it.
+        /// </summary>
+        public static void ChooseGpsSource(MainPage page, params string[] choices)
+        {
+            Press(page, "Menu");
+            Press(page, "GPS Setup");
+            Press(page, "Select");
+            foreach (string choice in choices)
+            {
+                Until(() => Visible(page).OfType<Button>().Any(b => b.Text == choice));
+                Press(page, choice);
+            }
+        }
+
         public static void TapImage(MainPage page, string file)
         {
             Run(() => Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == file).RaiseTapped());

@@ -1,6 +1,6 @@
 // Stand-in for the Essentials implementations Android would provide: network connectivity from
-// this machine's interfaces, a display of density 1, and a launcher that prints what it opens,
-// standing in for the browser.
+// this machine's interfaces, a display of density 1, the device (an Android phone), and a
+// launcher that prints what it opens, standing in for the browser.
 using System.Net.NetworkInformation;
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
@@ -15,6 +15,7 @@ namespace PlatformStandIn
         {
             Set(typeof(Connectivity), new ConnectivityImplementation());
             Set(typeof(DeviceDisplay), new DisplayImplementation());
+            Set(typeof(DeviceInfo), new DeviceInfoImplementation());
             Set(typeof(Launcher), new LauncherImplementation(), "SetDefault");
         }
 
@@ -43,6 +44,18 @@ namespace PlatformStandIn
             public DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 1920, 1, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
 
             public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged;
+        }
+
+        class DeviceInfoImplementation : IDeviceInfo
+        {
+            public string Model => "Stand-in";
+            public string Manufacturer => "Stand-in";
+            public string Name => Environment.MachineName;
+            public string VersionString => "16";
+            public Version Version => new Version(16, 0);
+            public DevicePlatform Platform => DevicePlatform.Android;
+            public DeviceIdiom Idiom => DeviceIdiom.Phone;
+            public DeviceType DeviceType => DeviceType.Virtual;
         }
 
         class LauncherImplementation : ILauncher
