@@ -738,8 +738,7 @@ namespace NorvoRo
         private async void startRdListener()
         {
             string newDev = m_mainPage.m_deviceSettings.radioDetectionSource;
-            if (m_rd == null)
-                m_rd = DependencyService.Get<iLocator>();
+            m_rd = m_mainPage.m_locController.GetLocator(newDev);
             MessagingCenter.Unsubscribe<iLocator, RadioDectionMessage>(this, "RdMes");
             MessagingCenter.Subscribe<iLocator, RadioDectionMessage>(this, "RdMes", (sender, mes) =>
            {
@@ -751,7 +750,7 @@ namespace NorvoRo
                m_newRdMesQue = mes;
            }
             );
-            await m_rd.StartLocator(newDev);
+            await m_rd.StartLocator(LocatorController.DeviceName(newDev));
         }
 
         private void stopRdListener()
@@ -911,9 +910,7 @@ namespace NorvoRo
             var btDevices = new System.Collections.ArrayList();
             try
             {
-                if (m_rd == null)
-                    m_rd = DependencyService.Get<iLocator>();
-                btDevices = await m_rd.GetPairedDevices();
+                btDevices = await m_mainPage.m_locController.GetPairedDevices();
             }
             catch (Exception exp)
             {

@@ -10,12 +10,8 @@ namespace NorvoRo
     public interface iLocator
     {
         string className { get; }
-        string GetLastError();
         Task<ArrayList> GetPairedDevices();
         Task<bool> StartLocator(string deviceName);
-        void StopLocator();
-        bool IsLocatorRunning();
-        void Stop(bool wait);
         void PlaySound(string type);
     }
 }
