@@ -40,6 +40,7 @@ namespace NorvoRo
         private List<Ent> m_markers;
         private iPointPickConsumer m_pointPickConsumer;
         private bool m_redrawQueued;
+        private bool m_pinged;
 
         // touch state
         private SKPoint m_touchStart;
@@ -182,7 +183,18 @@ namespace NorvoRo
             // reopen the last map at its saved view
             if (m_deviceSettings.mid != 0)
                 openMap(m_deviceSettings.mid);
+        }
 
+        /// <summary>
+        /// The server is pinged once, when the page first appears: only then does the activity
+        /// exist to give the app's version and build.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            if (m_pinged)
+                return;
+            m_pinged = true;
             dmApi.pingAsync(m_deviceSettings, this);
         }
 

@@ -65,6 +65,15 @@ namespace SkiaSharp.Views.Maui.Controls
                 Render();
         }
 
+        /// <summary>
+        /// A view that gets a new size is painted again, as on Android.
+        /// </summary>
+        protected override void OnSizeAllocated(double width, double height)
+        {
+            base.OnSizeAllocated(width, height);
+            InvalidateSurface();
+        }
+
         void Render()
         {
             int w = (int)Width, h = (int)Height;

@@ -52,10 +52,10 @@ namespace ServerStandIn
             Layer points = WriteLayer(dataDir, PointLid, 3, "Valves", new LayerConfig { lineColor = "#000000", fillColor = "#ff0000", lineWidth = 1, symbol = "$c6", labelField = "Name",
                     fillCls = new ColorCls { field = "Status", type = "C", items = new[] { new ColorClsItem { v = "Open", c = "#00a000" }, new ColorClsItem { v = "Closed", c = "#c00000" } } } },
                 new[] { Field("Name", "TEXT"), Field("Installed", "DATE"), Field("Status", "PICK", "Open,Closed,Unknown"), Field("Checks", "MULTIPICK", "Leak,Paint,Cover"),
-                    Field("Inspected", "CHECKBOX"), Field("Notes", "LOG"), Field("Photos", "ATTACH") },
+                    Field("Inspected", "CHECKBOX"), Field("Notes", "LOG"), Field("Photos", "ATTACH"), Field("Crossings", "LOGSHEET", "Depth,Note") },
                 new Ent[] { new PointEnt(40.0120, -105.2740) { ftrId = 1 }, new PointEnt(40.0150, -105.2700) { ftrId = 2 }, new PointEnt(40.0180, -105.2700) { ftrId = 3 } },
-                new[] { new[] { "V-1", "2020-05-01", "Open", "Leak,Paint", "1", "2024-04-02 09:15:00 demo\r\nTurned twice.", "" },
-                    new[] { "V-2", "2018-09-12", "Closed", "", "0", "", "" }, new[] { "V-3", "2022-01-30", "Unknown", "Cover", "", "", "" } });
+                new[] { new[] { "V-1", "2020-05-01", "Open", "Leak,Paint", "1", "2024-04-02 09:15:00 demo\r\nTurned twice.", "", "" },
+                    new[] { "V-2", "2018-09-12", "Closed", "", "0", "", "", "" }, new[] { "V-3", "2022-01-30", "Unknown", "Cover", "", "", "", "" } });
 
             Map map = new Map();
             map.map = new MapProperties { mid = MapId, name = "Sample Town", aid = 1, sid = 1, dateCreated = new DateTime(2024, 1, 15, 8, 30, 0), lat = Lat, lon = Lon, zoom = Zoom, status = 1, startMes = "Sample map" };
@@ -107,16 +107,17 @@ namespace ServerStandIn
             FieldDef f = new FieldDef(name, type, 20, 0);
             if (type == "PICK" || type == "MULTIPICK") f.pickList = extra.Split(',');
             if (type == "LENGTH" || type == "AREA") f.units = extra;
+            if (type == "LOGSHEET") f.tableFields = extra.Split(',');
             return f;
         }
 
         /// <summary>
-        /// An area of one closed ring: the binary form of a line of the ring, typed 'G', read back
-        /// as the app reads areas from a tile.
+        /// An area of one closed ring, clockwise as the app takes rings: the binary form of a line
+        /// of the ring, typed 'G', read back as the app reads areas from a tile.
         /// </summary>
         static Ent Area(int fid, double lat1, double lon1, double lat2, double lon2)
         {
-            byte[] b = new PolyEnt(new[] { new LatLon(lat1, lon1), new LatLon(lat1, lon2), new LatLon(lat2, lon2), new LatLon(lat2, lon1), new LatLon(lat1, lon1) }, fid).getBinaryForm();
+            byte[] b = new PolyEnt(new[] { new LatLon(lat1, lon1), new LatLon(lat2, lon1), new LatLon(lat2, lon2), new LatLon(lat1, lon2), new LatLon(lat1, lon1) }, fid).getBinaryForm();
             b[0] = (byte)'G';
             return new AreaEnt(new BinaryReader(new MemoryStream(b)));
         }

@@ -133,7 +133,11 @@ namespace ServerStandIn
             IQueryCollection q = ctx.Request.Query;
             string a = q["a"];
             if (a == "ping")
+            {
+                // the server keeps the devices' check-ins
+                File.AppendAllText(Path.Combine(DataDir, "pings.txt"), ctx.Request.QueryString + "\n");
                 return Results.Text("OK");
+            }
             if (!SignedIn(ctx))
                 return Err("Not signed in");
             switch (a)

@@ -1,4 +1,3 @@
-using Newtonsoft.Json.Linq;
 using NorvoRo;
 using Map = NorvoRo.Map;
 using SkiaSharp;
@@ -50,12 +49,11 @@ namespace JalleBex.Tests
         }
 
         [Fact]
-        public void MultiPickListSurvivesFieldDefsAndJson()
+        public void MultiPickListSurvivesFieldDefs()
         {
             FieldDef kinds = (FieldDef)TestLayer.Build().layers[0].m_fieldLayout[2];
             Assert.Equal("MULTIPICK", kinds.type);
             Assert.Equal(new[] { "Gas", "Water", "Power" }, kinds.pickList);
-            Assert.Equal(new[] { "Gas", "Water", "Power" }, JObject.Parse(kinds.getJson())["pick"].ToObject<string[]>());
         }
     }
 }

@@ -82,6 +82,14 @@ namespace JalleBex.Tests
             Assert.Equal("Valves", page.m_ftrForm.m_layer.name);
             Assert.Equal("V-1", EntryAfter(page, "Name").Text);
             Assert.Equal("2020-05-01", EntryAfter(page, "Installed").Text);
+
+            // inside a parcel, away from its edges
+            foreach ((double lat, double lon, string owner) in new[] { (40.0105, -105.2765, "Smith"), (40.0180, -105.2640, "Town of Sample") })
+            {
+                TapAt(page, lat, lon);
+                Assert.Equal("Parcels", page.m_ftrForm.m_layer.name);
+                Assert.Equal(owner, EntryAfter(page, "Owner").Text);
+            }
         }
 
         [Fact]
@@ -197,13 +205,6 @@ namespace JalleBex.Tests
         {
             MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
-            // the sample layer has no log sheet; give it one
-            TestApp.Run(() =>
-            {
-                FieldDef sheet = new FieldDef("Crossings", "LOGSHEET", 200, 0);
-                sheet.tableFields = new[] { "Depth", "Note" };
-                page.m_map.GetLayerById(SampleData.PointLid).addNewField(sheet, true);
-            });
             TapAt(page, V1Lat, V1Lon);
 
             TestApp.Run(() => Find<Editor>(page, e => e.Placeholder == "Add new note").Text = "Cover replaced");

@@ -226,12 +226,15 @@ namespace JalleBex.Tests
         }
 
         [Fact]
-        public void Start_PingsTheServer()
+        public void Start_PingsTheServerOnceWithVersionAndBuild()
         {
             using ServerHost server = StartServer();
             StartSignedIn(0, server.Url, false);
             Until(() => dmApi.pingResponse == "OK");
-            Assert.Equal("OK", dmApi.pingResponse);
+
+            Version version = typeof(JalleBex.Droid.MainActivity).Assembly.GetName().Version;
+            string ping = Assert.Single(File.ReadAllLines(Path.Combine(server.DataDir, "pings.txt")));
+            Assert.EndsWith("&u=" + SampleData.User + "&g=GPS%20Off&b=" + version.Revision + "&v=" + version.ToString(3), ping);
         }
 
         //
