@@ -37,14 +37,21 @@ namespace NorvoRo
             return sources;
         }
 
+        /// <summary>
+        /// The locator of the source's kind, Radio Detection (the first) when it names none.
+        /// </summary>
         public iLocator GetLocator(string source)
         {
-            foreach (iLocator locator in locators())
+            iLocator[] all = locators();
+            foreach (iLocator locator in all)
                 if (source.EndsWith("||" + locator.className))
                     return locator;
-            return (iLocator)DependencyService.Get<iRadioDetection>();
+            return all[0];
         }
 
+        /// <summary>
+        /// The device name of a source, as its locator is started with.
+        /// </summary>
         public static string DeviceName(string source)
         {
             int i = source.IndexOf("||");

@@ -183,20 +183,19 @@ namespace JalleBex.Tests
         [Fact]
         public void Tmm_NmeaFromLocalPortBecomesPosition()
         {
-            GpsController gps = TestApp.Start().m_gps;
-            MainPage.Current.m_deviceSettings.gpsSource = GpsController.TMM;
+            MainPage page = TestApp.Start();
+            GpsController gps = page.m_gps;
 
             // Trimble Mobile Manager not serving: the error is shown
-            TestApp.Ui.RunAsync(() => gps.Connect());
-            TestApp.Idle();
+            ChooseGpsSource(page, GpsController.TMM);
             Assert.StartsWith("Unable to connect to Trimble Mobile Manager", gps.lastError);
-            Answer("OK");
+            Until(() => Visible(page).OfType<Microsoft.Maui.Controls.Label>().Any(l => l.Text.Contains("\nError:Unable to connect to Trimble Mobile Manager")));
 
             TcpListener tmm = new TcpListener(IPAddress.Loopback, TmmListener.PORT);
             tmm.Start();
             try
             {
-                Assert.True(TestApp.Ui.RunAsync(() => gps.Connect()));
+                ChooseGpsSource(page, GpsController.TMM);
                 using TcpClient c = tmm.AcceptTcpClient();
                 byte[] nmea = Encoding.ASCII.GetBytes(Gga() + "\r\n");
                 c.GetStream().Write(nmea, 0, nmea.Length);

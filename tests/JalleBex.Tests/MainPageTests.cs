@@ -138,14 +138,7 @@ namespace JalleBex.Tests
         {
             MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
-            Press(page, "Menu");
-            Press(page, "Draw");
-            TapImage(page, "btnDrawGpsTrace.png");
-            TestApp.Run(() =>
-            {
-                Find<Picker>(page, p => p.Items.Contains("Valves")).SelectedIndex = 0;
-                Find<Picker>(page, p => p.Items.Contains("Mains")).SelectedIndex = 0;
-            });
+            OpenTraceTool(page);
 
             foreach (double lat in new[] { 40.0100, 40.0110 })
             {

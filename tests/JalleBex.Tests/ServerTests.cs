@@ -52,7 +52,6 @@ namespace JalleBex.Tests
 
             Press(page, "Menu");
             Press(page, "Download Map");
-            Until(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town"));
             Press(page, "Sample Town");
             Until(() => page.m_map != null);
 
@@ -81,7 +80,6 @@ namespace JalleBex.Tests
             {
                 Press(page, "Menu");
                 Press(page, "Download Map");
-                Until(() => Visible(page).OfType<Button>().Any(b => b.Text == "Sample Town"));
                 Press(page, "Sample Town");
                 Answer(answer);
                 if (answer == "Cancel")

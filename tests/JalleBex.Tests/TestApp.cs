@@ -169,15 +169,34 @@ namespace JalleBex.Tests
             });
         }
 
+        /// <summary>
+        /// Clicks the button with this text once it is shown.
+        /// </summary>
         public static void Press(MainPage page, string text)
         {
+            Until(() => Visible(page).OfType<Button>().Any(b => b.Text == text));
             Run(() => Find<Button>(page, b => b.Text == text).SendClicked());
             Idle();
         }
 
         /// <summary>
-        /// Chooses the GPS source in GPS setup as the user does: Select, then each choice in turn
-        /// as its list shows it.
+        /// Opens the trace tool from the Draw bar, with Valves for its points and Mains for its
+        /// line.
+        /// </summary>
+        public static void OpenTraceTool(MainPage page)
+        {
+            Press(page, "Menu");
+            Press(page, "Draw");
+            TapImage(page, "btnDrawGpsTrace.png");
+            Run(() =>
+            {
+                Find<Picker>(page, p => p.Items.Contains("Valves")).SelectedIndex = 0;
+                Find<Picker>(page, p => p.Items.Contains("Mains")).SelectedIndex = 0;
+            });
+        }
+
+        /// <summary>
+        /// Chooses the GPS source in GPS setup as the user does: Select, then each choice in turn.
         /// </summary>
         public static void ChooseGpsSource(MainPage page, params string[] choices)
         {
@@ -185,10 +204,7 @@ namespace JalleBex.Tests
             Press(page, "GPS Setup");
             Press(page, "Select");
             foreach (string choice in choices)
-            {
-                Until(() => Visible(page).OfType<Button>().Any(b => b.Text == choice));
                 Press(page, choice);
-            }
         }
 
         public static void TapImage(MainPage page, string file)
