@@ -220,7 +220,7 @@ namespace JalleBex.Host
             return new Point(x, y);
         }
 
-        static string ImageName(Image image) => (image.Source as FileImageSource)?.File;
+        static string ImageName(Image image) => (image.Source as FileImageSource)?.File ?? (image.Source as UriImageSource)?.Uri?.ToString();
 
         static string Text(VisualElement v)
         {

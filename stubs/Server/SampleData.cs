@@ -1,11 +1,12 @@
 // Stand-in for the map server's stored data: writes a small sample map with the app's own writers
 // (entities, TileEntry, FieldDef, the Layer file formats, the Map JSON) into a data folder laid out
-// like the app's: maps/<mid>.map, L<lid>/, users.txt, files/nad83shift.dat, osm/*.ovt, and the
-// NTRIP corrections ntrip/<mount>.rtcm.
+// like the app's: maps/<mid>.map, L<lid>/, users.txt, files/nad83shift.dat, osm/*.ovt, the
+// NTRIP corrections ntrip/<mount>.rtcm and the attachments docs/<name>.
 using System.Collections;
 using System.Text;
 using Newtonsoft.Json;
 using NorvoRo;
+using SkiaSharp;
 using Map = NorvoRo.Map;
 
 namespace ServerStandIn
@@ -36,7 +37,7 @@ namespace ServerStandIn
         /// </summary>
         public static void Write(string dataDir)
         {
-            foreach (string d in new[] { "maps", "files", "osm", "ntrip" })
+            foreach (string d in new[] { "maps", "files", "osm", "ntrip", "docs" })
                 Directory.CreateDirectory(Path.Combine(dataDir, d));
             File.WriteAllText(Path.Combine(dataDir, "users.txt"), Uid + "," + User + "," + Password + "\r\n8,viewer,viewer1\r\n");
 
@@ -55,13 +56,17 @@ namespace ServerStandIn
                     Field("Inspected", "CHECKBOX"), Field("Notes", "LOG"), Field("Photos", "ATTACH"), Field("Crossings", "LOGSHEET", "Depth,Note") },
                 new Ent[] { new PointEnt(40.0120, -105.2740) { ftrId = 1 }, new PointEnt(40.0150, -105.2700) { ftrId = 2 }, new PointEnt(40.0180, -105.2700) { ftrId = 3 } },
                 new[] { new[] { "V-1", "2020-05-01", "Open", "Leak,Paint", "1", "2024-04-02 09:15:00 demo\r\nTurned twice.", "", "" },
-                    new[] { "V-2", "2018-09-12", "Closed", "", "0", "", "", "" }, new[] { "V-3", "2022-01-30", "Unknown", "Cover", "", "", "", "" } });
+                    new[] { "V-2", "2018-09-12", "Closed", "", "0", "", "", "" }, new[] { "V-3", "2022-01-30", "Unknown", "Cover", "", "", "[[\"doc.ashx?id=1&n=site.jpg\"]]", "" } });
 
             Map map = new Map();
             map.map = new MapProperties { mid = MapId, name = "Sample Town", aid = 1, sid = 1, dateCreated = new DateTime(2024, 1, 15, 8, 30, 0), lat = Lat, lon = Lon, zoom = Zoom, status = 1, startMes = "Sample map" };
             map.layers = new[] { areas, lines, points };
             map.lastDownloaded = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             File.WriteAllText(Path.Combine(dataDir, "maps", MapId + ".map"), JsonConvert.SerializeObject(map, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
+
+            // V-3's photo and its thumbnail as the app names it (AttachedItem.getThumbName).
+            File.WriteAllBytes(Path.Combine(dataDir, "docs", "site.jpg"), Photo(640, 480));
+            File.WriteAllBytes(Path.Combine(dataDir, "docs", "site.jpg.thumb.jpg"), Photo(125, 125));
 
             // The datum grid: 32-byte records of WGS84 lat, lon and NAD83 lat, lon (GpsController.setPosition).
             using (BinaryWriter w = new BinaryWriter(File.Create(Path.Combine(dataDir, "files", "nad83shift.dat"))))
@@ -100,6 +105,17 @@ namespace ServerStandIn
                 }
                 File.WriteAllBytes(Path.Combine(dataDir, "ntrip", MountPoint + ".rtcm"), ms.ToArray());
             }
+        }
+
+        static byte[] Photo(int width, int height)
+        {
+            using SKBitmap bmp = new SKBitmap(width, height);
+            using SKCanvas canvas = new SKCanvas(bmp);
+            canvas.Clear(new SKColor(0x70, 0x90, 0xb0));
+            using SKPaint ground = new SKPaint { Color = new SKColor(0x60, 0x50, 0x40) };
+            canvas.DrawRect(0, height * 0.6f, width, height, ground);
+            using SKData data = bmp.Encode(SKEncodedImageFormat.Jpeg, 85);
+            return data.ToArray();
         }
 
         static FieldDef Field(string name, string type, string extra = null)

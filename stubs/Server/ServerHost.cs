@@ -1,6 +1,6 @@
-// Stand-in for the map server the app syncs with (account.ashx, offlineSync.ashx, vtlayer.ashx),
-// for the background tile server (256-px tiles drawn per request) and, through NtripCaster, for an
-// NTRIP caster; all over one data folder (see SampleData), run in this process.
+// Stand-in for the map server the app syncs with (account.ashx, offlineSync.ashx, vtlayer.ashx,
+// doc.ashx), for the background tile server (256-px tiles drawn per request) and, through
+// NtripCaster, for an NTRIP caster; all over one data folder (see SampleData), run in this process.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -49,6 +49,7 @@ namespace ServerStandIn
             h.m_app.MapPost("/vtlayer.ashx", (Func<HttpContext, Task<IResult>>)h.VtLayer);
             h.m_app.MapGet("/zips/{name}", (string name) => h.SendFile("zips", name));
             h.m_app.MapGet("/files/{name}", (string name) => h.SendFile("files", name));
+            h.m_app.MapGet("/doc.ashx", (string n) => h.SendFile("docs", n));
             h.m_app.MapGet("/maps/{style}/256/{z:int}/{x:int}/{file}", (string file) => Tile(file));
             h.m_app.StartAsync().GetAwaiter().GetResult();
             h.Port = new Uri(h.m_app.Urls.First()).Port;

@@ -155,7 +155,7 @@ namespace JalleBex.Tests
         }
 
         [Fact]
-        public void AttachFileAndPhoto_QueuesPicsForUpload_AndOpensTheLocalFile()
+        public void AttachFileAndPhoto_QueuesPicsForUpload_AndAttachmentsOpen()
         {
             MainPage page = StartSignedIn(SampleData.MapId);
             PaintMap(page);
@@ -176,21 +176,32 @@ namespace JalleBex.Tests
             Assert.Contains(US + "Photos:{+}" + queued[0], line);
             Assert.Contains(US + "Photos:{+}" + queued[1], line);
 
-            // the attachment opens in the viewer app
+            // the attachment opens in the viewer app, and V-3's server attachment (its thumbnail
+            // online, the generic icon offline) in the browser
             TapAt(page, V1Lat, V1Lon);
             Press(page, "2 Attachments");
-            StringWriter opened = new StringWriter();
+            Assert.Equal("open file://" + queued[1] + " as image/jpeg", Printed(() => TapImage(page, queued[1])));
+            TapAt(page, 40.0180, -105.2700);
+            Press(page, "1 Attachments");
+            Assert.Equal("open " + NoServer + "/doc.ashx?id=1&n=site.jpg", Printed(() =>
+                TestApp.Run(() => Find<MR.Gestures.Image>(page, i => i.Source is UriImageSource || (i.Source as FileImageSource)?.File == "document.png").RaiseTapped())));
+        }
+
+        static string Printed(Action action)
+        {
+            StringWriter printed = new StringWriter();
             TextWriter console = Console.Out;
-            Console.SetOut(opened);
+            Console.SetOut(printed);
             try
             {
-                TapImage(page, queued[1]);
+                action();
+                Idle();
             }
             finally
             {
                 Console.SetOut(console);
             }
-            Assert.Equal("open file://" + queued[1] + " as image/jpeg", opened.ToString().Trim());
+            return printed.ToString().Trim();
         }
 
         [Fact]

@@ -14,7 +14,9 @@ namespace PlatformStandIn
         {
             static readonly CommandMapper<IView, IViewHandler> s_commands = new CommandMapper<IView, IViewHandler>(ViewCommandMapper)
             {
-                ["InvalidateMeasure"] = (handler, view, args) => s_screen?.QueueLayout()
+                ["InvalidateMeasure"] = (handler, view, args) => s_screen?.QueueLayout(),
+                // a view takes the focus it asks for, as an Android view does
+                ["Focus"] = (handler, view, args) => (args as FocusRequest)?.TrySetResult(true)
             };
 
             public ViewStandInHandler() : base(ViewMapper, s_commands)
