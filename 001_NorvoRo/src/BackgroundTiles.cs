@@ -95,8 +95,7 @@ namespace NorvoRo
 		{
 			int zoom = MapView.CalculateZoomPerScale(view.yscale);
 
-			// Capped at 19 here, but the loop below only runs up to 18, so a view at zoom 19
-			// caches nothing.
+			// Capped at 19 here, the highest zoom the loop below caches and Draw uses.
 			if (zoom > 19) { zoom = 19; } // max zoom for these tiles
 
             if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
@@ -109,7 +108,7 @@ namespace NorvoRo
 			// this limit.
 			int maxCount = 200;
 			
-			for (int z = zoom; z <= 18; z++)
+			for (int z = zoom; z <= 19; z++)
 			{
                 // calculate tile x/y extents for the zoom and download
                 LatLonBox ll = view.GetExtents();
@@ -288,7 +287,7 @@ namespace NorvoRo
                                     x = (tileX % 2) * 128;
                                     y = (tileY % 2) * 128;
                                     SKRect srect = new SKRect(x, y, x + 128, y + 128);
-                                    SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
+                                    using SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
                                     SKRect rect = new SKRect(x1, y1, x2, y2);
                                     canvas.DrawImage(image, srect, rect);
                                 }
@@ -303,7 +302,7 @@ namespace NorvoRo
                                         x = (tileX % 4) * 64;
                                         y = (tileY % 4) * 64;
                                         SKRect srect = new SKRect(x, y, x + 64, y + 64);
-                                        SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
+                                        using SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
                                         SKRect rect = new SKRect(x1, y1, x2, y2);
                                         canvas.DrawImage(image, srect, rect);
                                     }
@@ -318,7 +317,7 @@ namespace NorvoRo
                                             x = (tileX % 8) * 32;
                                             y = (tileY % 8) * 32;
                                             SKRect srect = new SKRect(x, y, x + 32, y + 32);
-                                            SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
+                                            using SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(llf));
                                             SKRect rect = new SKRect(x1, y1, x2, y2);
                                             canvas.DrawImage(image, srect, rect);
                                         }
@@ -329,7 +328,7 @@ namespace NorvoRo
                         else
                         {
                             // Draw the cached tile
-                            SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(filePath));
+                            using SKImage image = SKImage.FromEncodedData(File.ReadAllBytes(filePath));
                             SKRect rect = new SKRect(x1, y1, x2, y2);
                             canvas.DrawImage(image, rect);
                         }

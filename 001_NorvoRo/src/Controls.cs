@@ -242,9 +242,12 @@ namespace NorvoRo
             lbl.Text = allRows;
             subLayout.Children.Add(lbl);
 
-            Button addBtn = new Button { Text = "Add New Entry" };
-            addBtn.Clicked += AddBtn_Clicked;
-            subLayout.Children.Add(addBtn);
+            if (!m_readOnly)
+            {
+                Button addBtn = new Button { Text = "Add New Entry" };
+                addBtn.Clicked += AddBtn_Clicked;
+                subLayout.Children.Add(addBtn);
+            }
 
             m_form.m_mainPage.ShowFullScreenForm("Log Sheet", null, layout, FormNames.None, true);
         }
@@ -364,7 +367,7 @@ namespace NorvoRo
             {
                 if (m_entries[i] != null)
                 {
-                    cols[i] = m_entries[i].Text;
+                    cols[i] = m_entries[i].Text ?? "";
                 }
                 else
                 {
@@ -543,7 +546,7 @@ namespace NorvoRo
                                 tempLogVal = tempLogVal.Substring(3);
                             }
                             int i = tempLogVal.IndexOfAny("\r\n".ToCharArray());
-                            if (i > 0 && tempLogVal.IndexOf('/') < i && tempLogVal.IndexOf('@') < i)
+                            if (i > 0 && tempLogVal.IndexOf('/', 0, i) < i && tempLogVal.IndexOf('@', 0, i) < i)
                             {
                                 m_newNoteHeader = tempLogVal.Substring(0, i);
                                 tempLogVal = tempLogVal.Substring(i + 1);

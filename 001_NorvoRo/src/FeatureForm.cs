@@ -474,6 +474,9 @@ namespace NorvoRo
                     fldName = fdef.name;
                 }
                 MainPage.log( "FeatureForm Const Exception at step=" + step + ", fi=" + fi + ", fld=" + fldName + ", err=" + ex.Message );
+                // Slots of the fields not built are dropped, so apply, cancel and close walk only
+                // built controls.
+                m_ctrls = m_ctrls.Where( c => c != null ).ToArray();
             }
             m_isOpen = true;
         }

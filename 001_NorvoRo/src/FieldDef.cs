@@ -484,7 +484,7 @@ namespace NorvoRo
             // pick and tableFields are always emitted, as empty arrays when they do not apply to
             // the type.
             rtn += ",\"pick\":[";
-            if (this.type == FieldTypes.PICK.ToString() && this.pickList != null)
+            if ((this.type == FieldTypes.PICK.ToString() || this.type == FieldTypes.MULTIPICK.ToString()) && this.pickList != null)
             {
                 for (int i = 0; i < this.pickList.Length; i++)
                 {

@@ -490,10 +490,10 @@ namespace NorvoRo
 				zoom = 19;
 			double sq = 1.0;
 			double pixels = 400;
-			// Treats 400 pixels as 400 feet at zoom 19, halving for each level below. It then
+			// Treats 400 pixels as 400 feet at zoom 19, doubling for each level below. It then
 			// converts feet to miles by 5280 and miles to degrees by 69. Zoom 19 gives a half-size
 			// near 0.0011 degrees, used for both lat and lon.
-			double size = (sq * Math.Pow(2, (zoom - 19)) * pixels / 5280.0) / 69.0;
+			double size = (sq * Math.Pow(2, (19 - zoom)) * pixels / 5280.0) / 69.0;
 			min.lat = lat - size; min.lon = lon - size;
 			max.lat = lat + size; max.lon = lon + size;
 		}

@@ -51,6 +51,7 @@ namespace NorvoRo
 		bool m_redrawOverlayCanvas = false;
 		bool m_redrawMapCanvas = false;
 		bool m_redrawTimerRunning;
+		int m_redrawTimerNumber;
 		datumShiftInstance m_lastShift;
 
 		ArrayList lastFullNameBTDeviceList;
@@ -208,11 +209,12 @@ namespace NorvoRo
 		{
 			if (m_redrawTimerRunning) return;
 			m_redrawTimerRunning = true;
+			int timerNumber = ++m_redrawTimerNumber;
 			Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
 			{
 				// Returning false ends the timer. stopRedrawTimer just clears the flag, so the
-				// timer stops on its next tick.
-				if (!m_redrawTimerRunning) return false;
+				// timer stops on its next tick, even when a later connect started another.
+				if (!m_redrawTimerRunning || timerNumber != m_redrawTimerNumber) return false;
 				if (m_redrawMapCanvas)
 				{
 					m_redrawMapCanvas = false;
@@ -336,6 +338,7 @@ namespace NorvoRo
 			}
 
 			if (m_coreLocation != null && m_coreLocation.IsListeningForeground) { m_coreLocation.StopListeningForeground(); }
+			if (m_coreLocation != null) { m_coreLocation.LocationChanged -= coreLocation_PositionChanged; m_coreLocation = null; }
 			if (m_coreLocation2 != null) { m_coreLocation2.Stop(); }
 			if (m_tmm != null) { m_tmm.stop(); }
 
@@ -601,6 +604,7 @@ namespace NorvoRo
 			}
 			else
 			{
+				this.m_isBle = false;
 				m_mainPage.CloseMenuForm();
 				gpsSource.Text = selected;
 				m_mainPage.m_deviceSettings.gpsSource = selected;
@@ -663,8 +667,8 @@ namespace NorvoRo
 			}
 			catch (Exception ex)
 			{
-				// Unable to get paired devices
-				string msg = ex.Message;
+				// Unable to get paired devices; the setup form shows the reason
+				lastError = ex.Message;
 			}
 			return pairedDevices;
 		}
@@ -1004,12 +1008,12 @@ namespace NorvoRo
 
 			m_mainPage.ShowFullScreenForm("NTRIP Setup", null, form, FormNames.Gps);
 
-			// This polls once a second only while the form's status label is visible. Editing
+			// This polls once a second only while the form's status label is on the screen. Editing
 			// stays locked while the stream runs, and the timer ends once the form is closed.
 			Device.StartTimer(TimeSpan.FromSeconds(1), () =>
 			{
 				bool ntripRunning = false;
-				if (statusLbl.IsVisible)
+				if (statusLbl.IsVisible && statusLbl.Window != null && m_mainPage.m_menuFormIsVisible)
 				{
 					if (m_btDevice == null)
 					{
@@ -1212,7 +1216,7 @@ namespace NorvoRo
 			// Accuracy is shown in feet, e.g. 1.5 m / 0.3048 = 4.92 ft.
 			Device.StartTimer(TimeSpan.FromSeconds(1), () =>
 			{
-				if (m_statusLabel != null && m_statusLabel.IsVisible)
+				if (m_statusLabel == statusLabel && statusLabel.IsVisible && statusLabel.Window != null && m_mainPage.m_menuFormIsVisible)
 				{
 					if (m_mainPage.m_deviceSettings.gpsSource == NONE)
 					{
@@ -1432,16 +1436,16 @@ namespace NorvoRo
 			if (view == null) return;
 			if (!hasLocation()) return;
 
-			SKPaint fillStyle = new SKPaint();
+			using SKPaint fillStyle = new SKPaint();
 			fillStyle.IsStroke = false;
 			fillStyle.Color = SKColors.Yellow;
 
-			SKPaint strokeStyle = new SKPaint();
+			using SKPaint strokeStyle = new SKPaint();
 			strokeStyle.IsStroke = true;
 			strokeStyle.StrokeWidth = 2;
 			strokeStyle.Color = SKColors.Black;
 
-			SKPaint fillStyle2 = new SKPaint();
+			using SKPaint fillStyle2 = new SKPaint();
 			fillStyle2.IsStroke = false;
 			// Yellow at alpha 0x40 is a mostly transparent fill, so the map shows through the
 			// accuracy circle.
@@ -1535,7 +1539,7 @@ namespace NorvoRo
 			int sentence = 0;
 			// The sentence type is taken from characters 3 to 5. A string shorter than 6
 			// characters is rejected here before that substring is read.
-			if (packet[0] != '$' || packet.Length < 6) return;
+			if (packet.Length < 6 || packet[0] != '$') return;
 
 			if (packet.StartsWith("$GN"))
 			{

@@ -355,7 +355,7 @@ namespace NorvoRo
             {
                 m_form.enableApplyButton(true);
                 showMessage("");
-                if (t.IsCanceled)
+                if (t.IsCanceled || t.IsFaulted)
                     return;
                 global::Plugin.Media.Abstractions.MediaFile file = t.Result;
                 if (file == null)
@@ -416,9 +416,10 @@ namespace NorvoRo
             // "20240102_130502.jpg".
             options.Name = global::System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg";
             options.PhotoSize = global::Plugin.Media.Abstractions.PhotoSize.Small;
-            global::Plugin.Media.Abstractions.MediaFile file = await camera.TakePhotoAsync(options, default(global::System.Threading.CancellationToken));
-            // When the camera is cancelled, the message and Apply button are restored and nothing
-            // is queued.
+            global::Plugin.Media.Abstractions.MediaFile file = null;
+            try { file = await camera.TakePhotoAsync(options, default(global::System.Threading.CancellationToken)); } catch (global::System.Exception) { }
+            // When the camera is cancelled or fails, the message and Apply button are restored and
+            // nothing is queued.
             if (file == null)
             {
                 showMessage("");

@@ -950,15 +950,14 @@ namespace NorvoRo
                                                 if (i >= 0 && i < cfg.lineStyleCls.items.Length)
                                                 {
                                                     parseLineStyle(cfg.lineStyleCls.items[i].s, (int)lineWidth, out ftrLineType, out ftrDashPattern);
-                                                    if (ftrDashPattern.Length > 1)
-                                                        pen.PathEffect = SKPathEffect.CreateDash(ftrDashPattern, 0);
+                                                    pen.PathEffect = ftrDashPattern.Length > 1 ? SKPathEffect.CreateDash(ftrDashPattern, 0) : null;
                                                 }
                                                 else
                                                     i = -1;
                                             }
 
-                                            if (i < 0 && dashPattern != null && dashPattern.Length > 1)
-                                                pen.PathEffect = SKPathEffect.CreateDash(dashPattern, 0);
+                                            if (i < 0)
+                                                pen.PathEffect = dashPattern != null && dashPattern.Length > 1 ? SKPathEffect.CreateDash(dashPattern, 0) : null;
                                         }
 
                                         width = 0;
@@ -967,7 +966,7 @@ namespace NorvoRo
                                             p1 = p0;
                                             view.scale(BitConverter.ToInt32(data, count), BitConverter.ToInt32(data, count + 4), ref p0);
                                             count += 8;
-                                            if (lineType == 1)
+                                            if (lineType == 1 && (isNewFtrLayer || !m_hidFtrs.Contains(ftrId)))
                                             {
                                                 x = (int)(p0.X + p1.X) / 2;
                                                 y = (int)(p0.Y + p1.Y) / 2;

@@ -162,7 +162,10 @@ namespace NorvoRo
                 string json = File.ReadAllText(path);
 
                 if(json == null || json.Length == 0)
+                {
+                    LastError = "Map file is empty";
                     return null;
+                }
 
                 JsonSerializerSettings jsonSettings = new JsonSerializerSettings();
                 jsonSettings.MissingMemberHandling = MissingMemberHandling.Ignore;

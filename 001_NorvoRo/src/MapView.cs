@@ -232,7 +232,7 @@ namespace NorvoRo
                     width = deviceWidth;
                     height = (int)(deviceHeight * 0.4);
                     xshift = 0;
-                    yshift = (int)(deviceHeight * 0.35);
+                    yshift = (int)(deviceHeight * 0.3);
                 }
             }
             else
@@ -262,7 +262,7 @@ namespace NorvoRo
 
             double cos = Math.Cos(Geom.deg2rad(box.Centroid.lat));
 
-            if (testScaleY < testScaleX)
+            if (testScaleY < testScaleX / cos)
             {
                 scaleY = testScaleY;
                 scaleX = scaleY * cos;
@@ -448,13 +448,12 @@ namespace NorvoRo
         /// <returns>The number of device independent densities</returns>
         public static double ConvertPixelsToDips(double pixels)
         {
-            // The density lambda is queued on the main thread, so density may still be 1.0 when
-            // the division runs.
+            // The density is read on the main thread, and the division waits for it.
             double density = 1.0;
-            MainThread.BeginInvokeOnMainThread(() =>
+            MainThread.InvokeOnMainThreadAsync(() =>
             {
                 density = DeviceDisplay.MainDisplayInfo.Density;
-            });
+            }).Wait();
             return pixels / density;
         }
 
@@ -466,10 +465,10 @@ namespace NorvoRo
         public static double ConvertDipsToPixels(double dips)
         {
             double density = 1.0;
-            MainThread.BeginInvokeOnMainThread(() =>
+            MainThread.InvokeOnMainThreadAsync(() =>
             {
                 density = DeviceDisplay.MainDisplayInfo.Density;
-            });
+            }).Wait();
             return dips * density;
         }
     }

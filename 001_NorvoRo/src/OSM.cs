@@ -103,8 +103,9 @@ namespace NorvoRo {
                 tileSize = 0.3;
                 p = getStreetTileAt(box.min);
                 p2 = getStreetTileAt(box.max);
-                for (double lon = p.lon; lon <= p2.lon; lon += tileSize) {
-                    for (double lat = p.lat; lat <= p2.lat; lat += tileSize) {
+                // Half a tile of slack, so the rounding of the 0.3 steps never skips the last tile.
+                for (double lon = p.lon; lon < p2.lon + tileSize / 2; lon += tileSize) {
+                    for (double lat = p.lat; lat < p2.lat + tileSize / 2; lat += tileSize) {
                         tilePath = getTilePath(tileSize, lat, lon);
                         if (!File.Exists(tilePath)) {
                             m_hasMissingSmallTiles = true;
@@ -135,14 +136,14 @@ namespace NorvoRo {
 				StrokeCap = SKStrokeCap.Round,
 				Color = SKColors.White
 			};
-			SKPaint labelPaint = new SKPaint() {
+			using SKPaint labelPaint = new SKPaint() {
 				Color = SKColors.Black,
 				TextSize = (int)(16.0 * view.scaleFactor),
 				Style = SKPaintStyle.Fill,
 				TextAlign = SKTextAlign.Center
 			};
             labelPaint.Typeface = SKTypeface.FromFamilyName("Arial");
-			SKPaint labelPaint2 = labelPaint.Clone();
+			using SKPaint labelPaint2 = labelPaint.Clone();
 			labelPaint2.Color = SKColor.Parse("#88ffffff");
 			labelPaint2.IsStroke = true;
 			labelPaint2.StrokeWidth = (float)(3.0 * view.scaleFactor);
@@ -175,13 +176,14 @@ namespace NorvoRo {
 			position = dataStart;
             char ruleCode;
             int ruleSize;
-			while (position < fileLen) {
+			// A rule header is 5 bytes; fewer trailing bytes, or a rule cut short, end the rules.
+			while (position + 5 <= fileLen) {
 				ruleCode = (char)buin[position];
 				position += 1;
 				ruleSize = BitConverter.ToInt32(buin, position);
 				position += 4;
 				// A zero code or a zero size marks the end of the rules, even when bytes remain.
-				if (ruleCode == 0 || ruleSize == 0)
+				if (ruleCode == 0 || ruleSize == 0 || position + ruleSize > fileLen)
 					break;
                 if (ruleCode == 'T') {						// Text rule - Name of City or Place
                     char clsHigh = (char)buin[position];
@@ -265,10 +267,12 @@ namespace NorvoRo {
 						getPenPaint(clsHigh, clsLow, zoom, view.dpi, ref penPaint);
 					}
 					canvas.DrawPath(path, penPaint);
+					path.Dispose();
 				} else {
 					position += ruleSize;
 				}
 			}
+			penPaint.Dispose();
 		}
 		void drawTile1(string tileFileName, MapView view, SKCanvas canvas) {
 			SKPoint pt = default(SKPoint);
@@ -467,8 +471,8 @@ namespace NorvoRo {
             }
         }
         /// <summary>
-        /// Changes the shared paint in place. Only the 'h' branch resets PathEffect, so a dash set
-        /// for class 10 stays on a following 's' or other polyline.
+        /// Changes the shared paint in place. Only class 10 is dashed; every other class clears the
+        /// dash.
         /// </summary>
         void getPenPaint(char clsHigh, byte clsLow, int zoom, double dpi, ref SKPaint paint) {
             float dpiM = (float)(dpi / 100.0);
@@ -536,22 +540,24 @@ namespace NorvoRo {
             } else if (clsHigh == 's') {                                 // Place
 				paint.StrokeWidth = dpiM * 2;
 				paint.Color = SKColors.DarkRed;
+				paint.PathEffect = null;
 			} else {
 				paint.StrokeWidth = 2;
 				paint.Color = SKColors.Black;
+				paint.PathEffect = null;
 			}
         }
 
 		/// <summary>
 		/// Major road width grows with zoom. For example, at zoom 15 it is 4+3^2 = 13, and below
-		/// that it is stepped. Zoom 10 falls through to 4, which is wider than zoom 11.
+		/// that it is stepped: 3 at zoom 10, 4 at zoom 11.
 		/// </summary>
 		float calcMajorRoadWidth(int zoom, float minWidth) {
             if (zoom < 8)
                 return Math.Max(1, minWidth);
             if (zoom < 10)
                 return Math.Max(2, minWidth);
-			if (zoom == 11)
+			if (zoom == 10)
 				return Math.Max(3, minWidth);
 			if (zoom < 12)
 				return Math.Max(4, minWidth);
@@ -647,8 +653,8 @@ namespace NorvoRo {
                 tileSize = 0.3;
                 p = getStreetTileAt(box.min);
                 p2 = getStreetTileAt(box.max);
-                for (double lon = p.lon; lon <= p2.lon; lon += tileSize) {
-                    for (double lat = p.lat; lat <= p2.lat; lat += tileSize) {
+                for (double lon = p.lon; lon < p2.lon + tileSize / 2; lon += tileSize) {
+                    for (double lat = p.lat; lat < p2.lat + tileSize / 2; lat += tileSize) {
                         tilePath = getTilePath(tileSize, lat, lon);
                         if (!File.Exists(tilePath)) {
                             mTile = new MissingTile();

@@ -121,7 +121,7 @@ namespace NorvoRo {
             str = str.Replace("/", "%2F");
             str = str.Replace("\n", "%0A");
 			str = str.Replace("\r", "");
-			str = str.Replace("\t", " ");
+			str = str.Replace("\t", "%20");
 			str = str.Replace("\\", "%5C");
             str = str.Replace("+", "%2B");
             return str;
@@ -168,6 +168,7 @@ namespace NorvoRo {
             text = text.Replace("\n", "\\n");
             text = text.Replace("\t", "\\t");
             text = text.Replace("\0", "");
+            text = cleanCtrlChars(text);
             char ch = (char)(0x1F);
             text = text.Replace(ch, ' ');
             ch = (char)(0xB);
@@ -220,10 +221,12 @@ namespace NorvoRo {
                 using (ZipArchive archive = new ZipArchive(zipFileToOpen, ZipArchiveMode.Read)) {
                     foreach (ZipArchiveEntry file in archive.Entries) {
                         // Entries that resolve outside outDir, for example through "../", are
-                        // skipped. Directory entries and entries inside folders that don't exist
-                        // will throw.
+                        // skipped. Folders are created as needed; a folder entry writes nothing.
                         filePath = Path.GetFullPath(Path.Combine(baseDir, file.FullName));
                         if (!filePath.StartsWith(baseDir, StringComparison.Ordinal))
+                            continue;
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                        if (file.Name.Length == 0)
                             continue;
 						using (Stream stream = file.Open()) {
 							using (FileStream fileStream = new FileStream(filePath, FileMode.Create)) {

@@ -181,7 +181,8 @@ namespace NorvoRo
             img.Tapped += ChangeLayerTapped;
             img.IsVisible = false;
             m_chgLayerBtn = img;
-            AbsoluteLayout.SetLayoutBounds(img, new Rect(245, 15, -1, -1));
+            // It takes the settings button's place, which is hidden while it shows.
+            AbsoluteLayout.SetLayoutBounds(img, new Rect(295, 15, -1, -1));
             bar.Children.Add(img);
 
             // Add point button
@@ -266,7 +267,7 @@ namespace NorvoRo
                     m_distLabel.Text = " Dist= " + dist.ToString("0") + " ft (" + count.ToString() + ")";
                 }
                 else
-                    m_distLabel.Text = " Dist= ? (" + m_pts.Count.ToString() + ")"; ;
+                    m_distLabel.Text = " Dist= ? (" + (m_pts.Count + 1).ToString() + ")"; ;
 
                 if (m_newRdMesQue != null)
                 {
@@ -706,12 +707,12 @@ namespace NorvoRo
         } //addSpecialFields()
 
         /// <summary>
-        /// Saves the pending line before unsubscribing, so the Exit handler is gone afterwards. The
-        /// timer notices m_stopTimer on its next tick.
+        /// Settles any open form and saves the pending line as Done does, before unsubscribing, so
+        /// the Exit handler is gone afterwards. The timer notices m_stopTimer on its next tick.
         /// </summary>
         public void Close()
         {
-            appendPoly();
+            Done_Tapped(null, null);
             MessagingCenter.Unsubscribe<FeatureForm, FtrFormMessage>(this, "Exit");
             stopRdListener();
             m_stopTimer = true;

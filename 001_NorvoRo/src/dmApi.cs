@@ -79,7 +79,7 @@ public class dmApi
 		var poker = DependencyService.Get<iMiscInfo>();
 		string ver = poker.GetVersionNumber();
 		string build = poker.GetBuildNumber();
-		string url = set.domain + "/offlineSync.ashx?a=ping&mid=" + set.mid.ToString() + "&did=" + set.did.ToString() + "&u=" + set.user + "&g=" + Tools.cleanForUrl(set.gpsSource) + "&b=" + build + "&v=" + ver;
+		string url = set.domain + "/offlineSync.ashx?a=ping&mid=" + set.mid.ToString() + "&did=" + set.did.ToString() + "&u=" + Tools.cleanForUrl(set.user) + "&g=" + Tools.cleanForUrl(set.gpsSource) + "&b=" + build + "&v=" + ver;
 		try {
 			HttpResponseMessage response = await client.GetAsync(url);
 	    	response.EnsureSuccessStatusCode();
@@ -125,6 +125,7 @@ public class dmApi
 			url += "&b=" + build + "&v=" + ver;
 
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
+			m_client?.Dispose();
 			m_client = new HttpClient(handler);
 			m_client.Timeout = TimeSpan.FromSeconds(60);
 			HttpContent content = new StringContent(post, Encoding.UTF8, "application/x-www-form-urlencoded");

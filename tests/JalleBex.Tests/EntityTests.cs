@@ -19,9 +19,13 @@ namespace JalleBex.Tests
 
         public static Map Build(params (Ent ent, string vals)[] ftrs)
         {
+            return Build(new LayerConfig { lineColor = "#ff0000", fillColor = "#00ff00", lineWidth = 3, symbol = "$c6" }, ftrs);
+        }
+
+        public static Map Build(LayerConfig cfg, params (Ent ent, string vals)[] ftrs)
+        {
             TestApp.NewDataDir();
-            Layer layer = new Layer { mid = 1, lid = Lid, name = "Assets", vis = 1, editorName = "tester",
-                cfg = new LayerConfig { lineColor = "#ff0000", fillColor = "#00ff00", lineWidth = 3, symbol = "$c6" } };
+            Layer layer = new Layer { mid = 1, lid = Lid, name = "Assets", vis = 1, editorName = "tester", cfg = cfg };
             layer.m_dir = Layer.GetLayerDir(Lid);
             FieldDef kinds = new FieldDef("Kinds", "MULTIPICK", 20, 2);
             kinds.pickList = new[] { "Gas", "Water", "Power" };
@@ -127,6 +131,31 @@ namespace JalleBex.Tests
                 Assert.NotEqual(plain.Bytes, selected);
                 Assert.Equal(selected, TestLayer.Render(map, view, E).Bytes);
             }
+        }
+
+        [Fact]
+        public void LineStyles_ClassDashEndsAtItsFeature_AndReshapedArrowLineLeavesNoArrows()
+        {
+            // Name is the style class: a dashed line drawn first, then a solid one
+            LineStyleCls cls = new LineStyleCls { field = "Name", items = new[] { new LineStyleClsItem { v = "Dashed", s = "[4,8" }, new LineStyleClsItem { v = "Solid", s = "Solid" } } };
+            Map map = TestLayer.Build(new LayerConfig { lineColor = "#ff0000", lineWidth = 3, lineStyleCls = cls },
+                (new PolyEnt(new[] { new LatLon(45.0004, -73.0006), new LatLon(45.0004, -72.9994) }, 1), "Dashed\u001f"),
+                (new PolyEnt(new[] { new LatLon(44.9996, -73.0006), new LatLon(44.9996, -72.9994) }, 2), "Solid\u001f"));
+            MapView view = TestLayer.View();
+            SKBitmap bmp = TestLayer.Render(map, view);
+            int x0, x1, y;
+            view.scale(-73.0005, 44.9996, out x0, out y);
+            view.scale(-72.9995, 44.9996, out x1, out y);
+            for (int x = x0; x <= x1; x++)
+                Assert.Equal(SKColors.Red, bmp.GetPixel(x, y));
+
+            // an arrow line moved in the journal is drawn at its new place only
+            map = TestLayer.Build(new LayerConfig { lineColor = "#ff0000", lineWidth = 3, lineStyle = "Arrow" },
+                (new PolyEnt(new[] { new LatLon(45.0004, -73.0006), new LatLon(45.0004, -72.9994) }, 1), "Main\u001f"));
+            map.layers[0].ApplyGeomChangeToExistingFeature(1, new PolyEnt(new[] { new LatLon(44.9996, -73.0006), new LatLon(44.9996, -72.9994) }, 1));
+            bmp = TestLayer.Render(map, view);
+            Assert.Equal(SKColors.White, PixelAt(bmp, view, 45.0004, -73.0));
+            Assert.Equal(SKColors.Red, PixelAt(bmp, view, 44.9996, -73.0));
         }
 
         [Fact]

@@ -50,6 +50,9 @@ namespace JalleBex.Tests
         static MR.Gestures.Image Img(IVisualTreeElement root, string file) =>
             All(root).OfType<MR.Gestures.Image>().LastOrDefault(i => (i.Source as FileImageSource)?.File == file);
 
+        // The new-note editor of the Notes field (below its history).
+        static Editor Note() => All(Cell("Notes")).OfType<Editor>().Single(e => e.Placeholder == "Add new note");
+
         static string[] Edits(Layer layer, int fid) => layer.GetFormEdits(fid).Select(e => e.fieldName + ":" + e.value).ToArray();
 
         [Fact]
@@ -170,11 +173,11 @@ namespace JalleBex.Tests
         [Fact]
         public void ReadOnlyLayerShowsValuesThatCannotBeEdited()
         {
-            TestApp.Start();
+            MainPage page = TestApp.Start();
             Layer layer = null;
             TestApp.Run(() => layer = NewLayer("someone else", Fld(1, "Name", "TEXT"), Fld(2, "Ok", "CHECKBOX"),
-                Fld(3, "Kind", "PICK", "a,b,c"), Fld(4, "Tags", "MULTIPICK", "red,green,blue")));
-            Show(layer, Rec("12", "Pole 7", "1", "b", "red,blue"), new PointEnt(45, -75), false);
+                Fld(3, "Kind", "PICK", "a,b,c"), Fld(4, "Tags", "MULTIPICK", "red,green,blue"), Fld(5, "Sheet", "LOGSHEET", "Depth,Note")));
+            Show(layer, Rec("12", "Pole 7", "1", "b", "red,blue", "[[\"3ft\",\"x\"]]"), new PointEnt(45, -75), false);
 
             TestApp.Run(() =>
             {
@@ -185,6 +188,56 @@ namespace JalleBex.Tests
                 Assert.Equal("red,blue", Val<Entry>("Tags").Text);
                 Assert.DoesNotContain(All(MainPage.Current).OfType<Picker>(), p => p.Items.Contains("a"));
             });
+            // the log sheet is shown without a way to add to it
+            Press(page, "View Log Sheet");
+            Assert.True(TestApp.Run(() => HasLabel(page, "3ft") && !Visible(page).OfType<Button>().Any(b => b.Text == "Add New Entry")));
+        }
+
+        [Fact]
+        public void LogNoteReEditKeepsOneHeader_AndLogSheetEntryMayLeaveAFieldEmpty()
+        {
+            MainPage page = TestApp.Start();
+            Layer layer = null;
+            TestApp.Run(() => layer = NewLayer("tester", Fld(1, "Notes", "LOG"), Fld(2, "Sheet", "LOGSHEET", "Depth,Note")));
+            Show(layer, new FeatureRec(), new PointEnt(45, -75), true);
+            TestApp.Run(() =>
+            {
+                Note().Text = "see valve 3/4 @ curb";
+                Img(page, "btnAdd.png").RaiseTapped();
+            });
+
+            // the unsaved feature's note comes back without its header, which is written once
+            FeatureRec F = null;
+            Ent E = null;
+            TestApp.Run(() => layer.getFeature(-1, out F, out E));
+            Show(layer, F, E, false);
+            Assert.Equal("see valve 3/4 @ curb", TestApp.Run(() => Note().Text));
+            Press(page, "View Log Sheet");
+            Press(page, "Add New Entry");
+            TestApp.Run(() => EntryAfter(page, "Depth").Text = "3ft");
+            Press(page, "Add Entry");
+            Press(page, "View Log Sheet");
+            Assert.True(TestApp.Run(() => HasLabel(page, "3ft")));
+            Press(page, "Close");
+            TapImage(page, "btnApply.png");
+
+            string[] j = Edits(layer, -1);
+            Assert.Matches("^Notes:\\{\\+\\}[^\r\n]*\r\nsee valve 3/4 @ curb$", j[0]);
+            Assert.Equal("Sheet:{+}[[\"3ft\",\"\"]]", j[1]);
+        }
+
+        [Fact]
+        public void FieldThatFailsToBuild_LeavesAFormThatStillCloses()
+        {
+            MainPage page = TestApp.Start();
+            Layer layer = null;
+            TestApp.Run(() => layer = NewLayer("tester", Fld(1, "Sheet", "LOGSHEET", "Depth,Note"), Fld(2, "Name", "TEXT")));
+            // a log sheet value that is not JSON
+            Show(layer, Rec("12", "[broken", "Pole 7"), new PointEnt(45, -75), false);
+
+            Assert.True(TestApp.Run(() => HasLabel(page, "Poles")));
+            TapImage(page, "btnClose.png");
+            Assert.False(TestApp.Run(() => HasLabel(page, "Poles")));
         }
     }
 }

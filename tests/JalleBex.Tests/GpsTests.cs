@@ -72,6 +72,11 @@ namespace JalleBex.Tests
             Assert.Equal("0.8", gps.hdop);
             Assert.Equal("RTK", gps.qualityOfFix);
 
+            // an empty line or a fragment is not a sentence
+            gps.processPacket("", st);
+            gps.processPacket("$GN", st);
+            Assert.Equal(45.5, gps.lat, 7);
+
             // an invalid GGA and a void RMC change the quality only
             gps.processPacket(Gga(46, -123, 0), st);
             Assert.Equal("Fix not valid", gps.qualityOfFix);

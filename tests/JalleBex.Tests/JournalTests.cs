@@ -54,6 +54,7 @@ namespace JalleBex.Tests
             FieldDef kinds = (FieldDef)TestLayer.Build().layers[0].m_fieldLayout[2];
             Assert.Equal("MULTIPICK", kinds.type);
             Assert.Equal(new[] { "Gas", "Water", "Power" }, kinds.pickList);
+            Assert.Contains(",\"pick\":[\"Gas\",\"Water\",\"Power\"],", kinds.getJson());
         }
     }
 }

@@ -72,6 +72,27 @@ namespace JalleBex.Tests
         }
 
         [Fact]
+        public void ZoomToBox_ShowsAGpsFixBoxWholeAtItsZoom()
+        {
+            // the box the GPS zooms to on a fix: zoom 18 around the fix
+            LatLonBox box = new LatLonBox(40.015, -105.27, 18);
+            MapView view = new MapView(75);
+            view.SetDeviceSize(800, 900);
+            view.ZoomTo(box, false);
+            Assert.InRange(MapView.CalculateZoomPerScale(view.yscale), 17, 18);
+            Assert.True(view.GetExtents().Contains(box.min) && view.GetExtents().Contains(box.max));
+
+            // in portrait with room for the feature form, the box lies in the top 40% left free
+            view.SetDeviceSize(800, 1200);
+            view.ZoomTo(box, true);
+            int x, top, bottom;
+            view.scale(box.max.lon, box.max.lat, out x, out top);
+            view.scale(box.min.lon, box.min.lat, out x, out bottom);
+            Assert.InRange(top, 0, 480);
+            Assert.InRange(bottom, 0, 480);
+        }
+
+        [Fact]
         public void TapOnFeature_ShowsItsFormWithValues()
         {
             MainPage page = StartSignedIn(SampleData.MapId);
@@ -146,12 +167,25 @@ namespace JalleBex.Tests
                 TapImage(page, "btnMarkPoint80.png");
                 TapImage(page, "btnAdd.png");
             }
+            // once marking began, Done and the change-layer button are both there to tap
+            TestApp.Run(() => Assert.NotEqual(AbsoluteLayout.GetLayoutBounds(Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == "btnDone.png")),
+                AbsoluteLayout.GetLayoutBounds(Find<MR.Gestures.Image>(page, i => (i.Source as FileImageSource)?.File == "btnChgLayer.png"))));
             TapImage(page, "btnDone.png");
 
             Assert.Equal(2, Journal(SampleData.PointLid).FindAll(l => l.StartsWith("NEW_FTR=")).Count);
             string line = Assert.Single(Journal(SampleData.LineLid));
             Assert.StartsWith("NEW_FTR=", line);
             Assert.Contains(US + "_geom_:P", line);
+
+            // closing the tool while the last point's form is open saves that point in the line too
+            foreach (double lat in new[] { 40.0120, 40.0130 })
+            {
+                Fix(page, lat, -105.2760);
+                TapImage(page, "btnMarkPoint80.png");
+            }
+            Press(page, "X");
+            Assert.Equal(4, Journal(SampleData.PointLid).FindAll(l => l.StartsWith("NEW_FTR=")).Count);
+            Assert.Contains(Journal(SampleData.LineLid), l => l.Contains(US + "_geom_:P-2:40.0120000 -105.2760000,40.0130000 -105.2760000"));
         }
 
         [Fact]
@@ -163,6 +197,15 @@ namespace JalleBex.Tests
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
             TapAt(page, V1Lat, V1Lon);
 
+            // a pick or a photo that fails attaches nothing and leaves the app running
+            string missing = Path.Combine(TestApp.DataDir, "gone.jpg");
+            Assert.Equal("", Failed(() =>
+            {
+                Dialogs.Answer(missing);
+                Press(page, "Add File");
+                Dialogs.Answer(missing);
+                Press(page, "Take Pic");
+            }));
             Dialogs.Answer(photo);
             Press(page, "Add File");
             Dialogs.Answer(photo);
@@ -185,6 +228,26 @@ namespace JalleBex.Tests
             Press(page, "1 Attachments");
             Assert.Equal("open " + NoServer + "/doc.ashx?id=1&n=site.jpg", Printed(() =>
                 TestApp.Run(() => Find<MR.Gestures.Image>(page, i => i.Source is UriImageSource || (i.Source as FileImageSource)?.File == "document.png").RaiseTapped())));
+        }
+
+        /// <summary>
+        /// What the UI thread reports as failed while the action runs.
+        /// </summary>
+        static string Failed(Action action)
+        {
+            StringWriter failed = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(failed);
+            try
+            {
+                action();
+                Idle();
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            return failed.ToString().Trim();
         }
 
         static string Printed(Action action)

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.IO.Compression;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Networking;
 using NorvoRo;
@@ -64,6 +66,35 @@ namespace JalleBex.Tests
             Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page.m_view, V1Lat, V1Lon));           // valve V-1 (Open)
             Assert.Equal(SKColor.Parse("b0a090"), PixelAt(bmp, page.m_view, EmptyLat, EmptyLon));           // street tile ground
             Assert.Equal(SKColor.Parse("f0f0f0"), PixelAt(bmp, page.m_view, 40.0140, -105.2760));           // 1st St
+
+            // a street tile with a few stray bytes at its end, as a download cut short leaves it
+            string street = Path.Combine(TestApp.DataDir, "OSM", SampleData.OsmTileName(0.3, 39.9, -105.3));
+            File.AppendAllText(street, "P\u0007");
+            bmp = PaintMap(page);
+            Assert.Equal(SKColor.Parse("f0f0f0"), PixelAt(bmp, page.m_view, 40.0140, -105.2760));
+            Assert.Equal(new SKColor(0x00, 0xa0, 0x00), PixelAt(bmp, page.m_view, V1Lat, V1Lon));
+
+            // every street tile of a wide view is listed, the last column too
+            LatLonBox wide = new LatLonBox(10.0, -179.95, 10.1, -179.35);
+            ArrayList missing = new OSM().getMissingTilesNear(wide, MapView.CalculateScalePerZoom(16));
+            Assert.Equal(new[] { -180.0, -179.7, -179.4 }, missing.Cast<MissingTile>().Where(t => t.size < 1).Select(t => Math.Round(t.lon, 1)));
+        }
+
+        [Fact]
+        public void Unzip_CreatesTheFoldersOfTheArchive()
+        {
+            string dir = TestApp.NewDataDir();
+            string zip = Path.Combine(dir, "layer.zip");
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                z.CreateEntry("imagery/");
+                using (StreamWriter w = new StreamWriter(z.CreateEntry("imagery/17/tile.txt").Open()))
+                    w.Write("tile");
+            }
+
+            Assert.True(Tools.Unzip(zip, Path.Combine(dir, "L5")));
+            Assert.True(Directory.Exists(Path.Combine(dir, "L5", "imagery")));
+            Assert.Equal("tile", File.ReadAllText(Path.Combine(dir, "L5", "imagery", "17", "tile.txt")));
         }
 
         [Fact]

@@ -233,8 +233,8 @@ namespace JalleBex
                 progress.WidthRequest = 250;
                 AbsoluteLayout.SetLayoutBounds(progress, new Rect(x, 5, -1, -1));
                 m_bar.Children.Add(progress);
-                // Only 50 is added, so the Cancel button is placed partly over the 250-wide label.
-                x = x + 50;
+                // The Cancel button goes right of the 250-wide label.
+                x = x + 250;
 
                 Button cancel = new Button();
                 cancel.Text = "Cancel" ;
@@ -251,6 +251,8 @@ namespace JalleBex
 
                 m_mainPage.positionToolbarForm();
 
+                // A cancel tapped during the last tile of an earlier download is not carried over.
+                m_cacheCanceled = false;
                 int completedFiles = 0;
 
 
