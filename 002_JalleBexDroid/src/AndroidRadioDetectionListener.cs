@@ -67,13 +67,17 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
     public async Task<bool> StartLocator(string deviceName)
     {
         m_latestInstance++;
-        // Only signals a previous loop and does not wait for it to end.
+        // Signals a previous loop, and below waits up to 6 s for it to end.
         Stop(false);
         // "none", in any case, means no device has been chosen.
         if (string.IsNullOrEmpty(deviceName) || deviceName.ToLower() == "none")
         {
             SetStatus("No device setup yet", -1);
             return false;
+        }
+        for (int i = 0; i < 60 && m_running; i++)
+        {
+            await Task.Delay(100);
         }
         if (m_running)
         {
@@ -155,6 +159,7 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
                         if (serverSocket == null)
                         {
                             SetStatus("RD3 ServerSocket listener failed to start", -1);
+                            m_running = false;
                             return;
                         }
                     }
@@ -302,6 +307,7 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
         catch (Exception err)
         {
             SetStatus("RD3 Listener Error at step " +step.ToString() + ":" + err.Message, -1);
+            socket?.Close();
         }
         if (serverSocket != null)
         {
@@ -326,6 +332,8 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
         };
 
         player.SetDataSource(fd.FileDescriptor, fd.StartOffset, fd.Length);
+        fd.Close();
+        player.Completion += (s, e) => player.Release();
         player.Prepare();
 
     }

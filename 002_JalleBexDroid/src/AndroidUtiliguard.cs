@@ -265,7 +265,7 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
                     while (true)
                     {
                         int i = scanFor(buf, '\n', total);
-                        if (i <= 0)
+                        if (i < 0)
                         {
                             break;
                         }
@@ -275,7 +275,7 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
                             packet = packet.Substring(0, packet.Length - 1);
                         }
                         MainPage.log("Packet= [" + packet + "]");
-                        processPacket(packet);
+                        await processPacket(packet);
                         // Skips the '\n' as well. For example, "OK\r\nAB" with total 6 finds i =
                         // 2, sends "OK", and keeps "AB" with total 2.
                         i++;
@@ -325,7 +325,7 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
                     socket.Dispose();
                     socket = null;
                 }
-                m_device.Dispose();
+                m_device?.Dispose();
                 m_device = null;
                 handshakeTimeout = DateTime.Now.AddSeconds(15);
             }
@@ -565,9 +565,10 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
     }
     /// <summary>
     /// Handshake replies are consumed by step. Only after logon are '$' lines routed to the GPS
-    /// controller and '#' lines to the locator. Lines that match neither are dropped.
+    /// controller and '#' lines to the locator. Lines that match neither are dropped. A failed
+    /// write reaches the loop, which reconnects.
     /// </summary>
-    private async void processPacket(String packet)
+    private async Task processPacket(String packet)
     {
         if (m_nextStep == 1)
         {
@@ -608,7 +609,7 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
             else
             {
                 SetStatus("Could not connect", -1);
-                Stop(true);
+                Stop(false);
             }
         }
         else if (packet.StartsWith("$") && doGps && m_state != null)
@@ -708,6 +709,8 @@ public class AndroidUtiliguard : iUtiliguard, BtGpsDevice, iLocator
         };
 
         player.SetDataSource(fd.FileDescriptor, fd.StartOffset, fd.Length);
+        fd.Close();
+        player.Completion += (s, e) => player.Release();
         player.Prepare();
 
     }

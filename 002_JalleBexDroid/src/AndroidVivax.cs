@@ -203,7 +203,7 @@ public class AndroidVivax : iVivax, iLocator
 					while (true)
 					{   // look for EOL
 						index = scanFor(buf, '\n', bytesLeft);
-						if (index <= 0)
+						if (index < 0)
 						{
 							break;
 						}
@@ -271,9 +271,9 @@ public class AndroidVivax : iVivax, iLocator
 					m_gps3Timestamp = DateTime.MaxValue;
 				}
 				// A lone LOC3 line is sent after waiting 1 to 2 seconds for a partner, but only
-				// when no GPS3 line is held.
+				// when no GPS3 line under 1 second old is held.
 				if (!String.IsNullOrEmpty(m_loc3Packet) && DateTime.Now > m_loc3Timestamp.AddSeconds(1)
-					&& DateTime.Now < m_loc3Timestamp.AddSeconds(2) && String.IsNullOrEmpty(m_gps3Packet))
+					&& DateTime.Now < m_loc3Timestamp.AddSeconds(2) && (String.IsNullOrEmpty(m_gps3Packet) || DateTime.Now > m_gps3Timestamp.AddSeconds(1)))
 				{
 					MainPage.log("Loc3Packet= [" + m_loc3Packet + "]");
 					processPacket(m_loc3Packet);
@@ -293,9 +293,9 @@ public class AndroidVivax : iVivax, iLocator
 			}
 			catch (Exception ex)
 			{
-				// Any exception ends the loop. The error status is set after "Stopped", so it is
-				// the one left showing.
-				StopLocator();
+				// Any exception ends the loop, without waiting here for the loop to end. The error
+				// status is the one left showing.
+				Stop(wait: false);
 				SetStatus(" BtError: " + ex.Message + " Step: " + step.ToString(), -1);
 			}
 
@@ -367,7 +367,8 @@ public class AndroidVivax : iVivax, iLocator
 			{
 				return false;
 			}
-			await socket.ConnectAsync();
+			// A locator that is off or out of range fails this attempt; the loop retries in 5 s.
+			try { await socket.ConnectAsync(); } catch (Exception) { }
 		}
 		if (m_device != null && socket != null && socket.IsConnected)
 		{
@@ -456,6 +457,8 @@ public class AndroidVivax : iVivax, iLocator
 			player.Start();
 		};
 		player.SetDataSource(openFd.FileDescriptor, openFd.StartOffset, openFd.Length);
+		openFd.Close();
+		player.Completion += (s, e) => player.Release();
 		player.Prepare();
 	}
 	DateTime m_packetTimeout = DateTime.MaxValue;

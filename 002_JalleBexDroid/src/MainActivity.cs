@@ -65,7 +65,7 @@ namespace JalleBex.Droid
                 return s;
             }
 
-            s.total = Android.OS.Environment.RootDirectory.TotalSpace;
+            s.total = Android.OS.Environment.ExternalStorageDirectory.TotalSpace;
             s.available = Android.OS.Environment.ExternalStorageDirectory.UsableSpace;
             s.used = s.total - s.available;
 
@@ -283,7 +283,8 @@ namespace JalleBex.Droid
 
         public void Stop()
         {
-            if (m_stopped)
+            // A provider that was disabled is marked stopped, but its listener still goes.
+            if (locMan == null)
             {
                 return;
             }

@@ -123,11 +123,16 @@ namespace Android.Content.Res
 {
     public class AssetFileDescriptor : Java.Lang.Object
     {
+        readonly Stream m_stream;
+
         internal AssetFileDescriptor(Stream stream)
         {
+            m_stream = stream;
             FileDescriptor = new Java.IO.FileDescriptor(stream);
             Length = stream.Length;
         }
+
+        public void Close() => m_stream.Dispose();
 
         public Java.IO.FileDescriptor FileDescriptor { get; }
 

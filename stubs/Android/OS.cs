@@ -148,6 +148,8 @@ namespace Android.Media
     {
         public event EventHandler Prepared;
 
+        public event EventHandler Completion;
+
         public void SetDataSource(Java.IO.FileDescriptor fd, long offset, long length)
         {
         }
@@ -157,7 +159,15 @@ namespace Android.Media
             Prepared?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Plays nothing, so playback completes at once.
+        /// </summary>
         public void Start()
+        {
+            Completion?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Release()
         {
         }
     }

@@ -300,7 +300,7 @@ namespace JalleBex.Tests
     /// </summary>
     public sealed class BtDevice : IDisposable
     {
-        readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
+        TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
         readonly int m_port;
         TcpClient m_client;
         StreamReader m_reader;
@@ -339,6 +339,24 @@ namespace JalleBex.Tests
             m_client = client;
             m_client.ReceiveTimeout = 10000;
             m_reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+        }
+
+        /// <summary>
+        /// Switches on a device the app connects to that was paired switched off (appListens).
+        /// </summary>
+        public void SwitchOn()
+        {
+            m_listener = new TcpListener(IPAddress.Loopback, m_port);
+            m_listener.Start();
+        }
+
+        /// <summary>
+        /// The link breaks at once, as when the device goes out of range.
+        /// </summary>
+        public void Drop()
+        {
+            m_client.LingerState = new LingerOption(true, 0);
+            m_client.Close();
         }
 
         public void Send(string text) => m_client.GetStream().Write(Encoding.ASCII.GetBytes(text));
