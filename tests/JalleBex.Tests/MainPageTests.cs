@@ -233,28 +233,17 @@ namespace JalleBex.Tests
         /// <summary>
         /// What the UI thread reports as failed while the action runs.
         /// </summary>
-        static string Failed(Action action)
-        {
-            StringWriter failed = new StringWriter();
-            TextWriter error = Console.Error;
-            Console.SetError(failed);
-            try
-            {
-                action();
-                Idle();
-            }
-            finally
-            {
-                Console.SetError(error);
-            }
-            return failed.ToString().Trim();
-        }
+        static string Failed(Action action) => Captured(action, Console.Error, Console.SetError);
 
-        static string Printed(Action action)
+        static string Printed(Action action) => Captured(action, Console.Out, Console.SetOut);
+
+        /// <summary>
+        /// What is written to the console stream that redirect sets while the action runs.
+        /// </summary>
+        static string Captured(Action action, TextWriter original, Action<TextWriter> redirect)
         {
-            StringWriter printed = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(printed);
+            StringWriter captured = new StringWriter();
+            redirect(captured);
             try
             {
                 action();
@@ -262,9 +251,9 @@ namespace JalleBex.Tests
             }
             finally
             {
-                Console.SetOut(console);
+                redirect(original);
             }
-            return printed.ToString().Trim();
+            return captured.ToString().Trim();
         }
 
         [Fact]
