@@ -311,7 +311,7 @@ namespace JalleBex.Droid
             if (location.HasAltitude) {
                 // Metres to feet. For example, 100 m / 0.3048 = 328.08 ft. Accuracy below stays in
                 // metres.
-                elev = location.Altitude / 0.3048;
+                elev = location.Altitude / Geom.metersPerFoot;
             } else {
                 elev = 0;
             }
@@ -364,7 +364,7 @@ namespace JalleBex.Droid
                         // in the metadata. This is skipped only if "receiverModel" = "GNSS Master"
                         // came earlier in the key order.
                         if (key == "mslHeight" && !isEr90x) {
-                            elev = Tools.atof(strValue) / 0.3048;
+                            elev = Tools.atof(strValue) / Geom.metersPerFoot;
                             prefix = "*";
                         }
                         // Status codes 2, 4 and 5 map to DIF, RTK and Float. Any other value is

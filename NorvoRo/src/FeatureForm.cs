@@ -411,7 +411,7 @@ namespace NorvoRo
                             gpsFtrFontEdits.Add( new FormEdit( "GPS Elevation", mainPage.m_gps.elev.ToString("0.00") ) );
                                 // Divides by 0.3048 to express metres in feet, e.g. 3.048 m
                                 // becomes 10.00.
-                                double Meters_Feet = mainPage.m_gps.uncertainty / 0.3048;
+                                double Meters_Feet = mainPage.m_gps.uncertainty / Geom.metersPerFoot;
                             gpsFtrFontEdits.Add( new FormEdit( "GPS Uncertainty", Meters_Feet.ToString("0.00")));
                             gpsFtrFontEdits.Add( new FormEdit( "GPS Time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
                             gpsFtrFontEdits.Add( new FormEdit( "GPS Data", mainPage.m_gps.metadata ));

@@ -1222,7 +1222,7 @@ namespace NorvoRo
 					{
 						gpsSource.Text = NONE;
 					}
-					double accuracyFt = uncertainty / 0.3048;
+					double accuracyFt = uncertainty / Geom.metersPerFoot;
 					m_statusLabel.Text =
 						"Time: " + timeOfFix.ToString("HH:mm:ss") + "\r\n" +
 						"Quality: " + this.qualityOfFix + "\r\n" +
@@ -1338,7 +1338,7 @@ namespace NorvoRo
 			{
 				// Location altitude is in metres and is converted to feet. The pole height is not
 				// subtracted on this path.
-				elev = (double)e.Location.Altitude.Value / .3048;
+				elev = (double)e.Location.Altitude.Value / Geom.metersPerFoot;
 			}
 			else
 			{
@@ -1616,7 +1616,7 @@ namespace NorvoRo
 					// Field 9 is antenna altitude in metres, converted to feet; setElevation then
 					// subtracts the pole height. Example: 100 m / 0.3048 = 328.08 ft, minus a 6.5
 					// ft pole gives 321.58 ft.
-					setElevation(Tools.atof(packetSplitted[9]) / 0.3048);
+					setElevation(Tools.atof(packetSplitted[9]) / Geom.metersPerFoot);
 					this.timeOfFix = DateTime.Now;
 					nmeaState.m_positionUpdate = timeOfFix;
 					nmeaState.m_positionSentence = sentence;

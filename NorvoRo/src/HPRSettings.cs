@@ -98,7 +98,7 @@ namespace NorvoRo
                 }
 
                 // Set default values if none
-                if (string.IsNullOrEmpty(returnValue.gpsSource)) { returnValue.gpsSource = "GPS Off"; }
+                if (string.IsNullOrEmpty(returnValue.gpsSource)) { returnValue.gpsSource = GpsController.NONE; }
                 if (string.IsNullOrEmpty(returnValue.gpsDatum)) { returnValue.gpsDatum = "WGS84"; }
                 if (string.IsNullOrEmpty(returnValue.domain)) { returnValue.domain = dmApi.m_defaultDomain; }
                 // V1.7 add ntrip servers list

@@ -404,7 +404,7 @@ namespace NorvoRo
                 TraceBar.addValueToField(m_gps.rawLat.ToString("0.0000000"), vals, layer, "GPS Latitude", "Latitude");
                 TraceBar.addValueToField(m_gps.rawLon.ToString("0.0000000"), vals, layer, "GPS Longitude", "Longitude");
                 TraceBar.addValueToField(m_gps.elev.ToString("0.00") + "ft", vals, layer, "GPS Elevation", "Elevation");
-                TraceBar.addValueToField((m_gps.uncertainty / 0.3048).ToString("0.00") + "ft", vals, layer, "GPS Uncertainty", "GPS Accuracy");
+                TraceBar.addValueToField((m_gps.uncertainty / Geom.metersPerFoot).ToString("0.00") + "ft", vals, layer, "GPS Uncertainty", "GPS Accuracy");
                 TraceBar.addValueToField(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), vals, layer, "GPS Time", null);
                 TraceBar.addValueToField(m_gps.metadata, vals, layer, "GPS Data", null);
                 rec.ftrData = layer.buildFtrData(vals);

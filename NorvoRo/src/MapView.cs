@@ -353,7 +353,7 @@ namespace NorvoRo
             for (int i = 20; i > zoom; i--)
                 wWorld = 2 * wWorld;
 
-            fpp = wWorld / 111228.92004682551;
+            fpp = wWorld / Geom.metersPerLat;
 
             return (double)256 / fpp;
         }

@@ -235,7 +235,7 @@ namespace NorvoRo
 			string s = "GPGGA," + DateTime.UtcNow.ToString("HHmmss.00", CultureInfo.InvariantCulture) + "," +
 				nmeaCoord(gps.rawLat, 2) + "," + (gps.rawLat < 0 ? "S" : "N") + "," +
 				nmeaCoord(gps.rawLon, 3) + "," + (gps.rawLon < 0 ? "W" : "E") + "," +
-				"1,08," + gps.hdop + "," + (gps.elev * 0.3048).ToString("0.0", CultureInfo.InvariantCulture) + ",M,0.0,M,,";
+				"1,08," + gps.hdop + "," + (gps.elev * Geom.metersPerFoot).ToString("0.0", CultureInfo.InvariantCulture) + ",M,0.0,M,,";
 			int checksum = 0;
 			foreach (char c in s)
 			{

@@ -262,7 +262,7 @@ namespace NorvoRo
                 if (m_mainPage.m_gps.hasFix(5, 50) && !m_lastMarkedPoint.isEmpty())
                 {
                     double dist = Geom.getDistance(m_lastMarkedPoint.lat, m_lastMarkedPoint.lon, m_mainPage.m_gps.lat, m_mainPage.m_gps.lon);
-                    dist /= 0.3048; // feet
+                    dist /= Geom.metersPerFoot; // feet
                     int count = m_pts.Count + 1;
                     m_distLabel.Text = " Dist= " + dist.ToString("0") + " ft (" + count.ToString() + ")";
                 }
@@ -550,7 +550,7 @@ namespace NorvoRo
                 // keeps its identity.
                 m_lastMarkedPoint.lat = lat; m_lastMarkedPoint.lon = lon;
                 // Uncertainty converted to feet, for example 1.524 m becomes "5.00ft".
-                double eps = m_mainPage.m_gps.uncertainty / 0.3048; // feet
+                double eps = m_mainPage.m_gps.uncertainty / Geom.metersPerFoot; // feet
                 Ent E = new PointEnt(lat, lon);
                 FeatureRec featRec = new FeatureRec();
                 i = 3;
