@@ -232,7 +232,7 @@ public class AndroidRadioDetectionListener : iRadioDetection, iLocator
                         count = socket.InputStream.Read(buf, offset, count);
                     }
                     redCount += count;
-                    n = ((int)offset) + count;
+                    n = offset + count;
                     step = 68;
                     while (true)
                     {

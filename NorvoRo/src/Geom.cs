@@ -74,7 +74,7 @@ namespace NorvoRo
 			dtmp = wpt.y * Math.Pow(2, Zoom) / 256;
 			TileY = (int)dtmp;
 			int y = (int)((dtmp - TileY) * 256);
-			spt = new SPoint((int)(x), (int)(y));
+			spt = new SPoint(x, y);
 			return true;
 		}
 

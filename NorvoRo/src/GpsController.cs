@@ -1338,7 +1338,7 @@ namespace NorvoRo
 			{
 				// Location altitude is in metres and is converted to feet. The pole height is not
 				// subtracted on this path.
-				elev = (double)e.Location.Altitude.Value / Geom.metersPerFoot;
+				elev = e.Location.Altitude.Value / Geom.metersPerFoot;
 			}
 			else
 			{
@@ -1346,7 +1346,7 @@ namespace NorvoRo
 			}
 			if (e.Location.Accuracy.HasValue)
 			{
-				uncertainty = (double)e.Location.Accuracy.Value;
+				uncertainty = e.Location.Accuracy.Value;
 			}
 			else
 			{

@@ -147,7 +147,7 @@ namespace NorvoRo
 
         public BinaryReader openTileReader(TileEntry t)
         {
-            string fname = Path.Combine(m_dir, (string)t.file + ".vt");
+            string fname = Path.Combine(m_dir, t.file + ".vt");
             FileStream f = null;
 
             if (!File.Exists(fname))
@@ -228,7 +228,7 @@ namespace NorvoRo
                 {
                     caseFillCls = new string[cls.fillCls.items.Length];
                     for (j = 0; j < cls.fillCls.items.Length; ++j)
-                        caseFillCls[j] = ((string)cls.fillCls.items[j].v).ToUpper();
+                        caseFillCls[j] = cls.fillCls.items[j].v.ToUpper();
                 }
                 if (cls.fillCls.type == "R") // RANGE class
                     isRngFill = true;
@@ -248,7 +248,7 @@ namespace NorvoRo
                 {
                     caseLineColorCls = new string[cls.lineColorCls.items.Length];
                     for (j = 0; j < cls.lineColorCls.items.Length; ++j)
-                        caseLineColorCls[j] = ((string)cls.lineColorCls.items[j].v).ToUpper();
+                        caseLineColorCls[j] = cls.lineColorCls.items[j].v.ToUpper();
                 }
                 if (cls.lineColorCls.type == "R") // RANGE class
                     isRngLine = true;
@@ -259,7 +259,7 @@ namespace NorvoRo
                 lineStyleFieldIndex = getFieldIndex(cls.lineStyleCls.field);
                 caseLineStyleCls = new string[cls.lineStyleCls.items.Length];
                 for (j = 0; j < cls.lineStyleCls.items.Length; ++j)
-                    caseLineStyleCls[j] = ((string)cls.lineStyleCls.items[j].v).ToUpper();
+                    caseLineStyleCls[j] = cls.lineStyleCls.items[j].v.ToUpper();
             }
 
             r = openFtrDataReader();
@@ -344,7 +344,7 @@ namespace NorvoRo
                             stringVal = "";
                         for (j = 0; j < cls.fillCls.items.Length; ++j)
                         {
-                            if (stringVal == (string)caseFillCls[j])
+                            if (stringVal == caseFillCls[j])
                             {
                                 fillIndex = j;
                                 break;
@@ -408,7 +408,7 @@ namespace NorvoRo
                             stringVal = "";
                         for (j = 0; j < cls.lineColorCls.items.Length; ++j)
                         {
-                            if (stringVal == (string)caseLineColorCls[j])
+                            if (stringVal == caseLineColorCls[j])
                             {
                                 lineColorIndex = j;
                                 break;
@@ -429,7 +429,7 @@ namespace NorvoRo
                         stringVal = "";
                     for (j = 0; j < cls.lineStyleCls.items.Length; ++j)
                     {
-                        if (stringVal == (string)caseLineStyleCls[j])
+                        if (stringVal == caseLineStyleCls[j])
                         {
                             lineStyleIndex = j;
                             break;
@@ -611,7 +611,7 @@ namespace NorvoRo
                 default:
                     // must be a deleted poly, need to skip it
                     e = new NullEnt();
-                    t = (char)r.ReadChar();
+                    t = r.ReadChar();
                     int len = r.ReadInt32();
                     // The stored length counts the 5-byte type and length header, which is already
                     // consumed.
@@ -640,7 +640,7 @@ namespace NorvoRo
                 r.BaseStream.Position = f.offset + 21;
                 stringVals = r.ReadString().Split(sep);
                 if (stringVals.Length > fieldIndex)
-                    labels.Add(new FidValPair(f.ftrId, (string)stringVals[fieldIndex]));
+                    labels.Add(new FidValPair(f.ftrId, stringVals[fieldIndex]));
                 // Collection stops at maxCount values; features past it get no label.
                 if (labels.Count >= maxCount)
                     break;
@@ -798,7 +798,7 @@ namespace NorvoRo
                         t = (TileEntry)m_tileIndex[ti];
                         if (!t.getFullExtents().Overlaps(extents))
                             continue;
-                        data = File.ReadAllBytes(Path.Combine(m_dir, (string)t.file + ".vt"));
+                        data = File.ReadAllBytes(Path.Combine(m_dir, t.file + ".vt"));
                         if (data == null || data.Length == 0)
                             continue;
                         length = data.Length;
@@ -973,7 +973,7 @@ namespace NorvoRo
                                                 // ext is half the segment length in pixels. The
                                                 // arrow head is drawn only when that half exceeds 15
                                                 // px; shorter segments are drawn plain.
-                                                ext = (int)Math.Sqrt((double)(((double)(x - p0.X) * (double)(x - p0.X)) + ((double)(y - p0.Y) * (double)(y - p0.Y))));
+                                                ext = (int)Math.Sqrt(((double)(x - p0.X) * (double)(x - p0.X)) + ((double)(y - p0.Y) * (double)(y - p0.Y)));
                                                 if (ext > 15)
                                                     drawArrow(canvas, pen, p1, p0, x, y, ext, (float)view.scaleFactor);
                                                 else
@@ -2144,7 +2144,7 @@ namespace NorvoRo
 
             while (r.BaseStream.Position < r.BaseStream.Length)
             {
-                src = (string)r.ReadString();
+                src = r.ReadString();
                 if (src == null)
                     break;
                 // Reading stops at the first entry without the "FLD:" prefix; later entries are
@@ -2308,7 +2308,7 @@ namespace NorvoRo
                 {
                     // Values of hidden fields are not carried over from the base record.
                     if (((FieldDef)m_fieldLayout[i]).displayOrder >= 0)
-                        stringVal[i] = (string)bvals[i];
+                        stringVal[i] = bvals[i];
                     else
                         stringVal[i] = "";
                 }
@@ -2329,7 +2329,7 @@ namespace NorvoRo
                     if (index > 0)
                     {
                         if (((FieldDef)m_fieldLayout[index]).type != FieldTypes.AUTOINC.ToString())
-                            stringVal[index] = (string)value;
+                            stringVal[index] = value;
                     }
                 }
             }
@@ -2406,7 +2406,7 @@ namespace NorvoRo
             }
             values[fieldIndex] = val;
 
-            ftrData = (string)values[0];
+            ftrData = values[0];
             for (int i = 1; i < values.Length; ++i)
             {
                 gt = (char)0x1f;

@@ -667,39 +667,39 @@ namespace NorvoRo
         {
             int n = layer.m_fieldLayout.Count;
             if (addGps && (layer.getFieldIndex("GPS Latitude") < 0) && (layer.getFieldIndex("Latitude") < 0))
-                layer.addNewField(new FieldDef("GPS Latitude", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Latitude", "TEXT", 20, 0), true);
             if (addGps && (layer.getFieldIndex("GPS Longitude") < 0) && (layer.getFieldIndex("Longitude") < 0))
-                layer.addNewField(new FieldDef("GPS Longitude", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Longitude", "TEXT", 20, 0), true);
             if (addGps && (layer.getFieldIndex("GPS Elevation") < 0) && (layer.getFieldIndex("Elevation") < 0))
-                layer.addNewField(new FieldDef("GPS Elevation", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Elevation", "TEXT", 20, 0), true);
             if (addGps && (layer.getFieldIndex("GPS Uncertainty") < 0) && (layer.getFieldIndex("GPS Accuracy") < 0))
-                layer.addNewField(new FieldDef("GPS Uncertainty", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Uncertainty", "TEXT", 20, 0), true);
             if (addGps && (layer.getFieldIndex("GPS Time") < 0))
-                layer.addNewField(new FieldDef("GPS Time", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Time", "TEXT", 20, 0), true);
             if (addGps && (layer.getFieldIndex("GPS Data") < 0))
-                layer.addNewField(new FieldDef("GPS Data", "TEXT", (int)80, (int)0), true);
+                layer.addNewField(new FieldDef("GPS Data", "TEXT", 80, 0), true);
 
             if (addRd && (layer.getFieldIndex("Locator Depth") < 0))
-                layer.addNewField(new FieldDef("Locator Depth", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("Locator Depth", "TEXT", 20, 0), true);
             if (addRd && (layer.getFieldIndex("Depth Units") < 0))
-                layer.addNewField(new FieldDef("Depth Units", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("Depth Units", "TEXT", 20, 0), true);
             if (addRd && (layer.getFieldIndex("Locator Current") < 0))
-                layer.addNewField(new FieldDef("Locator Current", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("Locator Current", "TEXT", 20, 0), true);
             if (addRd && (layer.getFieldIndex("Locator Frequency") < 0))
-                layer.addNewField(new FieldDef("Locator Frequency", "TEXT", (int)20, (int)0), true);
+                layer.addNewField(new FieldDef("Locator Frequency", "TEXT", 20, 0), true);
 
             if (addPcm)
             {
                 if ((layer.getFieldIndex("Log ID") < 0))
-                    layer.addNewField(new FieldDef("Log ID", "TEXT", (int)20, (int)0), true);
+                    layer.addNewField(new FieldDef("Log ID", "TEXT", 20, 0), true);
                 if ((layer.getFieldIndex("Fault Find Signal") < 0))
-                    layer.addNewField(new FieldDef("Fault Find Signal", "TEXT", (int)20, (int)0), true);
+                    layer.addNewField(new FieldDef("Fault Find Signal", "TEXT", 20, 0), true);
                 if ((layer.getFieldIndex("FF 4Hz Phase") < 0))
-                    layer.addNewField(new FieldDef("FF 4Hz Phase", "TEXT", (int)20, (int)0), true);
+                    layer.addNewField(new FieldDef("FF 4Hz Phase", "TEXT", 20, 0), true);
                 if ((layer.getFieldIndex("4Hz Current") < 0))
-                    layer.addNewField(new FieldDef("4Hz Current", "TEXT", (int)20, (int)0), true);
+                    layer.addNewField(new FieldDef("4Hz Current", "TEXT", 20, 0), true);
                 if ((layer.getFieldIndex("4Hz Phase") < 0))
-                    layer.addNewField(new FieldDef("4Hz Phase", "TEXT", (int)20, (int)0), true);
+                    layer.addNewField(new FieldDef("4Hz Phase", "TEXT", 20, 0), true);
             }
 
             if (layer.m_fieldLayout.Count > n)
