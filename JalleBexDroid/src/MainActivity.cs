@@ -512,8 +512,7 @@ namespace JalleBex.Droid
 
         public async Task<ArrayList> GetMFiPairedDevices()
         {
-            ArrayList a = new ArrayList();
-            return a;
+            return new ArrayList();
         }
         public bool IsRunning()
         {

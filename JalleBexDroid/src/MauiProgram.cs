@@ -33,8 +33,7 @@ public static class MauiProgram
 		DependencyService.Register<AndroidUtiliguard>();
 		DependencyService.Register<AndroidVivax>();
 
-		var x = builder.Build();
-		return x;
+		return builder.Build();
 	}
 
 	/// <summary>

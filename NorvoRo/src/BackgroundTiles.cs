@@ -234,10 +234,9 @@ namespace NorvoRo
                                 // If it is in pending urls, and pending urls are being refreshed, just continue.  Otherwise, queue it.
 
                                 bool alreadyPending = false;
-                                ArrayList queue = m_pendingUrls;
                                 // Draw calls can run at the same time, so the queue is checked and
                                 // changed under one lock.
-                                lock (queue)
+                                lock (m_pendingUrls)
                                 {
                                     // Iterate thru the queue to remove old requests > 15 seconds ago
                                     DateTime timeout = DateTime.Now.AddSeconds(-15);

@@ -97,8 +97,6 @@ namespace NorvoRo
             // A layer with no symbol draws a circle of size 6.
             if (cfg.symbol == null) cfg.symbol = "$c6";
 
-            bool af = true;
-
             // m_dir must be set before the loads below, which all read files from it. loadEdits
             // also creates m_hidFtrs, which Draw and hit testing rely on.
             m_dir = GetLayerDir(lid);
@@ -115,7 +113,7 @@ namespace NorvoRo
             //
             m_lockedFields = new Dictionary<string, string>();
 
-            m_ready = af;
+            m_ready = true;
 
             m_badUrls = new ArrayList();
             m_pendingUrls = new ArrayList();
@@ -674,7 +672,7 @@ namespace NorvoRo
             LatLonBox extents = view.GetExtents();
             bool symbolTriedAndFailed = false;
             int symbolSize = 0;
-            int index, lineType, ftrLineType;
+            int lineType, ftrLineType;
             int i;
             float[] dashPattern;
             float[] ftrDashPattern;
@@ -749,8 +747,7 @@ namespace NorvoRo
             {
                 if (cfg.labelMinZoom == null)
                     cfg.labelMinZoom = "0";
-                index = Tools.atoi(cfg.labelMinZoom);
-                scalePerZoom = MapView.CalculateScalePerZoom(index);
+                scalePerZoom = MapView.CalculateScalePerZoom(Tools.atoi(cfg.labelMinZoom));
                 if (view.yscale >= scalePerZoom)
                 {
                     if (cfg.labelHeight == 0)
@@ -2435,7 +2432,6 @@ namespace NorvoRo
             string[] split;
             int gidx;
             int fpos;
-            string tag;
 
             // The trailing comma stops fid -1 from matching -12 and similar.
             string tagline = "NEW_FTR=" + fid.ToString() + ",";
@@ -2451,9 +2447,7 @@ namespace NorvoRo
                         if (split.Length >= 2 && split[1].StartsWith("_geom_:"))
                         {
                             r.Close();
-                            tag = split[1].Substring(7);
-
-                            E = ParseEnt(tag);
+                            E = ParseEnt(split[1].Substring(7));
                             gidx = line.IndexOf("_geom_:");
                             fpos = line.IndexOf(usc, gidx);
                             F = new FeatureRec();
