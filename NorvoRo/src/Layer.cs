@@ -183,7 +183,7 @@ namespace NorvoRo
         {
             double[] ageFillClass = null;
             double[] ageLineColorClass = null;
-            double days;
+            double years;
             bool isRngFill = false;
             bool isRngLine = false;
             bool ageFill = false;
@@ -194,7 +194,7 @@ namespace NorvoRo
             int lineStyleFieldIndex = -1;
             int j;
             int start;
-            int length;
+            int end;
             string[] caseFillCls = null;
             string[] caseLineColorCls = null;
             string[] caseLineStyleCls = null;
@@ -289,12 +289,12 @@ namespace NorvoRo
                 {
                     if (ageFill)
                     {
-                        days = 999;
+                        years = 999;
                         if (fillFieldIndex < stringVals.Length && Tools.parseDateField(stringVals[fillFieldIndex], out creatDate))
                         {
                             duration = now - creatDate;
                             // The value is in years, not days. 730 days gives 2.0.
-                            days = duration.TotalDays / 365.0;
+                            years = duration.TotalDays / 365.0;
                         }
                         // This scans the thresholds from last to first and takes the first one the
                         // age reaches, so it assumes thresholds ascend. With items 0, 5 and 10, an
@@ -302,7 +302,7 @@ namespace NorvoRo
                         // falls into the highest class.
                         for (j = cls.fillCls.items.Length - 1; j >= 0; --j)
                         {
-                            if (days >= ageFillClass[j])
+                            if (years >= ageFillClass[j])
                             {
                                 fillIndex = j;
                                 break;
@@ -323,10 +323,10 @@ namespace NorvoRo
                             if (caseFillCls[j].Contains("-"))
                             {
                                 start = Tools.atoi(caseFillCls[j].Split('-')[0]);
-                                length = Tools.atoi(caseFillCls[j].Split('-')[1]);
+                                end = Tools.atoi(caseFillCls[j].Split('-')[1]);
 
                                 int inVal = Tools.atoi(stringVal);
-                                if (inVal >= start && inVal <= length)
+                                if (inVal >= start && inVal <= end)
                                 {
                                     fillIndex = j;
                                     break;
@@ -361,15 +361,15 @@ namespace NorvoRo
                 {
                     if (ageLine)
                     {
-                        days = 999;
+                        years = 999;
                         if (lineColorFieldIndex < stringVals.Length && Tools.parseDateField(stringVals[lineColorFieldIndex], out creatDate))
                         {
                             duration = now - creatDate;
-                            days = duration.TotalDays / 365.0;
+                            years = duration.TotalDays / 365.0;
                         }
                         for (j = cls.lineColorCls.items.Length - 1; j >= 0; --j)
                         {
-                            if (days >= ageLineColorClass[j])
+                            if (years >= ageLineColorClass[j])
                             {
                                 lineColorIndex = j;
                                 break;
@@ -387,10 +387,10 @@ namespace NorvoRo
                             if (caseLineColorCls[j].Contains("-"))
                             {
                                 start = Tools.atoi(caseLineColorCls[j].Split('-')[0]);
-                                length = Tools.atoi(caseLineColorCls[j].Split('-')[1]);
+                                end = Tools.atoi(caseLineColorCls[j].Split('-')[1]);
 
                                 int inVal = Tools.atoi(stringVal);
-                                if (inVal >= start && inVal <= length)
+                                if (inVal >= start && inVal <= end)
                                 {
                                     lineColorIndex = j;
                                     break;
@@ -1182,36 +1182,36 @@ namespace NorvoRo
 
             LatLonBox tileExtents = view.GetExtents();
 
-            int top, left, bottom, right;
+            int minTileX, minTileY, maxTileX, maxTileY;
             SPoint ptOut;
             LatLon ll;
             ll = new LatLon(tileExtents.max.lat, tileExtents.min.lon);
             // The top-left and bottom-right corners of the view give the inclusive tile row and
             // column ranges to draw.
-            Geom.WToZtp(Geom.LLToW(ll), fz, out top, out left, out ptOut);
+            Geom.WToZtp(Geom.LLToW(ll), fz, out minTileX, out minTileY, out ptOut);
             ll = new LatLon(tileExtents.min.lat, tileExtents.max.lon);
-            Geom.WToZtp(Geom.LLToW(ll), fz, out bottom, out right, out ptOut);
+            Geom.WToZtp(Geom.LLToW(ll), fz, out maxTileX, out maxTileY, out ptOut);
 
             bool isOn = CrossConnectivity.Current.IsConnected;
 
-            for (int y = top; y <= bottom; ++y)
+            for (int tileX = minTileX; tileX <= maxTileX; ++tileX)
             {
-                for (int x = left; x <= right; ++x)
+                for (int tileY = minTileY; tileY <= maxTileY; ++tileY)
                 {
 
                     // Tile Location determination of upper left
-                    ll = Geom.WToLL(Geom.ZtpToW(fz, y, x, 0, 0));
+                    ll = Geom.WToLL(Geom.ZtpToW(fz, tileX, tileY, 0, 0));
                     int xpIndex, ypIndex;
                     view.scale(ll, out xpIndex, out ypIndex);
 
                     // Tile Location determination of lower right
-                    ll = Geom.WToLL(Geom.ZtpToW(fz, y + 1, x + 1, 0, 0));
+                    ll = Geom.WToLL(Geom.ZtpToW(fz, tileX + 1, tileY + 1, 0, 0));
                     int xpaIndex, ypaIndex;
                     view.scale(ll, out xpaIndex, out ypaIndex);
 
                     try
                     {
-                        string fileName = this.getFileName(this.lid, tilesFolder, fz, y, x);
+                        string fileName = this.getFileName(this.lid, tilesFolder, fz, tileX, tileY);
                         if (!File.Exists(fileName))
                         {
                             if (isOn)
@@ -1219,7 +1219,7 @@ namespace NorvoRo
                                 this.openClient();
                                 string url;
 
-                                url = this.getTileUrl(this.cfg.baseurl, this.cfg.filename, fz, y, x);
+                                url = this.getTileUrl(this.cfg.baseurl, this.cfg.filename, fz, tileX, tileY);
                                 if (m_badUrls.Contains(url))
                                     continue;
                                 bool alreadyPending = false;
@@ -1260,49 +1260,49 @@ namespace NorvoRo
                                 // offline: draw part of a lower zoom tile instead
                                 int offx, offy;
                                 SKRect a, b;
-                                SKImage symbol;
-                                fileName = this.getFileName(this.lid, tilesFolder, fz - 1, y / 2, x / 2);
+                                SKImage tileImage;
+                                fileName = this.getFileName(this.lid, tilesFolder, fz - 1, tileX / 2, tileY / 2);
                                 if (File.Exists(fileName))
                                 {
                                     // Offline, a tile one zoom up covers this tile's 2x2 block.
                                     // The source is a 128-pixel quarter of a 256-pixel parent
                                     // image. For example, tile (5, 3) uses the quarter at offset
                                     // (128, 128) of parent (2, 1).
-                                    offx = (y % 2) * 128;
-                                    offy = (x % 2) * 128;
+                                    offx = (tileX % 2) * 128;
+                                    offy = (tileY % 2) * 128;
                                     a = new SKRect(offx, offy, offx + 128, offy + 128);
-                                    symbol = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
+                                    tileImage = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
                                     b = new SKRect(xpIndex, ypIndex, xpaIndex, ypaIndex);
-                                    canvas.DrawImage(symbol, a, b);
+                                    canvas.DrawImage(tileImage, a, b);
                                 }
                                 else
                                 {
-                                    fileName = this.getFileName(this.lid, tilesFolder, fz - 2, y / 4, x / 4);
+                                    fileName = this.getFileName(this.lid, tilesFolder, fz - 2, tileX / 4, tileY / 4);
                                     if (File.Exists(fileName))
                                     {
                                         // Two zoom levels up, the tile covers a 4x4 block, so a
                                         // 64-pixel sixteenth of the grandparent is used.
-                                        offx = (y % 4) * 64;
-                                        offy = (x % 4) * 64;
+                                        offx = (tileX % 4) * 64;
+                                        offy = (tileY % 4) * 64;
                                         a = new SKRect(offx, offy, offx + 64, offy + 64);
-                                        symbol = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
+                                        tileImage = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
                                         b = new SKRect(xpIndex, ypIndex, xpaIndex, ypaIndex);
-                                        canvas.DrawImage(symbol, a, b);
+                                        canvas.DrawImage(tileImage, a, b);
                                     }
                                     else
                                     {
-                                        fileName = this.getFileName(this.lid, tilesFolder, fz - 3, y / 8, x / 8);
+                                        fileName = this.getFileName(this.lid, tilesFolder, fz - 3, tileX / 8, tileY / 8);
                                         if (File.Exists(fileName))
                                         {
                                             // Three zoom levels up, a 32-pixel piece of an 8x8
                                             // block is used. If none of the three parent levels is
                                             // cached, nothing is drawn for this tile.
-                                            offx = (y % 8) * 32;
-                                            offy = (x % 8) * 32;
+                                            offx = (tileX % 8) * 32;
+                                            offy = (tileY % 8) * 32;
                                             a = new SKRect(offx, offy, offx + 32, offy + 32);
-                                            symbol = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
+                                            tileImage = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
                                             b = new SKRect(xpIndex, ypIndex, xpaIndex, ypaIndex);
-                                            canvas.DrawImage(symbol, a, b);
+                                            canvas.DrawImage(tileImage, a, b);
                                         }
                                     }
                                 }
@@ -1311,10 +1311,10 @@ namespace NorvoRo
                         }
                         else
                         {
-                            SKImage symbol = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
+                            SKImage tileImage = SKImage.FromEncodedData(File.ReadAllBytes(fileName));
 
-                            SKRect srcRect = new SKRect(xpIndex, ypIndex, xpaIndex, ypaIndex);
-                            canvas.DrawImage(symbol, srcRect);
+                            SKRect destRect = new SKRect(xpIndex, ypIndex, xpaIndex, ypaIndex);
+                            canvas.DrawImage(tileImage, destRect);
                             continue;
                         }
                     }
@@ -1683,32 +1683,32 @@ namespace NorvoRo
             int recLength;
             char recType;
             int fid;
-            int ftrCount;
+            int vertexCount;
             int x;
             int y;
-            int bestFtr;
+            int bestDist;
             int j;
-            int tx;
+            int recFid;
             int px, py;
             int dist;
             long ringStart;
-            bool pip;
+            bool inserted;
             SPoint t0 = new SPoint(0, 0);
 
             int iPy = (int)(lat * 1e7);
             int iPx = (int)(lon * 1e7);
-            bool moreRecentFill = false;
+            bool hideDemolished = false;
             if (subClassName == "WorkOrder2" && cfg.fillCls != null && cfg.fillCls.items.Length > 1)
             {
-                moreRecentFill = true;
+                hideDemolished = true;
                 if (m_clsData == null)
                     m_clsData = buildClsData(cfg);
             }
 
-            // bestFtr is the distance a feature must beat, in 1e-7 degree units. It shrinks as
+            // bestDist is the distance a feature must beat, in 1e-7 degree units. It shrinks as
             // closer features are found.
-            bestFtr = typicalBest.iDist + halfBias;
-            bool isRealEnt = false;
+            bestDist = typicalBest.iDist + halfBias;
+            bool isInside = false;
             bool testInside = true;
 
             TileEntry t;
@@ -1752,104 +1752,104 @@ namespace NorvoRo
                     {
                         case 'G':
                         case 'g':  // polygon
-                            ftrCount = ((recLength - 9) / 8);
-                            tx = r.ReadInt32();
+                            vertexCount = ((recLength - 9) / 8);
+                            recFid = r.ReadInt32();
                             ringStart = r.BaseStream.Position;
                             x = r.ReadInt32();
                             y = r.ReadInt32();
 
-                            for (int i = 1; i < ftrCount; ++i)
+                            for (int i = 1; i < vertexCount; ++i)
                             {
                                 px = x; // sequential vertecies
                                 py = y;
                                 x = r.ReadInt32();
                                 y = r.ReadInt32();
                                 dist = Math.Abs(Geom.quickDistanceToLine(iPx, iPy, px, py, x, y, true));
-                                if (dist < bestFtr)
+                                if (dist < bestDist)
                                 {
-                                    fid = tx;
-                                    bestFtr = dist;
+                                    fid = recFid;
+                                    bestDist = dist;
                                     Geom.quickDistanceToLine(iPx, iPy, px, py, x, y, true, t0);
-                                    isRealEnt = true;
+                                    isInside = true;
                                 }
                             }
                             // This tests containment only for the polygon that just became the
                             // best hit. A click inside the polygon moves the closest point onto
                             // the click itself.
-                            if (testInside && tx == fid)
+                            if (testInside && recFid == fid)
                             {
-                                SPoint[] szt = new SPoint[ftrCount];
+                                SPoint[] ring = new SPoint[vertexCount];
                                 r.BaseStream.Position = ringStart;
-                                for (int lc = 0; lc < ftrCount; lc++)
+                                for (int lc = 0; lc < vertexCount; lc++)
                                 {
-                                    szt[lc] = new SPoint(r.ReadInt32(), r.ReadInt32());
+                                    ring[lc] = new SPoint(r.ReadInt32(), r.ReadInt32());
                                 }
-                                if (Geom.IsPointInRing(iPx, iPy, szt))
+                                if (Geom.IsPointInRing(iPx, iPy, ring))
                                 {
                                     t0.x = iPx;
                                     t0.y = iPy;
                                 } 
-                                else isRealEnt = false;
+                                else isInside = false;
                             }
                             break;
 
                         case 'P':  // polyline
-                            tx = r.ReadInt32();
-                            ftrCount = (recLength - 9) / 8;
-                            if (ftrCount != 0)
+                            recFid = r.ReadInt32();
+                            vertexCount = (recLength - 9) / 8;
+                            if (vertexCount != 0)
                             {
                                 px = r.ReadInt32();
                                 py = r.ReadInt32();
 
-                                for (int i = 1; i < ftrCount; ++i)
+                                for (int i = 1; i < vertexCount; ++i)
                                 {
                                     x = px;  //sequential verticies
                                     y = py;
                                     px = r.ReadInt32();
                                     py = r.ReadInt32();
                                     dist = Math.Abs(Geom.quickDistanceToLine(iPx, iPy, x, y, px, py, false));
-                                    if (dist < bestFtr)
+                                    if (dist < bestDist)
                                     {
-                                        fid = tx;
-                                        bestFtr = dist;
+                                        fid = recFid;
+                                        bestDist = dist;
                                         Geom.quickDistanceToLine(iPx, iPy, x, y, px, py, false, t0);
-                                        isRealEnt = false;
+                                        isInside = false;
                                     }
                                 }
                             }
                             break;
 
                         case 'S':  // symbol 
-                            tx = r.ReadInt32();
+                            recFid = r.ReadInt32();
                             px = r.ReadInt32();
                             py = r.ReadInt32();
                             // Subtracting pointBias favours points over lines and areas at the
                             // same distance.
                             dist = Geom.GetDistance(iPx, iPy, px, py) - pointBias;
-                            if (dist < bestFtr)
+                            if (dist < bestDist)
                             {
                                 // check for "Demolished" Ctrl
 
-                                if (moreRecentFill)
+                                if (hideDemolished)
                                 {
-                                    j = getClsDataIndex(tx, m_clsData);
+                                    j = getClsDataIndex(recFid, m_clsData);
                                     if (j >= 0)
                                     {
                                         j = (int)m_clsData[j + 4];
                                         // For WorkOrder2 layers, points in the last fill class are
                                         // never returned as hits, matching Draw, which hides them.
-                                        if (moreRecentFill && j == cfg.fillCls.items.Length - 1)
+                                        if (hideDemolished && j == cfg.fillCls.items.Length - 1)
                                             break;
                                     }
                                     //if no Demolished flag information, or if it is false, then report hit
 
                                 }
 
-                                bestFtr = dist;
-                                fid = tx;
+                                bestDist = dist;
+                                fid = recFid;
                                 t0.x = px;
                                 t0.y = py;
-                                isRealEnt = false;
+                                isInside = false;
                             }
                             break;
 
@@ -1859,7 +1859,7 @@ namespace NorvoRo
 
                     }
 
-                    pip = false;
+                    inserted = false;
                     // Hidden originals are ignored; only their replacement geometry in the edits
                     // tile can be hit.
                     if (fid != 0 && (!m_hidFtrs.Contains(fid) || isNewFeatureLayer))
@@ -1874,29 +1874,29 @@ namespace NorvoRo
                         {
                             typicalBest = (ClosestFtrResult)results[i];
 
-                            if (!pip && bestFtr < typicalBest.iDist)
+                            if (!inserted && bestDist < typicalBest.iDist)
                             {
                                 typicalBest = new ClosestFtrResult();
                                 typicalBest.lid = this.lid;
                                 typicalBest.fid = fid;
-                                typicalBest.iDist = bestFtr;
-                                typicalBest.isin = isRealEnt;
+                                typicalBest.iDist = bestDist;
+                                typicalBest.isin = isInside;
                                 typicalBest.closestPt = new LatLon(t0.y / 1e7, t0.x / 1e7);
                                 results.Insert(i, typicalBest);
-                                pip = true;
+                                inserted = true;
                             }
                             if (i == 0)
                             {
                                 dist = typicalBest.iDist + halfBias;
                                 //  Optimization = No need to check other candidates more than pointBias from top
-                                if (bestFtr > dist)
+                                if (bestDist > dist)
                                     break;  // absolutely no closer ents discovered - skip to next layer
                             }
                             // Entries farther than the top entry plus half the bias are dropped,
                             // together with everything after them.
                             if (typicalBest.iDist > dist)
                             {
-                                //  This one and all subsequent are worse than the bestFtr + half the pointBias (we include them because they are affect
+                                //  This one and all subsequent are worse than the bestDist + half the pointBias (we include them because they are affect
                                 //  which feature is displayed when all features within the pointBias area are presented for a 'choice click' and one
                                 //  of them is higher on the layer priority than the current best feature
                                 results.RemoveRange(i, results.Count - i);
@@ -1904,21 +1904,21 @@ namespace NorvoRo
                             }
                             //
                             //  Check to see if this is the last feature, and then just append it, instead of duplicate logic to insert it.
-                            if (!pip && i == results.Count - 1 && bestFtr < dist)
+                            if (!inserted && i == results.Count - 1 && bestDist < dist)
                             {
                                 typicalBest = new ClosestFtrResult();
                                 typicalBest.lid = this.lid;
                                 typicalBest.fid = fid;
-                                typicalBest.iDist = bestFtr;
-                                typicalBest.isin = isRealEnt;
+                                typicalBest.iDist = bestDist;
+                                typicalBest.isin = isInside;
                                 typicalBest.closestPt = new LatLon(t0.y / 1e7, t0.x / 1e7);
                                 results.Add(typicalBest);
-                                pip = true;
+                                inserted = true;
                                 break;
                             }
                         }
-                        if(dist < bestFtr)
-                            bestFtr = dist;  // if an ent was bumped off the list, decrease the bias by its column width
+                        if(dist < bestDist)
+                            bestDist = dist;  // if an ent was bumped off the list, decrease the bias by its column width
                     }
                     // A ring that follows a 'g' record is not tested for containment.
                     if (recType == 'g')
@@ -1982,7 +1982,7 @@ namespace NorvoRo
             string fileName;
             TileEntry t;
             long lm;
-            int lon1, lat1, lon2;
+            int minLat, minLon, size;
             char[] rc = new char[17];
             long rl;
 
@@ -2020,11 +2020,11 @@ namespace NorvoRo
 
                 // The tile name carries its own extents in hundredths of a degree: chars 1-6, 7-11
                 // and 12-16. For example, "004512" gives 45.12.
-                lat1 = Tools.atoi(t.file.Substring(1, 6));
-                lon1 = Tools.atoi(t.file.Substring(7, 5));
-                lon2 = Tools.atoi(t.file.Substring(12, 5));
+                minLon = Tools.atoi(t.file.Substring(1, 6));
+                minLat = Tools.atoi(t.file.Substring(7, 5));
+                size = Tools.atoi(t.file.Substring(12, 5));
 
-                t.extents = new LatLonBox(lon1 / 100.0, lat1 / 100.0, lon2 / 100.0);
+                t.extents = new LatLonBox(minLat / 100.0, minLon / 100.0, size / 100.0);
 
                 t.fileOffset = (int)rl;
 
@@ -2204,8 +2204,8 @@ namespace NorvoRo
             FileStream f;
             string line;
             char usc = (char)0x1f;
-            char[] comma = new char[1];
-            comma[0] = usc;
+            char[] sep = new char[1];
+            sep[0] = usc;
             BinaryReader r;
             string[] split;
             int fid;
@@ -2242,7 +2242,7 @@ namespace NorvoRo
                 line = r.ReadString();
                 if (line.StartsWith("NEW_FTR="))
                 {
-                    split = line.Split(comma);
+                    split = line.Split(sep);
                     fid = Tools.atoi(split[0].Substring(8));
                     if (fid <= m_nextNewFid)
                         m_nextNewFid = fid - 1;
@@ -2260,7 +2260,7 @@ namespace NorvoRo
                 }
                 if (line.StartsWith("GEOMCHG="))
                 {
-                    split = line.Split(comma);
+                    split = line.Split(sep);
                     fid = Tools.atoi(split[0].Substring(8));
                     // A geometry change hides the original feature from drawing and hit testing
                     // and adds the new shape to the in-memory edits tile.
@@ -2427,8 +2427,8 @@ namespace NorvoRo
             BinaryReader r = new BinaryReader(f, System.Text.Encoding.ASCII);
             string line;
             char usc = (char)0x1f;
-            char[] comma = new char[1];
-            comma[0] = usc;
+            char[] sep = new char[1];
+            sep[0] = usc;
             string[] split;
             int gidx;
             int fpos;
@@ -2442,7 +2442,7 @@ namespace NorvoRo
                 if (line.StartsWith(tagline))
                 {
                     {
-                        split = line.Split(comma);
+                        split = line.Split(sep);
                         fid = Tools.atoi(split[0].Substring(8));
                         if (split.Length >= 2 && split[1].StartsWith("_geom_:"))
                         {
@@ -2474,8 +2474,8 @@ namespace NorvoRo
             FileStream f;
             string line;
             char usc = (char)0x1f;
-            char[] comma = new char[1];
-            comma[0] = usc;
+            char[] sep = new char[1];
+            sep[0] = usc;
             BinaryReader r;
             string[] split;
             int d;
@@ -2497,7 +2497,7 @@ namespace NorvoRo
                 line = r.ReadString();
                 if (line.StartsWith("FORMCHG=") || line.StartsWith("NEW_FTR="))
                 {
-                    split = line.Split(comma);
+                    split = line.Split(sep);
                     for (int i = 1; i < split.Length; ++i)
                     {
                         // A value of the form name:{+}path marks a picture. The path after the
@@ -2523,8 +2523,8 @@ namespace NorvoRo
             string tag1;
             string tag2;
             char usc = (char)0x1f;
-            char[] comma = new char[1];
-            comma[0] = usc;
+            char[] sep = new char[1];
+            sep[0] = usc;
             BinaryReader r;
             string[] split;
             List<FormEdit> result = new List<FormEdit>();
@@ -2549,7 +2549,7 @@ namespace NorvoRo
                 line = r.ReadString();
                 if (line.StartsWith(tag1) || line.StartsWith(tag2))
                 {
-                    split = line.Split(comma);
+                    split = line.Split(sep);
                     for (int i = 1; i < split.Length; ++i)
                     {
                         if (!split[i].StartsWith("_geom_:"))
@@ -2647,7 +2647,7 @@ namespace NorvoRo
         public void removeEntFromNewFtrTile(int fid)
         {
             int recLength;
-            int tempx;
+            int recFid;
             char type;
 
             if (m_newFtrsTile == null)
@@ -2663,9 +2663,9 @@ namespace NorvoRo
                 type = (char)data[pos++];
                 recLength = BitConverter.ToInt32(data, pos);
                 pos += 4;
-                tempx = BitConverter.ToInt32(data, pos);
+                recFid = BitConverter.ToInt32(data, pos);
                 pos += 4;
-                if (tempx == fid)
+                if (recFid == fid)
                     data[dp] = (byte)'*';
                 recLength -= 9;
                 pos += recLength;
