@@ -20,7 +20,7 @@ public static class MauiProgram
 			{
 				lifecycle.AddAndroid(android =>
 				{
-					android.OnCreate((activity, bundle) => dz("OnCreate"));
+					android.OnCreate((activity, bundle) => LogEvent("OnCreate"));
 				});
 			});
 		// Each platform implementation is registered here so shared code can resolve it through
@@ -39,7 +39,7 @@ public static class MauiProgram
 	/// <summary>
 	/// Always returns true; both arguments are ignored.
 	/// </summary>
-	internal static bool dz(string eventName, string? type = null)
+	internal static bool LogEvent(string eventName, string? type = null)
 	{
 		return true;
 	}

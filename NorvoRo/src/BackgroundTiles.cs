@@ -182,16 +182,16 @@ namespace NorvoRo
 
 
             // Need to have a new SKPaint object for each call to the task
-            SKPaint red = new SKPaint();
-            red.Color = SKColors.Blue;
-            red.IsStroke = true;
-            red.StrokeWidth = 4;
+            SKPaint errPaint = new SKPaint();
+            errPaint.Color = SKColors.Blue;
+            errPaint.IsStroke = true;
+            errPaint.StrokeWidth = 4;
 
-            SKPaint yellow = new SKPaint();
-            yellow.Color = SKColors.Yellow;
-            yellow.IsStroke = true;
-            yellow.StrokeWidth = 2;
-            yellow.TextSize = 40;
+            SKPaint errTextPaint = new SKPaint();
+            errTextPaint.Color = SKColors.Yellow;
+            errTextPaint.IsStroke = true;
+            errTextPaint.StrokeWidth = 2;
+            errTextPaint.TextSize = 40;
 
             int x1, y1, x2, y2;
             int x, y;
@@ -335,8 +335,8 @@ namespace NorvoRo
                     catch (Exception)
                     {
                         // Draw an error tile
-                        canvas.DrawRect((float)x1, (float)y1, (float)(x2 - x1), (float)(y2 - y1), red);
-                        canvas.DrawText("Err", (float)((x1 + x2) / 2), (float)((y1 + y2) / 2), yellow);
+                        canvas.DrawRect((float)x1, (float)y1, (float)(x2 - x1), (float)(y2 - y1), errPaint);
+                        canvas.DrawText("Err", (float)((x1 + x2) / 2), (float)((y1 + y2) / 2), errTextPaint);
                     }
                 }
             }

@@ -16,10 +16,7 @@ namespace NorvoRo
         bool IsRunning();
         string GetLastError();
         string GetNtripStatus(out bool isRunning);
-        /// <summary>
-        /// sendGga is passed as an int, not a bool.
-        /// </summary>
-        void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGga);
+        void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGgaInterval);
         void StopNtrip();
         Task<bool> SendCorrectionData(byte[] data);
     }

@@ -406,10 +406,10 @@ namespace NorvoRo
             // deserialize the JSON rows
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.MissingMemberHandling = MissingMemberHandling.Ignore;
-            string[][] crossings = (string[][])JsonConvert.DeserializeObject(definition, typeof(string[][]), settings);
+            string[][] rows = (string[][])JsonConvert.DeserializeObject(definition, typeof(string[][]), settings);
             ArrayList list = new ArrayList();
 
-            foreach (string[] row in crossings)
+            foreach (string[] row in rows)
             {
                 list.Add(row);
             }

@@ -405,31 +405,31 @@ namespace NorvoRo
                             // Replaces the captured geometry with a point at the fix; m_E still
                             // holds the old entity.
                             E = new PointEnt( mainPage.m_gps.lat, mainPage.m_gps.lon );
-                            var gpsFtrFontEdits = new List<FormEdit>();
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Latitude", mainPage.m_gps.rawLat.ToString("0.00000000")));
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Longitude", mainPage.m_gps.rawLon.ToString("0.00000000"))); 
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Elevation", mainPage.m_gps.elev.ToString("0.00") ) );
+                            var gpsFtrFormEdits = new List<FormEdit>();
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Latitude", mainPage.m_gps.rawLat.ToString("0.00000000")));
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Longitude", mainPage.m_gps.rawLon.ToString("0.00000000"))); 
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Elevation", mainPage.m_gps.elev.ToString("0.00") ) );
                                 // Divides by 0.3048 to express metres in feet, e.g. 3.048 m
                                 // becomes 10.00.
-                                double Meters_Feet = mainPage.m_gps.uncertainty / Geom.metersPerFoot;
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Uncertainty", Meters_Feet.ToString("0.00")));
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
-                            gpsFtrFontEdits.Add( new FormEdit( "GPS Data", mainPage.m_gps.metadata ));
+                                double uncertaintyFt = mainPage.m_gps.uncertainty / Geom.metersPerFoot;
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Uncertainty", uncertaintyFt.ToString("0.00")));
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+                            gpsFtrFormEdits.Add( new FormEdit( "GPS Data", mainPage.m_gps.metadata ));
 
                             foreach (FieldDef fd in layer.m_sortedFields)
                             {
                                 if (fd.type == FieldTypes.CENTROID.ToString())
                                 {
                                     string latLon = mainPage.m_gps.lat.ToString("0.0000000")+ " "+ mainPage.m_gps.lon.ToString("0.0000000");
-                                    gpsFtrFontEdits.Add( new FormEdit( fd.name, latLon ) );
+                                    gpsFtrFormEdits.Add( new FormEdit( fd.name, latLon ) );
                                 }
                                 if (fd.type == FieldTypes.EDITBY.ToString())
                                 {
-                                    gpsFtrFontEdits.Add( new FormEdit( fd.name, MainPage.Current.m_deviceSettings.user ) );
+                                    gpsFtrFormEdits.Add( new FormEdit( fd.name, MainPage.Current.m_deviceSettings.user ) );
                                 }
                                 if (fd.type == FieldTypes.EDITDATE.ToString())
                                 {
-                                    gpsFtrFontEdits.Add( new FormEdit( fd.name, DateTime.Now.ToString( "yyyy-MM-dd HH:mm:ss" ) ) );
+                                    gpsFtrFormEdits.Add( new FormEdit( fd.name, DateTime.Now.ToString( "yyyy-MM-dd HH:mm:ss" ) ) );
                                 }
                             }
 
@@ -438,12 +438,12 @@ namespace NorvoRo
                             // separately.
                             if (m_fid < 0)
                             {
-                                layer.ApplyNewFtrReEdit( m_fid, gpsFtrFontEdits, E );
+                                layer.ApplyNewFtrReEdit( m_fid, gpsFtrFormEdits, E );
                             }
                             else
                             {
                                 layer.ApplyGeomChangeToExistingFeature( m_fid, E );
-                                layer.ApplyFormEdit( m_fid, gpsFtrFontEdits );
+                                layer.ApplyFormEdit( m_fid, gpsFtrFormEdits );
                             }
 
                             mainPage.refreshMap();
@@ -451,9 +451,9 @@ namespace NorvoRo
                         }
                     };
 
-                    foreach (string stuff in pickList)
+                    foreach (string action in pickList)
                     {
-                        picker.Items.Add( stuff );
+                        picker.Items.Add( action );
                     }
                     fbody.Children.Add( picker );
                 }

@@ -28,16 +28,16 @@ namespace NorvoRo
 		}
 
 		
-		const double c_cepha = 128.0;// center of the world coords
-		const double c_cephb = 128.0;
+		const double c_centerX = 128.0;// center of the world coords
+		const double c_centerY = 128.0;
 		const double c_k = 256.0 / 360.0;// convert a lon to an x coord and a lat to an y coord, relative to center
 		const double c_k2 = -256.0 / (2.0 * Math.PI);
 
 		public static LatLon WToLL(WPoint wpt)// convert a world point to lat/long
 		{
 			LatLon llpt;
-			llpt.lon = (wpt.x - c_cepha) / c_k;
-			double lat = (wpt.y - c_cephb) / c_k2;
+			llpt.lon = (wpt.x - c_centerX) / c_k;
+			double lat = (wpt.y - c_centerY) / c_k2;
 			llpt.lat = rad2deg((2.0 * Math.Atan(Math.Exp(lat)) - Math.PI / 2.0));
 			return llpt;
 		}
@@ -46,7 +46,7 @@ namespace NorvoRo
 		{
 			WPoint wpt;
 			// At zoom 0 the world spans 0 to 256: lon -180 gives 0 and lon 180 gives 256.
-			wpt.x = c_cepha + llpt.lon * c_k;
+			wpt.x = c_centerX + llpt.lon * c_k;
 			// The log term goes infinite at ±90, so latitude is clamped to ±85.
 			if (llpt.lat > 85)
 				llpt.lat = 85;// due to mercator proj, it's invalid to extend lat past "top of world" also, avoid infinites!
@@ -55,7 +55,7 @@ namespace NorvoRo
 			double lat = Math.Sin(deg2rad(llpt.lat));
 			// Y falls as latitude rises because c_k2 is negative. Lat 0 gives 128 and lat 85 gives
 			// about 0.4.
-			wpt.y = c_cephb + .5 * Math.Log((1 + lat) / (1 - lat)) * c_k2;
+			wpt.y = c_centerY + .5 * Math.Log((1 + lat) / (1 - lat)) * c_k2;
 			return wpt;
 		}
 

@@ -1534,7 +1534,7 @@ namespace NorvoRo
 		public void processPacket(string packet, nmeaState nmeaState)
 		{
 			int talkerCode = 0;
-			int satResponseCode = 0;
+			int accuracySentence = 0;
 
 			int sentence = 0;
 			// The sentence type is taken from characters 3 to 5. A string shorter than 6
@@ -1678,14 +1678,14 @@ namespace NorvoRo
 				// An hdop-based estimate ranks talker+10 (10 to 17), always below GST's talker+20
 				// (20 to 27). So while GST arrives at least every 5 s, its measured error wins
 				// over this estimate.
-				satResponseCode = talkerCode + 10;
-				if (accuracySeconds > 5.0 || (satResponseCode >= nmeaState.m_accuracySentence))
+				accuracySentence = talkerCode + 10;
+				if (accuracySeconds > 5.0 || (accuracySentence >= nmeaState.m_accuracySentence))
 				{
 					// This is a rough horizontal error from hdop, e.g. hdop 1.2 gives 1.2 * 4.7 =
 					// 5.64 m. It is flagged as estimated so the metadata can say so.
 					uncertainty = Tools.atof(hdop) * 4.7;
 					nmeaState.estimatedAccuracy = true;
-					nmeaState.m_accuracySentence = satResponseCode;
+					nmeaState.m_accuracySentence = accuracySentence;
 					nmeaState.m_accuracyUpdate = DateTime.Now;
 				}
 
@@ -1776,8 +1776,8 @@ namespace NorvoRo
 			}
 			if (sType == "GST" && packetSplitted.Length >= 9)
 			{
-				satResponseCode = talkerCode + 20;
-				if (accuracySeconds > 5.0 || (satResponseCode >= nmeaState.m_accuracySentence))
+				accuracySentence = talkerCode + 20;
+				if (accuracySeconds > 5.0 || (accuracySentence >= nmeaState.m_accuracySentence))
 				{
 					double major = Tools.atof(packetSplitted[6]);
 					double minor = Tools.atof(packetSplitted[7]);
@@ -1787,7 +1787,7 @@ namespace NorvoRo
 					uncertainty = Math.Sqrt((Math.Pow(major, 2.0) + Math.Pow(minor, 2.0)) / 2.0);
 					nmeaState.verticalAccuracy = Tools.atof(packetSplitted[8]);
 					nmeaState.estimatedAccuracy = false;
-					nmeaState.m_accuracySentence = satResponseCode;
+					nmeaState.m_accuracySentence = accuracySentence;
 					nmeaState.m_accuracyUpdate = DateTime.Now;
 				}
 			}

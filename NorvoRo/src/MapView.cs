@@ -419,15 +419,15 @@ namespace NorvoRo
                 fpp = 1;
 
             // use the larger dimension
-            float canvasSizeMin;
+            float canvasSizeMax;
             double radiusDeg;
 
             if (canvasSize.Width > canvasSize.Height)
-                canvasSizeMin = canvasSize.Width;
+                canvasSizeMax = canvasSize.Width;
             else
-                canvasSizeMin = canvasSize.Height;
+                canvasSizeMax = canvasSize.Height;
 
-            radiusDeg = canvasSizeMin / fpp;
+            radiusDeg = canvasSizeMax / fpp;
 
             LatLonBox ext2;
 

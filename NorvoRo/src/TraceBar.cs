@@ -83,7 +83,7 @@ namespace NorvoRo
 
             Map map = mainPage.m_map;
             MR.Gestures.Image img;
-            Picker ptPicker;
+            Picker picker;
             AbsoluteLayout abl;
             Label label;
             int i;
@@ -94,11 +94,11 @@ namespace NorvoRo
             label.Text = "Pts";
             AbsoluteLayout.SetLayoutBounds(label, new Rect(0, 5, -1, -1));
             abl.Children.Add(label);
-            ptPicker = new Picker();
-            ptPicker.WidthRequest = 165;
-            ptPicker.Title = "Select a layer";
-            ptPicker.Background = Colors.White;
-            ptPicker.TextColor = Colors.Black;
+            picker = new Picker();
+            picker.WidthRequest = 165;
+            picker.Title = "Select a layer";
+            picker.Background = Colors.White;
+            picker.TextColor = Colors.Black;
             int foundLayer = -1;
             // Only writable layers that accept points are offered. The last-used trace point layer
             // is preselected by name; if that name is no longer offered, nothing is selected and
@@ -107,15 +107,15 @@ namespace NorvoRo
             {
                 if (map.layers[i].m_readOnly || !map.layers[i].allowPoints)
                     continue;
-                ptPicker.Items.Add(map.layers[i].name);
+                picker.Items.Add(map.layers[i].name);
                 if (foundLayer == -1 && map.layers[i].name == mainPage.lastTracePointLayer)
-                    foundLayer = ptPicker.Items.Count - 1;
+                    foundLayer = picker.Items.Count - 1;
             }
             if (foundLayer >= 0)
-                ptPicker.SelectedIndex = foundLayer;
-            m_ptPicker = ptPicker;
-            AbsoluteLayout.SetLayoutBounds(ptPicker, new Rect(25, 0, -1, -1));
-            abl.Children.Add(ptPicker);
+                picker.SelectedIndex = foundLayer;
+            m_ptPicker = picker;
+            AbsoluteLayout.SetLayoutBounds(picker, new Rect(25, 0, -1, -1));
+            abl.Children.Add(picker);
             AbsoluteLayout.SetLayoutBounds(abl, new Rect(5, 5, -1, -1));
             m_ptsPair = abl;
             bar.Children.Add(abl);
@@ -126,11 +126,11 @@ namespace NorvoRo
             label.Text = "Line";
             AbsoluteLayout.SetLayoutBounds(label, new Rect(0, 5, -1, -1));
             abl.Children.Add(label);
-            ptPicker = new Picker();
-            ptPicker.WidthRequest = 165;
-            ptPicker.Title = "Select a layer";
-            ptPicker.Background = Colors.White;
-            ptPicker.TextColor = Colors.Black;
+            picker = new Picker();
+            picker.WidthRequest = 165;
+            picker.Title = "Select a layer";
+            picker.Background = Colors.White;
+            picker.TextColor = Colors.Black;
             foundLayer = -1;
             // Same filter for lines: writable layers that accept lines, with the last-used trace
             // line layer preselected by name.
@@ -138,15 +138,15 @@ namespace NorvoRo
             {
                 if (map.layers[i].m_readOnly || !map.layers[i].allowLines)
                     continue;
-                ptPicker.Items.Add(map.layers[i].name);
+                picker.Items.Add(map.layers[i].name);
                 if (foundLayer == -1 && map.layers[i].name == mainPage.lastTraceLineLayer)
-                    foundLayer = ptPicker.Items.Count - 1;
+                    foundLayer = picker.Items.Count - 1;
             }
             if (foundLayer >= 0)
-                ptPicker.SelectedIndex = foundLayer;
-            m_linePicker = ptPicker;
-            AbsoluteLayout.SetLayoutBounds(ptPicker, new Rect(25, 0, -1, -1));
-            abl.Children.Add(ptPicker);
+                picker.SelectedIndex = foundLayer;
+            m_linePicker = picker;
+            AbsoluteLayout.SetLayoutBounds(picker, new Rect(25, 0, -1, -1));
+            abl.Children.Add(picker);
             AbsoluteLayout.SetLayoutBounds(abl, new Rect(190, 5, -1, -1));
             m_linesPair = abl;
             bar.Children.Add(abl);

@@ -76,9 +76,9 @@ public class dmApi
 		client.Timeout = TimeSpan.FromSeconds(8);
 		// Replaced with empty so the query always carries a g value.
 		if (set.gpsSource==null) set.gpsSource = "";
-		var poker = DependencyService.Get<iMiscInfo>();
-		string ver = poker.GetVersionNumber();
-		string build = poker.GetBuildNumber();
+		var miscInfo = DependencyService.Get<iMiscInfo>();
+		string ver = miscInfo.GetVersionNumber();
+		string build = miscInfo.GetBuildNumber();
 		string url = set.domain + "/offlineSync.ashx?a=ping&mid=" + set.mid.ToString() + "&did=" + set.did.ToString() + "&u=" + Tools.cleanForUrl(set.user) + "&g=" + Tools.cleanForUrl(set.gpsSource) + "&b=" + build + "&v=" + ver;
 		try {
 			HttpResponseMessage response = await client.GetAsync(url);
@@ -119,9 +119,9 @@ public class dmApi
 			url += "&time=" + Tools.cleanForUrl(now);
 			url += "&api=" + m_apiVersion;
 
-			var poker = DependencyService.Get<iMiscInfo>();
-			string ver = poker.GetVersionNumber();
-			string build = poker.GetBuildNumber();
+			var miscInfo = DependencyService.Get<iMiscInfo>();
+			string ver = miscInfo.GetVersionNumber();
+			string build = miscInfo.GetBuildNumber();
 			url += "&b=" + build + "&v=" + ver;
 
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;

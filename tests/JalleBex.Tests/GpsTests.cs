@@ -298,7 +298,7 @@ namespace JalleBex.Tests
             public bool IsRunning() => true;
             public string GetLastError() => "";
             public string GetNtripStatus(out bool isRunning) { isRunning = false; return ""; }
-            public void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGga) { }
+            public void StartNtrip(string address, int port, string user, string pwd, string mountPoint, string description, int sendGgaInterval) { }
             public void StopNtrip() { }
             public Task<bool> SendCorrectionData(byte[] data)
             {

@@ -128,7 +128,7 @@ namespace JalleBex
 
             double totalDownloadSize = 0;
             // The estimate is in MB. For example, 40 tiles come to 40 * 0.15 = 6.0 MB.
-            double countPerTile = 0.15; // 150 KB per tile
+            double mbPerTile = 0.15; // 150 KB per tile
 
 
             if (cacheRectangle!=null && view!=null)
@@ -170,7 +170,7 @@ namespace JalleBex
 
                     totalTiles = totalTiles + tilesPerZoom;
 
-                    totalDownloadSize = totalDownloadSize + (tilesPerZoom * countPerTile);
+                    totalDownloadSize = totalDownloadSize + (tilesPerZoom * mbPerTile);
                 }
 
                 // This count must match the loop in confirmForm, because it is the denominator of
