@@ -15,8 +15,6 @@ namespace NorvoRo
         public App()
         {
             InitializeComponent();
-            // The comment notes that this setup uses Preferences, so it must run before MainPage
-            // is built, since MainPage may depend on it.
             dmApi.initProduct(); // initialize the DoPlan.  uses Preferences
             MainPage = new MainPage();
 
