@@ -169,7 +169,7 @@ namespace JalleBex.Tests
             foreach (Ent e in ents)
             {
                 string s = e.getStringForm();
-                Assert.DoesNotContain('\u001f', s);
+                Assert.DoesNotContain(US, s);
                 Assert.True(s.All(ch => ch < 128));
                 Ent p = Layer.ParseEnt(s);
                 Assert.Equal(e.entType, p.entType);
